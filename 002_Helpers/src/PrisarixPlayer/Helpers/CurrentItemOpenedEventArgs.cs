@@ -1,0 +1,9 @@
+using System;
+
+namespace VallaTix.Helpers
+{
+    public class CurrentItemOpenedEventArgs : EventArgs
+    {
+        public string CurrentTitle { get; set; } = "";
+    }
+}

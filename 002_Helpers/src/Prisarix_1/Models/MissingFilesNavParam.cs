@@ -1,0 +1,7 @@
+namespace VallaTix.Models
+{
+    public class MissingFilesNavParam
+    {
+        public string? Section { get; set; }
+    }
+}

@@ -1,0 +1,28 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Media;
+using VallaTix.Models;
+using VallaTix.Services;
+using Windows.System;
+
+using System.Collections.ObjectModel;
+using System.Net.Http;
+
+using DatabaseService = VallaTix.Services.DatabaseService;
+using StreamVideoProvider = VallaTix.Services.StreamVideoProvider;
+using YouTubeService = VallaTix.Services.YouTubeService;
+using RustService = VallaTix.Services.RustService;
+
+namespace VallaTix.ViewModels
+{
+ public partial class HomeCustomRail : ObservableObject
+ {
+ public string PlaylistName { get; set; }
+ [ObservableProperty] private bool isLoading;
+ [ObservableProperty] private string customIcon;
+ [ObservableProperty] private string customColor;
+ 
+ public ObservableCollection<Video> Source { get; } = new ObservableCollection<Video>();
+ }
+}
