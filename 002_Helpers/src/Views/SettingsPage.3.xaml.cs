@@ -31,7 +31,7 @@ namespace VallaTix.Views
         /// </summary>
         private async void OnMissingRestoreDetectedClick(object sender, RoutedEventArgs e)
         {
-            int restored = await DbHelper.RestoreBatchExistingAsync(ViewModel.SelectedMissingFilesSection);
+            int restored = await DbHelper.FinalizeManualMissingRefresh(ViewModel.SelectedMissingFilesSection);
             if (restored > 0)
             {
                 // 1. Recargar la lista de archivos no encontrados y el menú de secciones

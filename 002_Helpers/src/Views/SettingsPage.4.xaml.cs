@@ -71,8 +71,8 @@ private async Task RelocateFolderForRowAsync(string path, int id)
         var relResult = await relDlg.ShowAsync();
         if (relResult == ContentDialogResult.Primary)
         {
-            var batchRes = await DbHelper.RelocateFolderBatchAsync(oldFolder, newFolder);
-            int totalUpdated = batchRes.ok;
+            var batchRes = await DbHelper.RelinkMovedLibraryFolderAsync(oldFolder, newFolder);
+            int totalUpdated = batchRes.TotalCount;
             await RefreshMissingWebAsync();
             UpdateMissingFilesSectionsFlyout();
             InvalidateThumbsAfterRelocate(new[] { path });
@@ -125,7 +125,7 @@ private async Task RelocateFolderForRowAsync(string path, int id)
 
         private async Task RestoreOrRelocateSectionAsync(string section)
         {
-            int restoredCount = await DbHelper.RestoreBatchExistingAsync(
+            int restoredCount = await DbHelper.FinalizeManualMissingRefresh(
                 string.IsNullOrEmpty(section) || string.Equals(section, "All", StringComparison.OrdinalIgnoreCase) ? null : section);
 
             await RefreshMissingWebAsync();

@@ -1,8 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using VallaTix.Helpers.Data;
-using VallaTix.Helpers.Navigation;
-using VallaTix.Helpers.Other;
-using VallaTix.Helpers.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -202,7 +202,7 @@ namespace VallaTix.Database
 
                 await db.SaveChangesAsync();
 
-                var batchResult = await RelocateFolderBatchAsync(normalizedOld, normalizedNew, null);
+                var batchResult = await RelinkMovedLibraryFolderAsync(normalizedOld, normalizedNew, null);
                 return (true, batchResult.Item1);
             }
             catch

@@ -1,4 +1,3 @@
-using Database.WinUI3.Enums;
 using Microsoft.EntityFrameworkCore;
 using VallaTix.Database;
 using System;

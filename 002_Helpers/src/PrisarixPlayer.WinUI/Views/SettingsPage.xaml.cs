@@ -158,7 +158,7 @@ namespace VallaTix.Views
                 var oldPath = storedPath.Trim().TrimEnd('\\', '/');
                 if (string.Equals(oldPath, newPath, StringComparison.OrdinalIgnoreCase))
                 {
-                    var restoredSameCase = await DbHelper.RestoreBatchExistingAsync(null);
+                    var restoredSameCase = await DbHelper.FinalizeManualMissingRefresh(null);
                     LibraryCache.Current.MarkRootForRescan(newPath);
                     await ViewModel.RefreshFoldersAsync();
                     await RefreshMissingWebAsync();
@@ -204,7 +204,7 @@ namespace VallaTix.Views
                             }
                         }
 
-                        await DbHelper.RelocateFolderBatchAsync(oldRoot, newRoot, null);
+                        await DbHelper.RelinkMovedLibraryFolderAsync(oldRoot, newRoot, null);
                     }
                 }
 

@@ -1,0 +1,44 @@
+using Microsoft.EntityFrameworkCore;
+using VallaTix.Database;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PrisarixPlayer.Tests;
+
+/// <summary>One temp SQLite database for the test run, its schema made as App makes it.</summary>
+public static class TestDb
+{
+    public static readonly string Folder = Directory.CreateTempSubdirectory("prisarix-tests-").FullName;
+
+    static TestDb()
+    {
+        DatabaseContext.DatabasePath = Path.Combine(Folder, "FVPDatabase5.db");
+        using var context = new DatabaseContext();
+        context.Database.Migrate();
+        context.Database.ExecuteSqlRaw("PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL;");
+        context.Database.ExecuteSqlRaw("CREATE TABLE IF NOT EXISTS CustomVolumeDatas (Id INTEGER PRIMARY KEY AUTOINCREMENT, Path TEXT, Volume INTEGER);");
+        DbHelper.EnsurePlaylistGroupTables(context);
+        DbHelper.EnsureCustomCoverArtTable(context);
+        DbHelper.EnsureMediaStereoModeTable(context);
+        DbHelper.EnsureMissingMediaLogTable(context);
+        DbHelper.MigrateLegacyPlaylistNames(context);
+    }
+
+    public static void Ensure() { }
+
+    /// <summary>A file that exists on disk, under a fresh folder of the test run.</summary>
+    public static string NewFile(string folder, string name)
+    {
+        var dir = Path.Combine(Folder, folder);
+        Directory.CreateDirectory(dir);
+        var path = Path.Combine(dir, name);
+        File.WriteAllText(path, "x");
+        return path;
+    }
+
+    public static void Sql(string sql)
+    {
+        using var context = new DatabaseContext();
+        context.Database.ExecuteSqlRaw(sql);
+    }
+}
