@@ -10,6 +10,11 @@ public static class TestDb
 {
     public static readonly string Folder = Directory.CreateTempSubdirectory("prisarix-tests-").FullName;
 
+    /// <summary>LocalApplicationData (settings, logs) maps to $XDG_DATA_HOME on Linux: a temp folder for the run.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UseTempAppData() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("prisarix-data-").FullName);
+
     static TestDb()
     {
         DatabaseContext.DatabasePath = Path.Combine(Folder, "FVPDatabase5.db");
