@@ -30,7 +30,7 @@ public static class StereoDetectionHelper
         {
             if (!string.Equals(DbHelper.GetMediaStereoModeCached(filePath), namedMode, StringComparison.OrdinalIgnoreCase))
             {
-                _ = await DbHelper.SetMediaStereoModeAsync(filePath, namedMode);
+                await DbHelper.SetMediaStereoModeAsync(filePath, namedMode);
             }
             return namedMode;
         }
@@ -69,7 +69,7 @@ public static class StereoDetectionHelper
             metaMode = ScanMetadataHeader(filePath);
             if (!string.IsNullOrEmpty(metaMode))
             {
-                _ = await DbHelper.SetMediaStereoModeAsync(filePath, metaMode);
+                await DbHelper.SetMediaStereoModeAsync(filePath, metaMode);
                 return metaMode;
             }
         }
@@ -86,7 +86,7 @@ public static class StereoDetectionHelper
                 metaMode = await CheckVisualParallaxAsync(filePath);
                 if (!string.IsNullOrEmpty(metaMode))
                 {
-                    _ = await DbHelper.SetMediaStereoModeAsync(filePath, metaMode);
+                    await DbHelper.SetMediaStereoModeAsync(filePath, metaMode);
                     return metaMode;
                 }
             }
@@ -97,7 +97,7 @@ public static class StereoDetectionHelper
         }
 
         // Default fallback to 2D mono
-        _ = await DbHelper.SetMediaStereoModeAsync(filePath, "2D");
+        await DbHelper.SetMediaStereoModeAsync(filePath, "2D");
         return "2D";
     }
 
