@@ -1,4 +1,3 @@
-using Database.WinUI3;
 using Microsoft.UI.Xaml.Controls;
 using Windows.UI;
 

@@ -14,7 +14,6 @@ using VallaTix.Database;
 using VallaTix.Extensions;
 using VallaTix.Models;
 using VallaTix.Services;
-using VallaTix.Stores;
 using VallaTix.Views;
 using VallaTix.ViewModels;
 using VallaTix.Helpers;

@@ -10,6 +10,7 @@ using Microsoft.UI.Dispatching;
 using VallaTix.Services;
 using System.Globalization;
 using Windows.Media.Playback;
+using MediaPlayer = LibVLCSharp.Shared.MediaPlayer;
 
 namespace VallaTix.Helpers;
 

@@ -1,7 +1,6 @@
 using global::System.Threading.Tasks;
 using global::Microsoft.UI.Xaml;
 using global::VallaTix.Helpers;
-using VallaTix.Contracts.Services;
 using global::System;
 
 namespace VallaTix.Services

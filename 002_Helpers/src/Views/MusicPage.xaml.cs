@@ -10,7 +10,6 @@ using VallaTix.Controls;
 using VallaTix.Helpers;
 using VallaTix.Services;
 using VallaTix.ViewModels;
-using VallaTix.ViewModels.Dialogs;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -659,7 +658,7 @@ namespace VallaTix.Views
             var svc = MusicPlayerService.Current;
             if (MusicPlayPauseIcon != null)
             {
-                MusicPlayPauseIcon.Kind = svc.IsPlaying ? PackIconMaterialDesignKind.Pause : PackIconMaterialDesignKind.Play;
+                MusicPlayPauseIcon.Kind = svc.IsPlaying ? PackIconMaterialDesignKind.Pause : PackIconMaterialDesignKind.PlayArrow;
             }
 
             if (MusicShuffleButton != null)
@@ -675,7 +674,7 @@ namespace VallaTix.Views
                 MusicRepeatButton.IsChecked = isRepeat;
                 if (MusicRepeatIcon != null)
                 {
-                    MusicRepeatIcon.Kind = svc.RepeatMode == Helpers.RepeatMode.One ? PackIconMaterialDesignKind.RepeatOnce : PackIconMaterialDesignKind.Repeat;
+                    MusicRepeatIcon.Kind = svc.RepeatMode == Helpers.RepeatMode.One ? PackIconMaterialDesignKind.RepeatOne : PackIconMaterialDesignKind.Repeat;
                     MusicRepeatIcon.Foreground = new SolidColorBrush(isRepeat ? Windows.UI.Color.FromArgb(255, 224, 36, 124) : Microsoft.UI.Colors.White);
                 }
             }

@@ -1,4 +1,3 @@
-using Database.DataAccess;
 using Microsoft.UI.Xaml;
 using System.IO;
 using Windows.Storage;
@@ -18,7 +17,6 @@ using Microsoft.UI.Xaml.Navigation;
 using Microsoft.Web.WebView2.Core;
 using WinRT.Interop;
 using Windows.Storage.Streams;
-using Microsoft.Graphics.Canvas;
 
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Management.Deployment;

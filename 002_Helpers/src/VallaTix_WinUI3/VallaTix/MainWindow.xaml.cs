@@ -1,4 +1,3 @@
-using Database.WinUI3;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;

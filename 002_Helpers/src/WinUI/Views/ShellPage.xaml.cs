@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Navigation;
 using VallaTix.Controls;
 using VallaTix.DataTemplates;
 using VallaTix.Helpers;
-using VallaTix.Interfaces;
 using VallaTix.Models;
 using VallaTix.Services;
 using VallaTix.ViewModels;
@@ -873,7 +872,7 @@ public sealed partial class ShellPage : Page
         MiniPlayerCoverImage.Source = track?.Thumbnail;
 
         bool isActuallyPlaying = service.IsPlaying && !service.IsPausedByViewer;
-        MiniPlayerPlayPauseIcon.Kind = isActuallyPlaying ? PackIconMaterialDesignKind.Pause : PackIconMaterialDesignKind.Play;
+        MiniPlayerPlayPauseIcon.Kind = isActuallyPlaying ? PackIconMaterialDesignKind.Pause : PackIconMaterialDesignKind.PlayArrow;
 
         if (MiniPlayerShuffleButton != null)
         {

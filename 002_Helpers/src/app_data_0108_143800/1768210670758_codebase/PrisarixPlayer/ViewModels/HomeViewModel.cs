@@ -9,10 +9,6 @@ using Windows.System;
 using System.Collections.ObjectModel;
 using System.Net.Http;
 
-using DatabaseService = VallaTix.Services.DatabaseService;
-using StreamVideoProvider = VallaTix.Services.StreamVideoProvider;
-using YouTubeService = VallaTix.Services.YouTubeService;
-using RustService = VallaTix.Services.RustService;
 
 namespace VallaTix.ViewModels
 {
