@@ -892,7 +892,7 @@ public sealed partial class ShellPage : Page
           if (MiniPlayerRepeatIcon != null)
           {
             MiniPlayerRepeatIcon.Kind = service.RepeatMode == VallaTix.Helpers.RepeatMode.One
-              ? PackIconMaterialDesignKind.RepeatOnce
+              ? PackIconMaterialDesignKind.RepeatOne
               : PackIconMaterialDesignKind.Repeat;
             MiniPlayerRepeatIcon.Foreground = isRepeatActive 
               ? new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 224, 36, 124)) 
