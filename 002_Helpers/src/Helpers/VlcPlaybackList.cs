@@ -851,7 +851,7 @@ catch
 
 	private bool ScopeAllows(int index, AppSettings.PlaybackScope scope, int currentKind)
 	{
-		if (scope == AppSettings.PlaybackScope.All) return true;
+		if (scope == AppSettings.PlaybackScope.WholeList) return true;
 		int kind = MediaKind(Items[index]);
 		if (kind == 0) return false;
 		if (scope == AppSettings.PlaybackScope.SameType) return kind == currentKind;

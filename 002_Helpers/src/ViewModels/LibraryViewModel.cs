@@ -176,7 +176,7 @@ namespace VallaTix.ViewModels
                 : _allVideos.Where(v => v.Title?.Contains(_currentSearch, StringComparison.OrdinalIgnoreCase) == true && MatchesFilter(v));
 
             List<Video> ordered;
-            if (_sortMode == SortMode.DateAdded)
+            if (_sortMode == SortMode.Added)
             {
                 ordered = filtered.ToList();
                 if (_sortDirection == SortDirection.Descending)
@@ -286,7 +286,7 @@ namespace VallaTix.ViewModels
                 return;
             }
 
-            var ordered = _sortMode == SortMode.DateAdded
+            var ordered = _sortMode == SortMode.Added
                 ? (_sortDirection == SortDirection.Descending ? flat.AsEnumerable().Reverse().ToList() : flat)
                 : VideoSortHelper.Order(flat.Where(MatchesFilter), _sortMode, _sortDirection);
             SourcePrivate = new ObservableCollection<IVideoFolder>(ordered);
@@ -321,7 +321,7 @@ namespace VallaTix.ViewModels
                 return;
             }
 
-            var ordered = _sortMode == SortMode.DateAdded
+            var ordered = _sortMode == SortMode.Added
                 ? (_sortDirection == SortDirection.Descending ? filtered.AsEnumerable().Reverse().ToList() : filtered)
                 : VideoSortHelper.Order(filtered, _sortMode, _sortDirection);
 
@@ -391,7 +391,7 @@ namespace VallaTix.ViewModels
                 (!hasFilter || v.Title?.Contains(text!, StringComparison.OrdinalIgnoreCase) == true) &&
                 MatchesFilter(v)).ToList();
 
-            var ordered = (_sortMode == SortMode.DateAdded && _sortDirection == SortDirection.Ascending)
+            var ordered = (_sortMode == SortMode.Added && _sortDirection == SortDirection.Ascending)
                 ? filtered
                 : VideoSortHelper.Order(filtered, _sortMode, _sortDirection);
 

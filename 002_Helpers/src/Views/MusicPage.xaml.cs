@@ -670,7 +670,7 @@ namespace VallaTix.Views
 
             if (MusicRepeatButton != null)
             {
-                bool isRepeat = svc.RepeatMode != Helpers.RepeatMode.Off;
+                bool isRepeat = svc.RepeatMode != Helpers.RepeatMode.None;
                 MusicRepeatButton.IsChecked = isRepeat;
                 if (MusicRepeatIcon != null)
                 {

@@ -192,7 +192,7 @@ public sealed partial class ShellPage : Page
   private static bool InitLaunchFoldedMenu()
   {
     bool result = App.PendingLaunchFile != null &&
-      (AppSettings.ExternalOpenLayout == ExternalOpenLayout.Fullscreen ||
+      (AppSettings.ExternalOpenLayout == ExternalOpenLayout.Full ||
        AppSettings.ExternalOpenLayout == ExternalOpenLayout.Compact);
     ShellViewModel.KeepPaneFolded = result;
     return result;
@@ -887,7 +887,7 @@ public sealed partial class ShellPage : Page
 
         if (MiniPlayerRepeatButton != null)
         {
-          bool isRepeatActive = service.RepeatMode != VallaTix.Helpers.RepeatMode.Off;
+          bool isRepeatActive = service.RepeatMode != VallaTix.Helpers.RepeatMode.None;
           MiniPlayerRepeatButton.IsChecked = isRepeatActive;
           if (MiniPlayerRepeatIcon != null)
           {
