@@ -22,6 +22,8 @@ namespace VallaTix.Services;
 public static class UpdateService
 {
     public const string DefaultUpdateUrl = "https://updates.example/api/updates.php";
+    /// <summary>Settings key of the update server's URL; <see cref="DefaultUpdateUrl"/> when unset.</summary>
+    public const string UpdateUrlKey = "UpdateUrl";
     private static readonly TimeSpan MinCheckInterval = TimeSpan.FromDays(1);
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(25) };
 
@@ -85,7 +87,7 @@ public static class UpdateService
     /// Offline Sweeper: Cleans up downloaded installers older than maxAge (7 days) 
     /// or explicitly outdated versions, including unfinished downloads.
     /// </summary>
-    private static void CleanupOldInstallerDownloads(TimeSpan maxAge)
+    internal static void CleanupOldInstallerDownloads(TimeSpan maxAge)
     {
         try
         {
@@ -202,7 +204,8 @@ public static class UpdateService
     {
         try
         {
-            var json = await _http.GetStringAsync(DefaultUpdateUrl);
+            var url = AppSettings.Values.TryGetValue(UpdateUrlKey, out var u) && !string.IsNullOrWhiteSpace(u?.ToString()) ? u.ToString() : DefaultUpdateUrl;
+            var json = await _http.GetStringAsync(url);
             return JsonConvert.DeserializeObject<UpdateManifest>(json);
         }
         catch (Exception ex) { StartupDiagnostics.Log("FetchManifestAsync error", ex); return null; }
@@ -211,7 +214,7 @@ public static class UpdateService
     private static bool ShouldCheck()
     {
         if (!AppSettings.Values.TryGetValue(LastCheckKey, out var raw) ||
-            !DateTime.TryParse(raw?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var last))
+            !(raw is DateTime last || DateTime.TryParse(raw?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out last)))
             return true;
         return DateTime.UtcNow - last.ToUniversalTime() >= MinCheckInterval;
     }
@@ -697,87 +700,18 @@ public static class UpdateService
 
         try
         {
-            var tempDir = Path.Combine(AppSettings.LocalDataFolder, "updates");
-            Directory.CreateDirectory(tempDir);
-
-            var uri = new Uri(manifest.DownloadUrl);
-            var fileName = Path.GetFileName(uri.LocalPath);
-            if (string.IsNullOrEmpty(fileName)) fileName = "PrisarixPlayer_Setup.exe";
-            var filePath = Path.Combine(tempDir, fileName);
-
-            using var response = await _http.GetAsync(manifest.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, cts.Token);
-            response.EnsureSuccessStatusCode();
-
-            var totalBytes = response.Content.Headers.ContentLength ?? (manifest.SizeBytes > 0 ? manifest.SizeBytes : -1L);
-            double totalMb = totalBytes > 0 ? totalBytes / 1048576.0 : 0.0;
-
-            using var stream = await response.Content.ReadAsStreamAsync(cts.Token);
-            using var fs = File.Create(filePath);
-            
-            var buffer = new byte[81920];
-            long totalRead = 0;
-            int bytesRead;
-            var lastUiUpdate = DateTime.UtcNow;
-
-            while ((bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, cts.Token)) > 0)
-            {
-                await fs.WriteAsync(buffer.AsMemory(0, bytesRead), cts.Token);
-                totalRead += bytesRead;
-
-                if ((DateTime.UtcNow - lastUiUpdate).TotalMilliseconds > 80 && totalBytes > 0)
-                {
-                    lastUiUpdate = DateTime.UtcNow;
-                    double currentMb = totalRead / 1048576.0;
-                    double pct = Math.Min(100.0, (totalRead / (double)totalBytes) * 100.0);
-                    _ = DispatcherHelper.ExecuteOnUIThreadAsync(() =>
-                    {
-                        if (progressBar != null)
-                        {
-                            progressBar.IsIndeterminate = false;
-                            progressBar.Value = pct;
-                        }
-                        if (statusText != null)
-                        {
-                            statusText.Text = string.Format("Update_DownloadingProgress".GetLocalized("Downloading Prisarix Player v{0} ({1:F1} of {2:F1} MB)…"), manifest.Version, currentMb, totalMb);
-                        }
-                    });
-                }
-            }
-            fs.Close();
-
-            // Verify file integrity using SHA-256 hash
-            if (!string.IsNullOrEmpty(manifest.Sha256))
+            var filePath = await DownloadInstallerAsync(manifest, statusText, progressBar, cts.Token);
+            if (filePath == null)
             {
                 _ = DispatcherHelper.ExecuteOnUIThreadAsync(() =>
                 {
                     if (statusText != null)
                     {
-                        statusText.Text = "Update_VerifyingHash".GetLocalized("Verifying download integrity (SHA-256)…");
-                    }
-                    if (progressBar != null)
-                    {
-                        progressBar.IsIndeterminate = true;
+                        statusText.Text = "Update_HashMismatch".GetLocalized("Integrity check failed. Download may be corrupted.");
                     }
                 });
-
-                using var sha = System.Security.Cryptography.SHA256.Create();
-                using var verifyFs = File.OpenRead(filePath);
-                var hashBytes = sha.ComputeHash(verifyFs);
-                var actualHash = Convert.ToHexString(hashBytes).ToLowerInvariant();
-
-                if (!string.Equals(actualHash, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
-                {
-                    StartupDiagnostics.Log($"Download hash mismatch: expected={manifest.Sha256} actual={actualHash}");
-                    _ = DispatcherHelper.ExecuteOnUIThreadAsync(() =>
-                    {
-                        if (statusText != null)
-                        {
-                            statusText.Text = "Update_HashMismatch".GetLocalized("Integrity check failed. Download may be corrupted.");
-                        }
-                    });
-                    await Task.Delay(2000);
-                    return;
-                }
+                await Task.Delay(2000);
+                return;
             }
 
             // Close progress dialog before showing the installer
@@ -802,5 +736,96 @@ public static class UpdateService
         {
             _ = DispatcherHelper.ExecuteOnUIThreadAsync(() => { try { progressDialog?.Hide(); } catch { } });
         }
+    }
+
+    /// <summary>
+    /// Downloads the manifest's installer into the updates folder and checks its size and SHA-256.
+    /// Returns the verified file (what <see cref="DownloadAndRunInstallerAsync"/> starts), or null
+    /// when it does not match (the file is deleted).
+    /// </summary>
+    internal static async Task<string?> DownloadInstallerAsync(UpdateManifest manifest, TextBlock? statusText, ProgressBar? progressBar, CancellationToken ct)
+    {
+        var tempDir = Path.Combine(AppSettings.LocalDataFolder, "updates");
+        Directory.CreateDirectory(tempDir);
+
+        var uri = new Uri(manifest.DownloadUrl);
+        var fileName = Path.GetFileName(uri.LocalPath);
+        if (string.IsNullOrEmpty(fileName)) fileName = "PrisarixPlayer_Setup.exe";
+        var filePath = Path.Combine(tempDir, fileName);
+
+        using var response = await _http.GetAsync(manifest.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, ct);
+        response.EnsureSuccessStatusCode();
+
+        var totalBytes = response.Content.Headers.ContentLength ?? (manifest.SizeBytes > 0 ? manifest.SizeBytes : -1L);
+        double totalMb = totalBytes > 0 ? totalBytes / 1048576.0 : 0.0;
+
+        using var stream = await response.Content.ReadAsStreamAsync(ct);
+        using var fs = File.Create(filePath);
+        
+        var buffer = new byte[81920];
+        long totalRead = 0;
+        int bytesRead;
+        var lastUiUpdate = DateTime.UtcNow;
+
+        while ((bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, ct)) > 0)
+        {
+            await fs.WriteAsync(buffer.AsMemory(0, bytesRead), ct);
+            totalRead += bytesRead;
+
+            if ((DateTime.UtcNow - lastUiUpdate).TotalMilliseconds > 80 && totalBytes > 0)
+            {
+                lastUiUpdate = DateTime.UtcNow;
+                double currentMb = totalRead / 1048576.0;
+                double pct = Math.Min(100.0, (totalRead / (double)totalBytes) * 100.0);
+                _ = DispatcherHelper.ExecuteOnUIThreadAsync(() =>
+                {
+                    if (progressBar != null)
+                    {
+                        progressBar.IsIndeterminate = false;
+                        progressBar.Value = pct;
+                    }
+                    if (statusText != null)
+                    {
+                        statusText.Text = string.Format("Update_DownloadingProgress".GetLocalized("Downloading Prisarix Player v{0} ({1:F1} of {2:F1} MB)…"), manifest.Version, currentMb, totalMb);
+                    }
+                });
+            }
+        }
+        fs.Close();
+
+        if (manifest.SizeBytes > 0 && totalRead != manifest.SizeBytes)
+        {
+            StartupDiagnostics.Log($"Download size mismatch: expected={manifest.SizeBytes} actual={totalRead}");
+            File.Delete(filePath);
+            return null;
+        }
+
+        // Verify file integrity using SHA-256 hash
+        if (!string.IsNullOrEmpty(manifest.Sha256))
+        {
+            _ = DispatcherHelper.ExecuteOnUIThreadAsync(() =>
+            {
+                if (statusText != null)
+                {
+                    statusText.Text = "Update_VerifyingHash".GetLocalized("Verifying download integrity (SHA-256)…");
+                }
+                if (progressBar != null)
+                {
+                    progressBar.IsIndeterminate = true;
+                }
+            });
+
+            string actualHash;
+            using (var verifyFs = File.OpenRead(filePath))
+                actualHash = Convert.ToHexString(SHA256.HashData(verifyFs)).ToLowerInvariant();
+
+            if (!string.Equals(actualHash, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
+            {
+                StartupDiagnostics.Log($"Download hash mismatch: expected={manifest.Sha256} actual={actualHash}");
+                File.Delete(filePath);
+                return null;
+            }
+        }
+        return filePath;
     }
 }
