@@ -41,7 +41,7 @@ public sealed partial class ExcludedFileTemplate : UserControl
     void UnExcludeButton_Click(object sender, RoutedEventArgs e)
     {
         if (!string.IsNullOrEmpty(MyVideo?.Path))
-            MediaContextMenu.UnExcludePathAsync(MyVideo.Path);
+            MediaContextMenu.UnExcludePathAsync(MyVideo.Path, isDirectory: false);
     }
 
     void UserControl_RightTapped(object sender, RightTappedRoutedEventArgs e)
@@ -57,7 +57,7 @@ public sealed partial class ExcludedFileTemplate : UserControl
             Text = "UnExclude".GetLocalized(),
             Icon = new FontIcon { Glyph = "\uE711", FontFamily = iconFontFamily }
         };
-        unexcludeItem.Click += (s, args) => MediaContextMenu.UnExcludePathAsync(MyVideo.Path);
+        unexcludeItem.Click += (s, args) => MediaContextMenu.UnExcludePathAsync(MyVideo.Path, isDirectory: false);
 
         var flyout = new MenuFlyout { Items = { unexcludeItem } };
         flyout.ShowAt(this, e.GetPosition(this));
