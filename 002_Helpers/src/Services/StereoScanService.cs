@@ -33,7 +33,7 @@ public static class StereoScanService
             ct.ThrowIfCancellationRequested();
             string persistedMode = DbHelper.GetMediaStereoModeCached(video.Path);
 
-            string finalMode = await StereoDetectionHelper.DetectStereoModeAsync(video.Path, allowHeavy: true, force: forceReanalysis);
+            string finalMode = await StereoDetectionHelper.DetectStereoModeAsync(video.Path, allowVisualParallax: true, forceReanalysis: forceReanalysis);
 
             bool is3D = !string.IsNullOrEmpty(finalMode) && !string.Equals(finalMode, "2D", StringComparison.OrdinalIgnoreCase);
             if (is3D)

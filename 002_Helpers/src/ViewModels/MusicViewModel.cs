@@ -307,7 +307,7 @@ namespace VallaTix.ViewModels
                     }
 
                     var queue = MusicQueueLauncher.BuildFromPaths(finalPaths);
-                    Player.PlayQueue(queue, 0, loop: true);
+                    Player.PlayQueue(queue, 0);
                 }
             }
             catch (Exception) { }
@@ -372,7 +372,7 @@ namespace VallaTix.ViewModels
 
                     if (filtered.Count > 0)
                     {
-                        Player.PlayQueue(filtered, startIndex: 0, loop: true);
+                        Player.PlayQueue(filtered, startIndex: 0);
                     }
                 }
             }

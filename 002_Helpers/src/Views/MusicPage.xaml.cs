@@ -834,7 +834,7 @@ namespace VallaTix.Views
         {
             var track = MusicPlayerService.Current.CurrentTrack;
             if (track == null || string.IsNullOrEmpty(track.Path)) return;
-            if (!await MediaContextMenu.DeleteVideoAsync(track, recycleBin: false)) return;
+            if (!await MediaContextMenu.DeleteVideoAsync(track)) return;
             MusicPlayerService.Current.RemoveFromQueue(track);
         }
 
@@ -1058,7 +1058,7 @@ namespace VallaTix.Views
             if (sender is FrameworkElement fe && fe.Tag is Models.Video track)
             {
                 e.Handled = true;
-                var flyout = await MediaContextMenu.BuildVideoMenuAsync(track, isHandPicked: false, isQueueItem: true);
+                var flyout = await MediaContextMenu.BuildVideoMenuAsync(track, isMusicQueueContext: true);
                 flyout.ShowAt(fe, e.GetPosition(fe));
             }
         }
@@ -1069,7 +1069,7 @@ namespace VallaTix.Views
             if (track != null && sender is FrameworkElement fe)
             {
                 e.Handled = true;
-                var flyout = await MediaContextMenu.BuildVideoMenuAsync(track, isHandPicked: false, isQueueItem: false);
+                var flyout = await MediaContextMenu.BuildVideoMenuAsync(track, isMusicQueueContext: false);
                 flyout.ShowAt(fe, e.GetPosition(fe));
             }
         }

@@ -815,7 +815,7 @@ namespace VallaTix.Services
 
                     if (string.IsNullOrEmpty(current))
                     {
-                        current = await StereoDetectionHelper.DetectStereoModeAsync(filePath, includeFull: true);
+                        current = await StereoDetectionHelper.DetectStereoModeAsync(filePath, allowVisualParallax: true);
                         if (!string.Equals(current, "2D", StringComparison.OrdinalIgnoreCase))
                             changedCount++;
                     }

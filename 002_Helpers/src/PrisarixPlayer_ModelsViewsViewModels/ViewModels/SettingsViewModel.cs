@@ -549,7 +549,7 @@ int total = entries.Count;
                             VrScanProgress = pct;
                             VrScanStatusText = progressMsg;
                         });
-                    }, ct, persist: true)).Item1;
+                    }, ct)).Item1;
                 }
                 catch (OperationCanceledException)
                 {
