@@ -97,7 +97,7 @@ namespace VallaTix.Views
                 var result = await dialog.ShowAsync();
                 if (result == ContentDialogResult.Primary)
                 {
-                    LicenseService.Deactivate();
+                    await LicenseService.DeactivateAsync();
                     ShowToast("License deactivated successfully. Restart the app to apply changes.", "");
                 }
             });
