@@ -409,7 +409,7 @@ namespace VallaTix.Views
             if (string.IsNullOrWhiteSpace(folderPath)) return;
             try
             {
-                await Helpers.LibraryFolderHelper.RelocateFolderAsync(folder.Path, folderPath, "Video");
+                await Helpers.LibraryFolderHelper.RelocateFolderAsync(folder.KeyPath, folderPath, "Video");
                 await ViewModel.RefreshFoldersAsync();
             }
             catch { }
