@@ -813,8 +813,8 @@ public class LibraryCache
             // Recurse into subdirectories (skip hidden/system folders)
             foreach (var subDir in dir.EnumerateDirectories())
             {
-                if (subDir.Attributes.HasFlag(FileAttributes.Hidden) ||
-                    subDir.Attributes.HasFlag(FileAttributes.System))
+                if (subDir.Attributes.HasFlag(System.IO.FileAttributes.Hidden) ||
+                    subDir.Attributes.HasFlag(System.IO.FileAttributes.System))
                     continue;
                 if (excludedDirs.Contains(subDir.FullName)) continue;
 

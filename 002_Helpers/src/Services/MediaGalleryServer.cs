@@ -1297,7 +1297,7 @@ public sealed class MediaGalleryServer
         int srcRow = srcW * 4;
         for (int y = 0; y < cropH; y++)
         {
-            Buffer.BlockCopy(src, (cropY + y) * srcRow + cropX * 4, output, y * cropW * 4, cropW * 4);
+            System.Buffer.BlockCopy(src, (cropY + y) * srcRow + cropX * 4, output, y * cropW * 4, cropW * 4);
         }
         return output;
     }
