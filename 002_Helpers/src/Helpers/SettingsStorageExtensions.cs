@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace VallaTix.Helpers
@@ -15,5 +16,11 @@ namespace VallaTix.Helpers
             values[key] = value;
             AppSettings.Save();
         }
+
+        /// <summary>Where the content bar is placed; on the right unless the user chose otherwise.</summary>
+        public static ContentBarPosition ReadContentBarPosition(this IDictionary<string, object> values) =>
+            values.TryGetValue(ContentBarPositionKey, out var value) && Enum.TryParse<ContentBarPosition>(value?.ToString(), out var position)
+                ? position
+                : ContentBarPosition.Right;
     }
 }
