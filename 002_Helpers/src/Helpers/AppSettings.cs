@@ -558,6 +558,25 @@ namespace VallaTix.Helpers
             }
         }
 
+        /// <summary>The same settings as an object (<c>AppSettings.Instance.VrCurvatureAmount</c>), for code that reads them through an instance.</summary>
+        public static SettingsInstance Instance { get; } = new SettingsInstance();
+
+        /// <summary>Reads and writes the static settings above; holds no state of its own.</summary>
+        public sealed class SettingsInstance
+        {
+            /// <summary>The interface language (<see cref="AppSettings.AppLanguage"/>).</summary>
+            public string Language { get => AppLanguage; set => AppLanguage = value; }
+
+            /// <summary>The folder that holds settings.json and the other settings files (made when missing).</summary>
+            public string SettingsFolder => Directory.CreateDirectory(LocalDataFolder).FullName;
+
+            public bool VrCurvatureEnabled { get => AppSettings.VrCurvatureEnabled; set => AppSettings.VrCurvatureEnabled = value; }
+            public double VrCurvatureAmount { get => AppSettings.VrCurvatureAmount; set => AppSettings.VrCurvatureAmount = value; }
+            public string VrInitialMode { get => AppSettings.VrInitialMode; set => AppSettings.VrInitialMode = value; }
+
+            public void Save() => AppSettings.Save();
+        }
+
         /// <summary>Maps linear slider percentage (0–125) to LibVLC volume (0–125); below 100 uses a cube root curve.</summary>
         public static int SliderToLibvlcVolume(int slider)
         {

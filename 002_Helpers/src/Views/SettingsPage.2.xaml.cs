@@ -7,7 +7,6 @@ using Windows.Storage;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using VallaTix.Database;
-using VallaTix.Converters;
 using VallaTix.Helpers;
 using VallaTix.Services;
 using VallaTix.ViewModels;

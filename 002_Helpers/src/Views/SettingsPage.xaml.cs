@@ -1,11 +1,7 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Database.Services;
 using VallaTix.Controls;
 using VallaTix.Services;
-using VallaTix.Services.MediaServer;
-using VallaTix.Services.Media;
-using VallaTix.Services.Spotify;
 using VallaTix.Helpers;
 using Windows.Storage;
 using Windows.Storage.Pickers;
@@ -20,7 +16,6 @@ using Windows.UI;
 using Microsoft.UI.Xaml.Input;
 using TagLib;
 using System.Text.Json;
-using VallaTix.Views.Library;
 
 namespace VallaTix.Views
 {
@@ -33,8 +28,6 @@ namespace VallaTix.Views
         private bool _spotifyStateChecked = false;
         private string? _pendingMissingFilterSection;
         
-        public ListViewItem? CurrentDraggedItem => LibraryManager.CurrentDraggedItem;
-        public VideoSummary? CurrentDraggedRecord => LibraryManager.CurrentDraggedRecord;
         private DispatcherTimer? _settingsToastTimer;
     }
 }

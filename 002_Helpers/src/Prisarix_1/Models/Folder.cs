@@ -55,6 +55,9 @@ namespace VallaTix.Models
 
         public string? KeyPath { get { return PersistedPath ?? MyStorageFolder?.Path; } }
 
+        /// <summary>True while the folder can be reached on disk now (checked on each read).</summary>
+        public bool PathIsAccessible { get { return !IsUnavailable && !string.IsNullOrEmpty(DisplayPath) && System.IO.Directory.Exists(DisplayPath); } }
+
         partial void OnIsUnavailableChanged(bool value)
         {
             OnPropertyChanged(nameof(Subtitle));

@@ -13,15 +13,11 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Input;
-using VallaTix.Assets;
-using VallaTix.Communication;
 using VallaTix.Controls;
 using VallaTix.CustomDialogs;
-using VallaTix.CustomTextBlocks;
 using VallaTix.Data;
 using VallaTix.Enums;
 using VallaTix.Helpers;
-using VallaTix.Libraries;
 using VallaTix.Models;
 using VallaTix.ViewModels;
 using Newtonsoft.Json;
@@ -88,9 +84,9 @@ namespace VallaTix.Views
 			{
 				KeyShortCutCreate.ShortCutActions = ShortcutAction.FullTitleWithTip;
 				KeyShortCutCreate.EditShortcutCommandId = new TextBlock
-				{ Text = item.CommandId, IsEnabled = false, Margin = new Thickness(5) };
+				{ Text = item.CommandId, Margin = new Thickness(5) };
 				KeyShortCutCreate.EditShortcutKeyCode = new TextBlock
-				{ Text = item.KeyCode, IsEnabled = false, Margin = new Thickness(5) };
+				{ Text = item.KeyCode, Margin = new Thickness(5) };
 				KeyShortCutCreate.IsCtrl.IsChecked = item.Ctrl;
 				KeyShortCutCreate.IsShift.IsChecked = item.Shift;
 				KeyShortCutCreate.IsAlt.IsChecked = item.Alt;
@@ -155,12 +151,11 @@ namespace VallaTix.Views
 							break;
 						case true when item is { CommandId: not null }:
 						{
-							using var client = new HttpClient(AppSettings.Instance.HttpClientHandler);
-							var jObject = await client.GetJsonAsync($"{ServerSentEventsClient.BaseAddress}/graphql",
-								$"{{\"query\":\"query {{player {{shortcuts {{{item.GenerateSetShortcutRequest()}}}}}}}\"}}");
-							StatusBlock.ShowStatus(
-								(bool)(jObject["data"]?["player"]?["shortcuts"]?[$"{item.CommandId}"]?["set"] ??
-								       false));
+							item.KeyCode ??= KeyShortCutCreate.KeyCode.ToString();
+							var stored = JsonConvert.DeserializeObject<KeyboardShortCut[]>(File.ReadAllText(file.Path)) ?? [];
+							await FileIO.WriteTextAsync(file,
+								JsonConvert.SerializeObject(stored.Append(item).ToArray(), Formatting.Indented));
+							ShowToast("KeyShortCutCreate_Saved".GetLocalized("Keyboard shortcut saved"), "\uE73E");
 						}
 							break;
 					}
@@ -202,30 +197,10 @@ namespace VallaTix.Views
 		/// </summary>
 		private async void AddFoldersCommand_OnExecuteRequested(XamlUICommand sender, ExecuteRequestedEventArgs args)
 		{
-			var selectedFolders = await MainViewModel.Instance.PickFolders(this);
-			if (selectedFolders is null) return;
-			var added = false;
-
-			foreach (var folder in selectedFolders)
-			{
-				if (!LibraryInformation.IsImportFolder(folder)) continue;
-
-				added = true;
-
-				await MainViewModel.Instance.UpdateSettingsCommand.Value.ExecuteAsync(new UpdateSettingsData
-				{
-					ImportLocation = folder,
-					UpdateType = UpdateType.NewImportFolderAdded
-				});
-			}
-
-			if (!added)
-			{
-				throw new Exception("VideoFolder_Exception/NoValidFolder");
-			}
+			await ViewModel.AddFoldersCommand.ExecuteAsync(null);
 		}
 
-		public bool LibraryLoading => MainViewModel.Instance.LibraryLoading;
+		public bool LibraryLoading => ViewModel.LibraryLoading;
 
 		public string VideoFoldersTitle => resourceLoader.GetString("SettingsPage_ImportFolders/Content");
 
@@ -292,14 +267,6 @@ namespace VallaTix.Views
 				AppSettings.Instance.Save();
 				OnPropertyChanged();
 				OnPropertyChanged(nameof(VrCurvatureAmountLabel));
-
-				try
-				{
-					VrManager.Instance.CreateSharedEffectOutput();
-				}
-				catch (Exception)
-				{
-				}
 			}
 		}
 
@@ -307,10 +274,10 @@ namespace VallaTix.Views
 
 		public int VrInitialModeIndex
 		{
-			get => (int)AppSettings.Instance.VrInitialMode;
+			get => AppSettings.Instance.VrInitialMode == "SBS_LR" ? 1 : 0;
 			set
 			{
-				var mode = (VrManager.VrMode)value;
+				var mode = value == 1 ? "SBS_LR" : "2D";
 				if (AppSettings.Instance.VrInitialMode == mode) return;
 				AppSettings.Instance.VrInitialMode = mode;
 				AppSettings.Instance.Save();
@@ -361,7 +328,7 @@ namespace VallaTix.Views
 			$"{resourceLoader.GetString("AboutPanelText/TextBlock1")}\n{resourceLoader.GetString("AboutPanelText/TextBlock2")}";
 
 		public string LicenseTierText =>
-			MainViewModel.Instance.IsPro
+			ViewModel.IsPro
 				? resourceLoader.GetString("SettingsPage_License/TierPro")
 				: resourceLoader.GetString("SettingsPage_License/TierFree");
 
@@ -369,7 +336,7 @@ namespace VallaTix.Views
 		{
 			get
 			{
-				var key = MainViewModel.Instance.LicenseInfo.LicenseKey;
+				var key = Services.LicenseService.LicenseKey;
 				if (string.IsNullOrEmpty(key) || key.Length <= 7) return key ?? "";
 				var last4 = key[^4..];
 				var firstDash = key.IndexOf('-');
@@ -383,30 +350,30 @@ namespace VallaTix.Views
 		{
 			get
 			{
-				var ts = MainViewModel.Instance.LicenseInfo.Timestamp;
+				var ts = Services.LicenseService.IssuedDate is { } issued ? new DateTimeOffset(issued).ToUnixTimeSeconds() : 0;
 				if (ts <= 0) return resourceLoader.GetString("SettingsPage_License/Unknown");
 				return DateTimeOffset.FromUnixTimeSeconds(ts).LocalDateTime.ToString("d");
 			}
 		}
 
-		public bool IsPro => MainViewModel.Instance.IsPro;
+		public bool IsPro => ViewModel.IsPro;
 
 		public async Task CreateLicense()
 		{
 			try
 			{
-				await LicenseRegisterDialog.ShowLicenseRegister();
+				await ProFeatureDialog.ShowInAppActivationDialogAsync(XamlRoot);
 			}
 			catch (Exception e)
 			{
-				await DialogBoxHelper.ShowErrorDialog(e);
+				ShowToast(e.Message, "\uE783");
 			}
 		}
 
 		#region Version
 
 		public string VersionDescription =>
-			$"{resourceLoader.GetString($"VersionHeader/{BuildInfo.VersionSubType.ToString()}.Header")} ({BuildInfo.FilePath})\nv{BuildInfo.Version} ({BuildInfo.CommitHash}) - {BuildInfo.UpdateChannel}";
+			ViewModel.VersionDescription;
 
 		#endregion
 

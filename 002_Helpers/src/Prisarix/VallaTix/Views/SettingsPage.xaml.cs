@@ -52,7 +52,7 @@ namespace VallaTix.Views
 
         private async void BtnOfficialWebsite_Click(object sender, RoutedEventArgs e)
         {
-            Assets.DebugLogger.Log("Opening official website: https://www.player-site.example/");
+            StartupDiagnostics.Log("Opening official website: https://www.player-site.example/");
             try
             {
                 await Windows.System.Launcher.LaunchUriAsync(new Uri("https://www.player-site.example/"));
