@@ -15,5 +15,15 @@ namespace VallaTix.Helpers
             values[key] = value;
             AppSettings.Save();
         }
+
+        /// <summary>Where the content bar stands (the stored <see cref="ContentBarPositionKey"/>); right when none is stored.</summary>
+        public static ContentBarPosition ReadContentBarPosition(this IDictionary<string, object> values)
+        {
+            return values.TryGetValue(ContentBarPositionKey, out var stored) && stored != null &&
+                   System.Enum.TryParse(stored.ToString(), true, out ContentBarPosition position) &&
+                   System.Enum.IsDefined(position)
+                ? position
+                : ContentBarPosition.Right;
+        }
     }
 }

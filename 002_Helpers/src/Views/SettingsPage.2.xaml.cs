@@ -6,8 +6,8 @@ using System.Threading.Tasks;
 using Windows.Storage;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Navigation;
 using VallaTix.Database;
-using VallaTix.Converters;
 using VallaTix.Helpers;
 using VallaTix.Services;
 using VallaTix.ViewModels;
@@ -40,7 +40,23 @@ namespace VallaTix.Views
                 string msg = args.WebMessageAsJson;
                 if (string.IsNullOrEmpty(msg))
                     return;
+                // Mensaje de texto "fix:<id>": la tabla pide reparar la fila <id> de la caché de registros.
+                if (msg.StartsWith("\"fix:", StringComparison.Ordinal))
+                {
+                    string fixMsg = args.TryGetWebMessageAsString();
+                    if (!int.TryParse(fixMsg.Substring(4), out int fixRowId)) return;
+                    string fixRowPath = null;
+                    lock (_missingLogsLock)
+                    {
+                        fixRowPath = _missingLogsCache?.FirstOrDefault(l => l.Id == fixRowId)?.OriginalPath;
+                    }
+                    if (string.IsNullOrEmpty(fixRowPath)) return;
+
+                    await FixMissingEntryAsync(fixRowPath, fixRowId);
+                    return;
+                }
                 dynamic? data = JsonConvert.DeserializeObject(msg);
+                var json = data as Newtonsoft.Json.Linq.JObject;
                 string cmd = data?.cmd?.ToString() ?? "";
                 switch (cmd)
                 {
@@ -95,9 +111,42 @@ namespace VallaTix.Views
                         }
                         break;
                     case "height":
-                        if (data?.px != null && double.TryParse(data.px.ToString(), out double pxHeight))
+                        string pxText = data?.px?.ToString();
+                        if (pxText != null && double.TryParse(pxText, out double pxHeight))
                         {
                             Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread().TryEnqueue(() => OnMissingWebHeightReported(pxHeight));
+                        }
+                        else if (json?.Value<double?>("height") is double h)
+                        {
+                            OnMissingWebHeightReported(h);
+                        }
+                        break;
+                    case "fixEntry":
+                        var fixId = json?.Value<int?>("id") ?? 0;
+                        var fixPath = json?.Value<string>("path");
+                        await FixMissingEntryAsync(fixId, fixPath);
+                        break;
+                    case "restoreSection":
+                        await RestoreMissingSectionAsync(json?.Value<string>("section"));
+                        break;
+                    case "restoreAll":
+                        await RestoreMissingSectionAsync(null);
+                        break;
+                    case "clearSection":
+                        await ClearMissingSectionAsync(json?.Value<string>("section"));
+                        break;
+                    case "deleteEntry":
+                        var deleteId = json?.Value<int?>("id") ?? 0;
+                        var removed = await DbHelper.DeleteMissingMediaLogAsync(deleteId);
+                        await RefreshMissingWebAsync();
+                        PerfLog.Mark($"Settings: missing entry deleted id={deleteId}");
+                        break;
+                    case "copyPath":
+                        var copyPath = json?.Value<string>("path");
+                        if (!string.IsNullOrEmpty(copyPath))
+                        {
+                            ViewModel.CopyMissingFilePath(copyPath);
+                            ShowToast(ResourceExtensions.GetLocalized("Settings_MissingFiles_PathCopied", "Ruta copiada al portapapeles"), "\uE8C8");
                         }
                         break;
                     case "debug":
@@ -106,7 +155,8 @@ namespace VallaTix.Views
                         System.Diagnostics.Debug.WriteLine("[WEB-TABLE] " + webLog);
                         break;
                     case "resize":
-                        if (data?.width != null && double.TryParse(data.width.ToString(), out double width))
+                        string widthText = data?.width?.ToString();
+                        if (widthText != null && double.TryParse(widthText, out double width))
                         {
                             System.Diagnostics.Debug.WriteLine($"[MissingTableWeb] Resized to {width}px");
                         }
@@ -297,8 +347,11 @@ namespace VallaTix.Views
         {
             NavigationCacheMode = NavigationCacheMode.Required;
             Current = this;
+            SetValue(SettingsPagePrivateProperty, this);
             InitializeComponent();
             ViewModel.ShellVm = DataContext as ShellViewModel;
+            DataContext = ViewModel;
+            BindViewModel();
             Loaded += (s, e) =>
             {
                 ApplyLocalization();

@@ -159,29 +159,6 @@ namespace VallaTix.Views
         }
 
         /// <summary>
-        /// Recibe los mensajes de la tabla WebView2 y atiende las peticiones de reparación de medios no encontrados.
-        /// </summary>
-        private async void OnMissingWebMessage(CoreWebView2 sender, CoreWebView2WebMessageReceivedEventArgs args)
-        {
-            try
-            {
-                string msg = args.TryGetWebMessageAsString();
-                if (string.IsNullOrEmpty(msg) || !msg.StartsWith("fix:")) return;
-
-                if (!int.TryParse(msg.Substring(4), out int id)) return;
-                string path = null;
-                lock (_missingLogsLock)
-                {
-                    path = _missingLogsCache?.FirstOrDefault(l => l.Id == id)?.OriginalPath;
-                }
-                if (string.IsNullOrEmpty(path)) return;
-
-                await FixMissingEntryAsync(path, id);
-            }
-            catch (Exception ex) { StartupDiagnostics.Log("Settings.OnMissingWebMessage failed", ex); }
-        }
-
-        /// <summary>
         /// Restaura un medio no encontrado si su archivo vuelve a existir, o permite reubicar su archivo o carpeta.
         /// </summary>
         private async Task FixMissingEntryAsync(string path, int id)

@@ -24,7 +24,6 @@ using Windows.Storage.Pickers;
 using WinRT.Interop;
 using Microsoft.UI.Dispatching;
 using VallaTix.Models;
-using VallaTix.ViewModels.Dialogs;
 using Windows.Media.Capture;
 using Windows.Media.Devices;
 using System.Text.Json;

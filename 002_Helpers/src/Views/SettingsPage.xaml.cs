@@ -1,11 +1,7 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Database.Services;
 using VallaTix.Controls;
 using VallaTix.Services;
-using VallaTix.Services.MediaServer;
-using VallaTix.Services.Media;
-using VallaTix.Services.Spotify;
 using VallaTix.Helpers;
 using Windows.Storage;
 using Windows.Storage.Pickers;

@@ -22,60 +22,7 @@ namespace VallaTix.Views
     {
         #region Carpetas faltantes (restaurar)
 
-        private async void OnMissingWebMessage(CoreWebView2 sender,
-            CoreWebView2WebMessageReceivedEventArgs args)
-        {
-            try
-            {
-                var msg = Newtonsoft.Json.Linq.JObject.Parse(args.WebMessageAsJson);
-                var cmd = msg.Value<string>("cmd");
-                switch (cmd)
-                {
-                    case "fixEntry":
-                        var fixId = msg.Value<int?>("id") ?? 0;
-                        var fixPath = msg.Value<string>("path");
-                        await FixMissingEntryAsync(fixId, fixPath);
-                        break;
-                    case "restoreSection":
-                        await RestoreMissingSectionAsync(msg.Value<string>("section"));
-                        break;
-                    case "restoreAll":
-                        await RestoreMissingSectionAsync(null);
-                        break;
-                    case "clearSection":
-                        await ClearMissingSectionAsync(msg.Value<string>("section"));
-                        break;
-                    case "deleteEntry":
-                        var deleteId = msg.Value<int?>("id") ?? 0;
-                        var removed = await DbHelper.DeleteMissingMediaLogAsync(deleteId);
-                        await RefreshMissingWebAsync();
-                        PerfLog.Mark($"Settings: missing entry deleted id={deleteId}");
-                        break;
-                    case "ready":
-                        _missingWebReady = true;
-                        SendMissingSectionsToWeb();
-                        break;
-                    case "height":
-                        var h = msg.Value<double?>("height") ?? 0;
-                        OnMissingWebHeightReported(h);
-                        break;
-                    case "copyPath":
-                        var copyPath = msg.Value<string>("path");
-                        if (!string.IsNullOrEmpty(copyPath))
-                        {
-                            ViewModel.CopyMissingFilePath(copyPath);
-                            ShowToast(ResourceExtensions.GetLocalized("Settings_MissingFiles_PathCopied", "Ruta copiada al portapapeles"), "\uE8C8");
-                        }
-                        break;
-                }
-            }
-            catch (Exception ex)
-            {
-                StartupDiagnostics.Log("Settings.OnMissingWebMessage failed", ex);
-            }
-        }
-
-        private async System.Threading.Tasks.Task PromptRelocateLibraryFolderAsync(Folder? folder)
+        public async System.Threading.Tasks.Task PromptRelocateLibraryFolderAsync(Folder? folder)
         {
             try
             {
@@ -154,6 +101,8 @@ namespace VallaTix.Views
                     ShowToast(ResourceExtensions.GetLocalized("Settings_LibraryFolder_FolderNotFound", null), "\uE783");
                     return;
                 }
+                if (await Helpers.FileHelper.HasBlockedExtensionsFolder(await Windows.Storage.StorageFolder.GetFolderFromPathAsync(newPath))) return;
+                if (WarningsService.IsBlockedFolder(newPath)) return;
 
                 var oldPath = storedPath.Trim().TrimEnd('\\', '/');
                 if (string.Equals(oldPath, newPath, StringComparison.OrdinalIgnoreCase))

@@ -34,13 +34,6 @@ namespace VallaTix.Views
 {
 	public sealed partial class SettingsPage : Page
 	{
-		public SettingsPage()
-		{
-			ViewModel = new SettingsViewModel();
-			SetValue(SettingsPagePrivateProperty, this);
-			InitializeComponent();
-		}
-
 		#region LanguageManagement
 
 		private bool LanguageIsChanged { get; set; }
@@ -88,9 +81,9 @@ namespace VallaTix.Views
 			{
 				KeyShortCutCreate.ShortCutActions = ShortcutAction.FullTitleWithTip;
 				KeyShortCutCreate.EditShortcutCommandId = new TextBlock
-				{ Text = item.CommandId, IsEnabled = false, Margin = new Thickness(5) };
+				{ Text = item.CommandId, Margin = new Thickness(5) };
 				KeyShortCutCreate.EditShortcutKeyCode = new TextBlock
-				{ Text = item.KeyCode, IsEnabled = false, Margin = new Thickness(5) };
+				{ Text = item.KeyCode, Margin = new Thickness(5) };
 				KeyShortCutCreate.IsCtrl.IsChecked = item.Ctrl;
 				KeyShortCutCreate.IsShift.IsChecked = item.Shift;
 				KeyShortCutCreate.IsAlt.IsChecked = item.Alt;
@@ -346,8 +339,6 @@ namespace VallaTix.Views
 				OnPropertyChanged();
 			}
 		}
-
-		public string VrCurvatureAmountLabel => $"{AppSettings.Instance.VrCurvatureAmount:F1}";
 
 		public IRelayCommand CancelVrScanCommand { get; }
 

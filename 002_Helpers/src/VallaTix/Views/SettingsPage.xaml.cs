@@ -366,54 +366,6 @@ namespace VallaTix.Views
             }
         }
 
-        public async System.Threading.Tasks.Task PromptRelocateLibraryFolderAsync(Folder folder)
-        {
-            string folderPath = folder?.DisplayPath;
-            if (!folder.PathIsAccessible)
-            {
-                // Path is missing — go straight to folder picker
-                var pickedFolder = await Helpers.WindowFocusHelper.SafePickSingleFolderAsync(
-                    Microsoft.UI.Xaml.Window.Current, Windows.Storage.Pickers.PickerLocationId.Desktop);
-                if (pickedFolder == null) return;
-                if (await Helpers.FileHelper.HasBlockedExtensionsFolder(pickedFolder)) return;
-                if (WarningsService.IsBlockedFolder(pickedFolder.Path)) return;
-                folderPath = pickedFolder.Path;
-            }
-            else
-            {
-                // Path accessible — show confirm dialog then folder picker
-                var dialog = new ContentDialog
-                {
-                    Title = ResourceExtensions.GetLocalized("Nav_Relocate"),
-                    Content = ResourceExtensions.GetLocalized("SettingsPage_Relocate_ExplainerText"),
-                    CloseButtonText = ResourceExtensions.GetLocalized("Cancel"),
-                    PrimaryButtonText = ResourceExtensions.GetLocalized("SettingsPage_TheSameLocationButton"),
-                    SecondaryButtonText = ResourceExtensions.GetLocalized("LoginPage_OtherLocationText"),
-                    DefaultButton = ContentDialogButton.Secondary,
-                    XamlRoot = this.XamlRoot
-                };
-                var result = await dialog.ShowAsync();
-                if (result == ContentDialogResult.Secondary)
-                {
-                    var pickedFolder = await Helpers.WindowFocusHelper.SafePickSingleFolderAsync(
-                        Microsoft.UI.Xaml.Window.Current, Windows.Storage.Pickers.PickerLocationId.Desktop);
-                    if (pickedFolder == null) return;
-                    if (await Helpers.FileHelper.HasBlockedExtensionsFolder(pickedFolder)) return;
-                    if (WarningsService.IsBlockedFolder(pickedFolder.Path)) return;
-                    folderPath = pickedFolder.Path;
-                }
-                else if (result != ContentDialogResult.Primary)
-                    return;
-            }
-
-            if (string.IsNullOrWhiteSpace(folderPath)) return;
-            try
-            {
-                await Helpers.LibraryFolderHelper.RelocateFolderAsync(folder.KeyPath, folderPath, "Video");
-                await ViewModel.RefreshFoldersAsync();
-            }
-            catch { }
-        }
         async void VideoFolderTemplate_LibraryFolderRemoved(object sender, VallaTix.DataTemplates.LibraryFolderRemovedEventArgs e)
         {
             try
