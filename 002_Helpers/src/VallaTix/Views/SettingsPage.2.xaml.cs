@@ -30,13 +30,6 @@ namespace VallaTix.Views
 {
 	public sealed partial class SettingsPage : Page
 	{
-		public SettingsPage()
-		{
-			ViewModel = new SettingsViewModel();
-			SetValue(SettingsPagePrivateProperty, this);
-			InitializeComponent();
-		}
-
 		#region LanguageManagement
 
 		private bool LanguageIsChanged { get; set; }
@@ -313,8 +306,6 @@ namespace VallaTix.Views
 				OnPropertyChanged();
 			}
 		}
-
-		public string VrCurvatureAmountLabel => $"{AppSettings.Instance.VrCurvatureAmount:F1}";
 
 		public IRelayCommand CancelVrScanCommand { get; }
 
