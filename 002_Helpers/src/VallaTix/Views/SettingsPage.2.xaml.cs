@@ -160,8 +160,8 @@ namespace VallaTix.Views
 
 		#region LibraryManagement
 
-		public LibraryFolderItemViewModel[] LibraryFolders { get; set; }
-		public ObservableCollection<LibraryFolderItemViewModel> LibraryFoldersPrivate { get; set; } = [];
+		public Folder[] LibraryFolders { get; set; }
+		public ObservableCollection<Folder> LibraryFoldersPrivate { get; set; } = [];
 
 		public ObservableCollection<Video> ExcludedFiles { get; set; } = [];
 		public string ExcludedFilesEmpty => resourceLoader.GetString("SettingsPage_ExcludeFiles/NoExcludedFiles");
