@@ -1,0 +1,46 @@
+using System.Reflection;
+using VallaTix;
+using VallaTix.Helpers;
+using Xunit;
+
+namespace PrisarixPlayer.Tests;
+
+public class ProgramTests
+{
+    private static void RunMain(params string[] args) =>
+        typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { args });
+
+    private static string StartupLog() => File.ReadAllText(Path.Combine(AppSettings.LocalDataFolder, "startup.log"));
+
+    [Fact]
+    public void CommandLineFlagsSetTheStartModesAndTheFirstFileIsOpened()
+    {
+        typeof(Program).GetMethod("ParseArgs", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object[] { new[] { "--private", "--pw", "secret", "--tray", "--after-mode-switch", "\"/m/clip.mp4\"", "/m/second.mp4", "--pw" } });
+
+        Assert.True(App.StartInPrivate);
+        Assert.Equal("secret", App.StartPrivatePassword);
+        Assert.True(App.StartMinimizedToTray);
+        Assert.True(App.AfterModeSwitch);
+        Assert.Equal("/m/clip.mp4", App.PendingLaunchFile);
+        App.StartInPrivate = App.StartMinimizedToTray = App.AfterModeSwitch = false;
+        App.StartPrivatePassword = App.PendingLaunchFile = null;
+    }
+
+    [Fact]
+    public void AssocModeRegistersTheChosenMediaGroupsAndExits()
+    {
+        RunMain("--assoc=video,image");
+
+        int expected = FileHelper.VideoFileTypes.Count + FileHelper.ImageFileTypes.Count;
+        Assert.Contains($"Program: --assoc=video,image -> {expected} types (video+image)", StartupLog());
+    }
+
+    [Fact]
+    public void PrewarmModeLoadsTheVlcCoreAndExits()
+    {
+        RunMain("--prewarm");
+
+        Assert.Contains("PreloadVlc complete", StartupLog());
+    }
+}
