@@ -121,4 +121,17 @@ public class PlaylistTests
         await DbHelper.RemovePlaylistCustomOrder("Ordered2");
         Assert.Empty(await DbHelper.GetPlaylistCustomOrder("Ordered2"));
     }
+
+    [Fact]
+    public async Task StartUpSeedsTheDefaultListsOnce()
+    {
+        await VallaTix.Helpers.PlaylistDefaults.EnsureDefaultsAsync();
+        await VallaTix.Helpers.PlaylistDefaults.EnsureDefaultsAsync();
+
+        var names = await DbHelper.GetPlaylists();
+        foreach (var name in VallaTix.Helpers.PlaylistDefaults.Names)
+            Assert.Single(names.Where(n => n == name));
+        Assert.True(VallaTix.Helpers.PlaylistDefaults.IsFavorites("Favoritos"));
+        Assert.Equal(3, VallaTix.Helpers.PlaylistDefaults.StarRatingOf("★★★"));
+    }
 }
