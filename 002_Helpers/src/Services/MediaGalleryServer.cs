@@ -1350,6 +1350,7 @@ public sealed class MediaGalleryServer
                 await WriteGalleryHeadersAsync(stream, 416, "Range Not Satisfiable", new Dictionary<string, string>
                 {
                     ["Content-Range"] = $"bytes */{fileSize}",
+                    ["Content-Length"] = "0", // no body: without it the connection stays open and the client waits for one
                     ["Access-Control-Allow-Origin"] = "*"
                 }, ct);
                 return;

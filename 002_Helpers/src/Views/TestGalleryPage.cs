@@ -355,7 +355,7 @@ public sealed partial class TestGalleryPage : Page
         ? null
         : _paths?.FirstOrDefault(p => MediaGalleryServer.ComputeGalleryMediaId(p) == id);
 
-    /// <summary>Opens a local item in the player page (images in its image viewer).</summary>
+    /// <summary>Opens a local item in the player page (images in the web media viewer, which steps through the gallery's items).</summary>
     private async Task OpenAsync(string path)
     {
         if (path == null || !File.Exists(path)) return;
@@ -363,8 +363,9 @@ public sealed partial class TestGalleryPage : Page
         {
             if (FileHelper.IsImagePath(path))
             {
-                NavigationService.Navigate(typeof(PlayerPage), null, new SuppressNavigationTransitionInfo());
-                (NavigationService.Frame?.Content as PlayerPage)?.PrepareForNewMediaByPath(path);
+                WebMediaViewerPage.PendingPayload = new JObject { ["media"] = new JObject { ["id"] = MediaGalleryServer.ComputeGalleryMediaId(path), ["path"] = path } }
+                    .ToString(Newtonsoft.Json.Formatting.None);
+                NavigationService.Navigate(typeof(WebMediaViewerPage), null, new SuppressNavigationTransitionInfo());
                 return;
             }
             await MediaHelper.MyMediaPlayer.SetNewSource(await StorageFile.GetFileFromPathAsync(path));
