@@ -339,6 +339,7 @@ namespace VallaTix.Helpers
         public static bool SetDurationSec(string url, int durationSec)
         {
             if (durationSec <= 0) return false;
+            url = KeyFor(url);
             Entry e = GetLocal(url);
             if (e == null || e.DurationSec == durationSec) return false;
             e.DurationSec = durationSec;
@@ -357,6 +358,7 @@ namespace VallaTix.Helpers
         public static bool SetArtist(string url, string artist)
         {
             if (string.IsNullOrWhiteSpace(artist)) return false;
+            url = KeyFor(url);
             Entry e = GetLocal(url);
             if (e == null || string.Equals(e.Artist, artist, StringComparison.Ordinal)) return false;
             e.Artist = artist;

@@ -47,7 +47,7 @@ internal static class WebPlaybackEngine
 
     /// <summary>
     /// True when a web track cannot play because there is no Spotify session: this engine's last
-    /// load was refused, or the music player holds a web track, while the user is not signed in.
+    /// load was refused, or the music player holds a Spotify track, while the user is not signed in.
     /// (The session refuses a load exactly when its sign-in check finds no session, and that check
     /// clears <see cref="SpotifyAuthHelper.IsSignedIn"/>.)
     /// </summary>
@@ -57,7 +57,7 @@ internal static class WebPlaybackEngine
         {
             if (SpotifyAuthHelper.IsSignedIn) return false;
             if (_session?.NeedsSignIn == true) return true;
-            return MusicWebTrack() != null;
+            return MusicWebTrack() is { } track && WebMediaResolver.GetSourceBadgeText(track.Path) == "Spotify";
         }
     }
 

@@ -280,7 +280,7 @@ internal sealed class WebPlaybackSession
     {
         // Only web player items need Spotify auth; the shared browser must be signed in
         // before loading.
-        if (WebMediaResolver.IsWebUrl(canonicalUrl))
+        if (WebMediaResolver.GetSourceBadgeText(canonicalUrl) == "Spotify")
         {
             var signIn = await SpotifyAuthHelper.EnsureVerifiedAsync();
             if (signIn == false)
