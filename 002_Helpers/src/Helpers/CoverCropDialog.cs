@@ -285,7 +285,7 @@ namespace VallaTix.Helpers
             return destPath;
         }
 
-        private static byte[] ResizeBilinear(byte[] src, int srcW, int srcH, int dstW, int dstH)
+        internal static byte[] ResizeBilinear(byte[] src, int srcW, int srcH, int dstW, int dstH)
         {
             byte[] dst = new byte[dstW * dstH * 4];
             double xRatio = srcW / (double)dstW;

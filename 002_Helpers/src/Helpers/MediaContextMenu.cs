@@ -132,7 +132,7 @@ namespace VallaTix.Helpers
         {
             if (string.IsNullOrEmpty(video?.Path)) return video?.IsFavorite ?? false;
 
-            bool wasFavorite = video.IsFavorite;
+            bool wasFavorite = (await DbHelper.GetPlaylistsForVideo(video.Path)).Any(PlaylistDefaults.IsFavorites);
 
             if (wasFavorite)
             {
