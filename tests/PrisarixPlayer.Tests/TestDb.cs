@@ -15,6 +15,24 @@ public static class TestDb
     internal static void UseTempAppData() =>
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("prisarix-data-").FullName);
 
+    /// <summary>
+    /// Off Windows, a WinRT call (StorageFolder, StorageFile, ...) that the program makes and catches leaves a
+    /// half-made WinRT.WinRTModule behind (its COM set-up has no library here) whose finalizer then calls that
+    /// library and takes the test host down at the next garbage collection. One module that is never finalized
+    /// stands in its place: WinRT calls still throw as before.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void KeepWinRTModuleFinalizerOff()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var type = typeof(WinRT.IObjectReference).Assembly.GetType("WinRT.WinRTModule");
+        var instance = type?.GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        if (instance == null || instance.GetValue(null) != null) return;
+        var module = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+        GC.SuppressFinalize(module);
+        instance.SetValue(null, module);
+    }
+
     static TestDb()
     {
         DatabaseContext.DatabasePath = Path.Combine(Folder, "FVPDatabase5.db");

@@ -8,7 +8,8 @@ namespace VallaTix.Helpers
 {
     /// <summary>
     /// The play history: the played paths (local files and web URLs), newest first, kept as a
-    /// JSON list in history.json under <see cref="AppSettings.LocalDataFolder"/>. A replayed path
+    /// JSON list in history.json (history.private.json in private mode, which
+    /// <see cref="PrivacyManager.ResetPrivateZone"/> deletes) under <see cref="AppSettings.LocalDataFolder"/>. A replayed path
     /// moves to the top; paths compare case-insensitively; the list holds at most
     /// <see cref="AppSettings.HistoryMaxEntries"/> entries.
     /// </summary>
@@ -16,11 +17,12 @@ namespace VallaTix.Helpers
     {
         private static readonly object SyncRoot = new();
         private static List<string> _paths;
+        private static bool _pathsPrivate;
 
         /// <summary>Raised after every change of the history.</summary>
         public static event Action Changed;
 
-        private static string FilePath => Path.Combine(AppSettings.LocalDataFolder, "history.json");
+        private static string FilePath => Path.Combine(AppSettings.LocalDataFolder, PrivacyManager.IsPrivate ? "history.private.json" : "history.json");
 
         /// <summary>The history paths, newest first.</summary>
         public static IReadOnlyList<string> GetPaths()
@@ -90,7 +92,8 @@ namespace VallaTix.Helpers
 
         private static void EnsureLoaded()
         {
-            if (_paths != null) return;
+            if (_paths != null && _pathsPrivate == PrivacyManager.IsPrivate) return;
+            _pathsPrivate = PrivacyManager.IsPrivate;
             _paths = new List<string>();
             try
             {

@@ -185,7 +185,7 @@ namespace VallaTix.ViewModels
         }
 
         /// <summary>The page (and its navigation parameter) that a fixed pane item opens.</summary>
-        private static (Type PageType, object Parameter) NavigationTarget(string itemName) => itemName switch
+        internal static (Type PageType, object Parameter) NavigationTarget(string itemName) => itemName switch
         {
             "NavHome" => (typeof(HomePage), null),
             "NavHomeWeb" => (typeof(TestGalleryPage), HomeGallery),
@@ -200,7 +200,7 @@ namespace VallaTix.ViewModels
             _ => (null, null),
         };
 
-        private static object NormalizeParameter(Type pageType, object parameter)
+        internal static object NormalizeParameter(Type pageType, object parameter)
         {
             if (pageType == typeof(TestGalleryPage))
             {

@@ -50,9 +50,10 @@ namespace VallaTix.Views
         }
         void LanguageComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (LanguageComboBox.SelectedIndex >= 0 && ViewModel != null)
+            if (LanguageComboBox.SelectedIndex >= 0 && ViewModel != null && ViewModel.LanguageIndex != LanguageComboBox.SelectedIndex)
             {
                 ViewModel.LanguageIndex = LanguageComboBox.SelectedIndex;
+                ChangeLanguage(); // the restart prompt
             }
         }
         static void SetToggle(ToggleSwitch toggle, string key)
