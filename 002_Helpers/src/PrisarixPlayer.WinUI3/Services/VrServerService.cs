@@ -91,6 +91,10 @@ namespace VallaTix.Services
         private readonly Dictionary<string, string> _mediaPathById = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, string> _mediaIdByPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>Settings key of the one address the server binds and announces, with its self-signed certificate (as the
+        /// tests do on 127.0.0.1); unset: every interface, announced at the LAN address, official certificate when present.</summary>
+        public const string BindAddressKey = "VrBindAddress";
+
         public bool IsRunning { get; private set; }
         public int Port { get; private set; } = 8443;
         public string PrimaryIp { get; private set; } = "localhost";
@@ -134,7 +138,8 @@ namespace VallaTix.Services
                 InitialIndex = initialIndex;
 
                 // Detect primary IP for TLS SAN
-                var localIps = GetLocalIPv4Addresses();
+                var bindAddress = AppSettings.Values.TryGetValue(BindAddressKey, out var bind) && IPAddress.TryParse(bind?.ToString(), out var parsed) ? parsed : null;
+                var localIps = bindAddress != null ? new List<IPAddress> { bindAddress } : GetLocalIPv4Addresses();
                 PrimaryIp = localIps.FirstOrDefault()?.ToString() ?? "127.0.0.1";
                 PrimaryHostname = PrimaryIp;
 
@@ -144,10 +149,10 @@ namespace VallaTix.Services
                 InitialIndex = (initialIndex >= 0 && initialIndex < effectiveMediaList.Count) ? initialIndex : 0;
 
                 // Load official wildcard certificate before creating listener
-                TrySetupOfficialWildcardCertificate(PrimaryIp);
+                if (bindAddress == null) TrySetupOfficialWildcardCertificate(PrimaryIp);
+                if (!IsOfficialCertificate) PrimaryHostname = PrimaryIp;
                 if (_serverCert == null)
                 {
-                    PrimaryHostname = PrimaryIp;
                     IsOfficialCertificate = false;
                     _serverCert = GenerateSelfSignedCertificate(localIps);
                 }
@@ -157,7 +162,7 @@ namespace VallaTix.Services
                 {
                     try
                     {
-                        var l = new TcpListener(IPAddress.Any, port);
+                        var l = new TcpListener(bindAddress ?? IPAddress.Any, port);
                         l.Start();
                         _listener = l;
                         resolvedPort = port;
@@ -950,6 +955,7 @@ namespace VallaTix.Services
                     await WriteHeadersAsync(stream, 416, "Range Not Satisfiable", new Dictionary<string, string>
                     {
                         ["Content-Range"] = $"bytes */{length}",
+                        ["Content-Length"] = "0",
                         ["Access-Control-Allow-Origin"] = "*"
                     }, ct);
                     return;
