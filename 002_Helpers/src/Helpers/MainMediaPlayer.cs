@@ -269,7 +269,7 @@ namespace VallaTix.Helpers
                 ExternalFolderWatcher.Start(folder);
         }
 
-        private static List<string> ListFolderMedia(string folder, string opened, List<ExcludedPathData>? exclusions)
+        internal static List<string> ListFolderMedia(string folder, string opened, List<ExcludedPathData>? exclusions)
         {
             var result = new List<string>();
             try
@@ -301,7 +301,7 @@ namespace VallaTix.Helpers
             return result;
         }
 
-        private bool MergeFolderItems(string opened, List<string> folderPaths)
+        internal bool MergeFolderItems(string opened, List<string> folderPaths)
         {
             var list = CurrentPlaybackList;
             var current = list.CurrentItem;

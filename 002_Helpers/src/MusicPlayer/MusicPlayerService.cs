@@ -25,7 +25,7 @@ namespace VallaTix.Services
         public event Action<string> NavigationLoopReached;
 
         private readonly LibVLC _libVlc;
-        private readonly MediaPlayer _player;
+        internal readonly MediaPlayer _player;
         private readonly DispatcherQueue _dispatcher;
         private readonly Random _random = new Random();
 
@@ -88,7 +88,7 @@ namespace VallaTix.Services
         public int CurrentIndex
         {
             get => _currentIndex;
-            private set => SetProperty(ref _currentIndex, value);
+            internal set => SetProperty(ref _currentIndex, value);
         }
 
         public bool IsPlaying
@@ -215,7 +215,7 @@ namespace VallaTix.Services
             if ((int)_volume == clamped) return;
 
             _volume = clamped;
-            if (_player != null) _player.Volume = AppSettings.SliderToLibvlcVolume(clamped);
+            if (_player != null) _player.Volume = AppSettings.SliderToLibvlcVolume(EffectiveVolume);
             OnPropertyChanged(nameof(Volume));
             NotifyStateChanged();
             VolumeChanged?.Invoke(clamped);
@@ -270,7 +270,7 @@ namespace VallaTix.Services
 
         private MusicPlayerService()
         {
-            _dispatcher = DispatcherQueue.GetForCurrentThread();
+            _dispatcher = OperatingSystem.IsWindows() ? DispatcherQueue.GetForCurrentThread() : null;
             AppSettings.RepeatModeChanged += () =>
             {
                 var s = (RepeatMode)AppSettings.MusicRepeatMode;
@@ -629,7 +629,7 @@ namespace VallaTix.Services
                 }
                 else
                 {
-                    _player.Volume = AppSettings.SliderToLibvlcVolume((int)_volume);
+                    _player.Volume = AppSettings.SliderToLibvlcVolume(EffectiveVolume);
                     _player.Play();
                     IsPlaying = true;
                 }
@@ -868,7 +868,7 @@ namespace VallaTix.Services
                 }
                 if (_player != null && !_player.IsPlaying && CurrentTrack != null)
                 {
-                    _player.Volume = AppSettings.SliderToLibvlcVolume((int)_volume);
+                    _player.Volume = AppSettings.SliderToLibvlcVolume(EffectiveVolume);
                     _player.Play();
                     IsPlaying = true;
                     NotifyStateChanged();
@@ -876,7 +876,7 @@ namespace VallaTix.Services
             }
         }
 
-        private void OnTrackEnded()
+        internal void OnTrackEnded()
         {
             if (RepeatMode == RepeatMode.One)
             {

@@ -71,7 +71,7 @@ namespace VallaTix.ViewModels
 
         public MusicViewModel()
         {
-            _dispatcherQueue = DispatcherQueue.GetForCurrentThread();
+            _dispatcherQueue = OperatingSystem.IsWindows() ? DispatcherQueue.GetForCurrentThread() : null;
             Player.StateChanged += OnPlayerStateChanged;
             Player.TrackChanged += OnPlayerTrackChanged;
             Player.PositionChanged += OnPlayerPositionChanged;

@@ -1050,7 +1050,10 @@ namespace VallaTix.Views
 
         private void QueueListView_DragItemsCompleted(ListViewBase sender, DragItemsCompletedEventArgs args)
         {
-            MusicPlayerService.Current.NotifyStateChanged();
+            // The list view reordered the queue itself: the playing track keeps its place in it.
+            var service = MusicPlayerService.Current;
+            if (service.CurrentTrack != null) service.CurrentIndex = service.Queue.IndexOf(service.CurrentTrack);
+            service.NotifyStateChanged();
         }
 
         private async void QueueItem_RightTapped(object sender, RightTappedRoutedEventArgs e)
