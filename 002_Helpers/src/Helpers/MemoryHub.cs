@@ -243,8 +243,8 @@ public static class MemoryHub
             Video? video = LibraryCache.Current?.GetVideoByPath(oldest);
             if (video != null)
             {
-                video.ReleaseBytesCache();
                 _bytesTotalSize = Math.Max(0L, _bytesTotalSize - video.ThumbnailBytesLength);
+                video.ReleaseBytesCache();
             }
         }
     }
@@ -299,8 +299,8 @@ public static class MemoryHub
                 Video? video = LibraryCache.Current?.GetVideoByPath(victim);
                 if (video != null)
                 {
-                    video.ReleaseBytesCache();
                     _bytesTotalSize = Math.Max(0L, _bytesTotalSize - video.ThumbnailBytesLength);
+                    video.ReleaseBytesCache();
                 }
             }
         }

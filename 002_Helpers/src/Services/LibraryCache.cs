@@ -382,7 +382,7 @@ public class LibraryCache
         if (video.Path is { } p) _videosByPath[p] = video;
     }
 
-    private async Task ApplyItemsToRootAsync(
+    internal async Task ApplyItemsToRootAsync(
         RootLibrary root,
         List<MediaItemData> items)
     {
@@ -740,7 +740,7 @@ public class LibraryCache
     }
 
     // Fast recursive scan - no metadata, just files
-    private static void ScanFolderFast(
+    internal static void ScanFolderFast(
         string folderPath,
         RootLibrary root,
         List<MediaItemData> items,

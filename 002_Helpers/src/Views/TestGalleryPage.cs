@@ -163,6 +163,7 @@ public sealed partial class TestGalleryPage : Page
     {
         base.OnNavigatedFrom(e);
         _shown = false;
+        TrackingFolderWatcher.Stop();
         if (CurrentPageReference == _instance) CurrentPageReference = null;
     }
 
@@ -209,6 +210,7 @@ public sealed partial class TestGalleryPage : Page
                     paths = await DbHelper.GetVideosForPlaylist(name);
                     playlist = await DbHelper.GetPlaylistData(name);
                     tracking = await DbHelper.GetTrackingPlaylistAsync(name);
+                    if (tracking != null) paths = (await TrackingFolderHelper.ScanAsync(tracking.SourcePath)).paths; // a tracking list shows its folder's media
                     if (await DbHelper.HasPlaylistCustomOrder(name)) customOrder = await DbHelper.GetPlaylistCustomOrder(name);
                     kind = tracking != null ? "trackingList" : "playlist";
                     title = PlaylistDefaults.IsFavorites(name) ? PlaylistDefaults.FavoritesName : name;
@@ -228,6 +230,8 @@ public sealed partial class TestGalleryPage : Page
             for (int i = 0; customOrder != null && i < customOrder.Count; i++) orderIndex.TryAdd(customOrder[i], i);
 
             if (version != _loadVersion) return; // a newer load (or a mode switch) took over
+            if (tracking?.SourcePath is { } followed) TrackingFolderWatcher.Start(followed, _ => ReloadIfShownOnUi());
+            else TrackingFolderWatcher.Stop();
 
             var server = MediaGalleryServer.Instance;
             server.SetGalleryKind(kind);

@@ -119,9 +119,9 @@ public static class LibraryFolderHelper
     {
         var path = folder?.KeyPath;
         if (string.IsNullOrEmpty(path)) return;
-        await DbHelper.RemoveLibraryFolder(path, kind);
         var saved = await DbHelper.GetLibraryFolders(kind);
-        var entry = saved.FirstOrDefault(d => d.Path == path);
+        var entry = saved.FirstOrDefault(d => d.Path == path);   // read before the row goes, for its token
+        await DbHelper.RemoveLibraryFolder(path, kind);
         if (entry != null && !string.IsNullOrEmpty(entry.Token))
             try { Windows.Storage.AccessCache.StorageApplicationPermissions.FutureAccessList.Remove(entry.Token); }
             catch { /* entry already gone */ }
