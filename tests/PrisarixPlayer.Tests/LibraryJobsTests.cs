@@ -8,27 +8,6 @@ using Xunit;
 namespace PrisarixPlayer.Tests;
 
 /// <summary>
-/// Off Windows a WinRT call (StorageFolder, StorageFile) throws DllNotFoundException, which the program
-/// catches; but each try leaves a half-made WinRT.WinRTModule whose finalizer throws again on the finalizer
-/// thread and kills the test host at the next GC. A module made without its constructor and with its
-/// finalizer suppressed stands in its static slot, so WinRT calls still throw and nothing is left to finalize.
-/// </summary>
-internal static class WinRtFinalizerGuard
-{
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void Install()
-    {
-        if (OperatingSystem.IsWindows()) return;
-        var type = typeof(WinRT.ComWrappersSupport).Assembly.GetType("WinRT.WinRTModule");
-        var slot = type?.GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-        if (slot == null) return;
-        var module = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type!);
-        GC.SuppressFinalize(module);
-        slot.SetValue(null, module);
-    }
-}
-
-/// <summary>
 /// The media library (issue 4) on temp folders: library folders, scan and cache, exclusions, the followed
 /// folder's watcher, sorting and search, thumbnail budget and caches. LibraryCache takes its roots from
 /// StorageFolder (WinRT, Windows only), so the tests hand it a root and run the per-root step of its rescan.
