@@ -14,9 +14,17 @@ public class StartupTests
 
         var received = new TaskCompletionSource<string>();
         SingleInstance.StartServer(payload => received.TrySetResult(payload));
-        SingleInstance.SendToPrimary("/media/clip.mp4");
 
-        Assert.Equal("/media/clip.mp4", await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        // A second launch of the program with a file: its Main finds this process primary and hands the file over.
+        var second = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { typeof(VallaTix.Program).Assembly.Location, "/media/clip.mp4" },
+            Environment = { ["XDG_DATA_HOME"] = Environment.GetEnvironmentVariable("XDG_DATA_HOME") },
+        })!;
+
+        Assert.Equal("/media/clip.mp4", await received.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.True(second.WaitForExit(30_000));
+        Assert.Equal(0, second.ExitCode);
     }
 
     [Fact]
