@@ -93,6 +93,7 @@ public sealed class LicenseTests : IDisposable
 
         AssertFree();
         Assert.Empty(_server.Requests);
+        Assert.False(File.Exists(LicenseService.LicenseFilePath));
     }
 
     public static TheoryData<string> CertificatesThatDoNotVerify => new()

@@ -181,6 +181,10 @@ namespace VallaTix.Services
                                 _isPro = !string.IsNullOrEmpty(_certificate.Tier) &&
                                          !_certificate.Tier.Equals("Free", StringComparison.OrdinalIgnoreCase);
                             }
+                            else
+                            {
+                                File.Delete(filePath); // an invalid certificate is removed
+                            }
                         }
                     }
                 }
