@@ -30,7 +30,8 @@ public class ShellTests
     {
         Assert.Equal((typeof(HomePage), (object)null), ShellViewModel.NavigationTarget("NavHome"));
         Assert.Equal((typeof(TestGalleryPage), (object)ShellViewModel.HistoryGallery), ShellViewModel.NavigationTarget("NavHistory"));
-        Assert.Equal((typeof(TestGalleryPage), (object)ShellViewModel.LibraryGallery), ShellViewModel.NavigationTarget("NavLibrary"));
+        Assert.Equal((typeof(LibraryPage), (object)null), ShellViewModel.NavigationTarget("NavLibrary"));
+        Assert.Equal((typeof(TestGalleryPage), (object)ShellViewModel.LibraryGallery), ShellViewModel.NavigationTarget("NavTestGallery"));
         Assert.Equal((typeof(TestGalleryPage), (object)"Favorites"), ShellViewModel.NavigationTarget("NavFavorites"));
         Assert.Equal((typeof(PlayerPage), (object)null), ShellViewModel.NavigationTarget("NavPlayer"));
         Assert.Equal((typeof(SettingsPage), (object)null), ShellViewModel.NavigationTarget("NavSettings"));

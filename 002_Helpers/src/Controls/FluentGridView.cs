@@ -263,7 +263,7 @@ namespace VallaTix.Controls
             MyGridView.GroupStyle.Clear();
             if (IsGrouped && GroupedItemsSource != null)
             {
-                var view = new CollectionViewSource { IsSourceGrouped = true, Source = GroupedItemsSource };
+                var view = new CollectionViewSource { IsSourceGrouped = true, ItemsPath = new PropertyPath(nameof(Models.VideoGroup.Videos)), Source = GroupedItemsSource };
                 MyGridView.GroupStyle.Add(new GroupStyle { HeaderTemplate = GroupedItemTemplate, HidesIfEmpty = true });
                 MyGridView.ItemsSource = view.View;
             }

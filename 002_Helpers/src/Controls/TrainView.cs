@@ -550,7 +550,13 @@ namespace VallaTix.Controls
         /// Plays a rail item: songs and web items through the music player (the rail's playable items as the
         /// queue), images in the viewer, videos in the player page.
         /// </summary>
-        private async Task OpenItemAsync(object? parameter)
+        private Task OpenItemAsync(object? parameter) => OpenVideoAsync(parameter, RailVideos);
+
+        /// <summary>
+        /// Opens a clicked item (a Video or its card): audio and web items play as a queue of the
+        /// list's audio and web items on the music page, an image opens in the viewer, a video plays.
+        /// </summary>
+        internal static async Task OpenVideoAsync(object? parameter, Func<IEnumerable<Video>> listVideos)
         {
             var video = parameter as Video ?? (parameter as VideoTemplate)?.MyVideo;
             if (string.IsNullOrEmpty(video?.Path)) return;
@@ -559,7 +565,7 @@ namespace VallaTix.Controls
             {
                 if (video.IsAudio || video.IsWebItem)
                 {
-                    var queue = RailVideos().Where(v => v.IsAudio || v.IsWebItem).ToList();
+                    var queue = listVideos().Where(v => v.IsAudio || v.IsWebItem).ToList();
                     MusicPlayerService.Current.PlayQueue(queue, Math.Max(0, queue.IndexOf(video)));
                     NavigationService.Navigate(typeof(MusicPage));
                     return;

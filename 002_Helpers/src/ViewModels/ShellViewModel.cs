@@ -189,7 +189,8 @@ namespace VallaTix.ViewModels
         {
             "NavHome" => (typeof(HomePage), null),
             "NavHomeWeb" => (typeof(TestGalleryPage), HomeGallery),
-            "NavLibrary" or "NavTestGallery" => (typeof(TestGalleryPage), LibraryGallery),
+            "NavLibrary" => (typeof(LibraryPage), null),
+            "NavTestGallery" => (typeof(TestGalleryPage), LibraryGallery),
             "NavFavorites" => (typeof(TestGalleryPage), PlaylistDefaults.FavoritesDbName),
             "NavRated" => (typeof(TestGalleryPage), PlaylistViewModel.RatedTitle),
             "NavHistory" or "NavHistoryWeb" => (typeof(TestGalleryPage), HistoryGallery),
