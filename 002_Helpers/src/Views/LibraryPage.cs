@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Linq;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Navigation;
@@ -88,7 +89,22 @@ public sealed partial class LibraryPage : Page
             var group = ViewModel.Groups.FirstOrDefault(g => g.HasMore && g.Videos.Count > 0 && ReferenceEquals(g.Videos[^1], e.Item));
             group?.LoadMore();
         };
+        // A folder group's header opens the folder menu (open, exclude, select, VR).
+        LibraryGrid.MyGridView.ChoosingGroupHeaderContainer += (s, e) =>
+        {
+            e.GroupHeaderContainer ??= new GridViewHeaderItem();
+            e.GroupHeaderContainer.Tag = e.Group;
+            e.GroupHeaderContainer.RightTapped -= GroupHeader_RightTapped;
+            e.GroupHeaderContainer.RightTapped += GroupHeader_RightTapped;
+        };
         Content = LibraryGrid;
+    }
+
+    private void GroupHeader_RightTapped(object sender, RightTappedRoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement header || header.Tag is not VideoGroup group || !System.IO.Directory.Exists(group.Header)) return;
+        MediaContextMenu.BuildFolderMenu(group.Header, group, XamlRoot).ShowAt(header, e.GetPosition(header));
+        e.Handled = true;
     }
 
     protected override void OnNavigatedTo(NavigationEventArgs e)
