@@ -31,6 +31,20 @@ public class MusicTests
     private static List<string> Paths(MusicPlayerService player) => player.Queue.Select(v => v.Path!).ToList();
 
     [Fact]
+    public async Task PlayingAudioItemsFromAListStartsTheQueueWhenItIsEmpty()
+    {
+        var tracks = Tracks(TestMedia.NewFolder("play-or-add"), "a.wav", "b.wav");
+        var player = Player();
+
+        // Images and videos are not queued; with nothing queued the items play at once (no question asked).
+        await MusicQueueLauncher.PlayOrAddAsync(tracks.Append(new Video("/m/photo.jpg")), "Rail", null);
+
+        Assert.Equal(tracks.Select(t => t.Path), Paths(player));
+        Assert.Same(tracks[0], player.CurrentTrack);
+        player.ClearQueue();
+    }
+
+    [Fact]
     public async Task AQueuePlaysInOrderAndAnEndedTrackMovesOnAsTheRepeatModeSays()
     {
         var tracks = Tracks(TestMedia.NewFolder("queue"), "1.wav", "2.wav", "3.wav");

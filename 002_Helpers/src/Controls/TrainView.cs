@@ -550,13 +550,13 @@ namespace VallaTix.Controls
         /// Plays a rail item: songs and web items through the music player (the rail's playable items as the
         /// queue), images in the viewer, videos in the player page.
         /// </summary>
-        private Task OpenItemAsync(object? parameter) => OpenVideoAsync(parameter, RailVideos);
+        private Task OpenItemAsync(object? parameter) => OpenVideoAsync(parameter, RailVideos, MyTitle);
 
         /// <summary>
         /// Opens a clicked item (a Video or its card): audio and web items play as a queue of the
         /// list's audio and web items on the music page, an image opens in the viewer, a video plays.
         /// </summary>
-        internal static async Task OpenVideoAsync(object? parameter, Func<IEnumerable<Video>> listVideos)
+        internal static async Task OpenVideoAsync(object? parameter, Func<IEnumerable<Video>> listVideos, string listLabel)
         {
             var video = parameter as Video ?? (parameter as VideoTemplate)?.MyVideo;
             if (string.IsNullOrEmpty(video?.Path)) return;
@@ -565,8 +565,10 @@ namespace VallaTix.Controls
             {
                 if (video.IsAudio || video.IsWebItem)
                 {
+                    // From the clicked track on; a running queue asks whether to add to it or replace it.
                     var queue = listVideos().Where(v => v.IsAudio || v.IsWebItem).ToList();
-                    MusicPlayerService.Current.PlayQueue(queue, Math.Max(0, queue.IndexOf(video)));
+                    await MusicQueueLauncher.PlayOrAddAsync(queue.Skip(Math.Max(0, queue.IndexOf(video))), listLabel,
+                        WindowHelper.MainWindow?.Content?.XamlRoot);
                     NavigationService.Navigate(typeof(MusicPage));
                     return;
                 }

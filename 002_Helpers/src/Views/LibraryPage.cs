@@ -81,7 +81,7 @@ public sealed partial class LibraryPage : Page
         };
         LibraryGrid.MyGridView.IsItemClickEnabled = true;
         LibraryGrid.MyGridView.ItemClick += (s, e) =>
-            _ = TrainView.OpenVideoAsync(e.ClickedItem, () => ViewModel.SourcePrivate.OfType<Video>());
+            _ = TrainView.OpenVideoAsync(e.ClickedItem, () => ViewModel.SourcePrivate.OfType<Video>(), ViewModel.Title);
         LibraryGrid.MyGridView.ContainerContentChanging += (s, e) =>
         {
             // A group holds its first items (VideoGroup.InitialChunk); reaching its last one loads more.
