@@ -288,6 +288,28 @@ public class SettingsTests
     }
 
     [Fact]
+    public async Task StoredShortcutsAreLoadedOnTheirActionOrAsTheirOwnEntry()
+    {
+        var file = Path.Combine(VallaTix.Helpers.AppSettings.Instance.SettingsFolder, VallaTix.Models.KeyboardShortCut.KeyShortCutsFileName);
+        File.WriteAllText(file, "[{\"CommandId\":\"PlayPause\",\"KeyCode\":\"K\",\"Ctrl\":true}," +
+                                "{\"CommandId\":\"My_Custom_Action\",\"KeyCode\":\"J\",\"Shift\":true,\"Alt\":true},{\"CommandId\":\"NoKey\"}]");
+        try
+        {
+            var vm = new SettingsViewModel();
+            vm.FillShortCuts();
+            var builtInCount = vm.KeyboardShortCutsPrivate.Count(k => k.CommandId == null);
+
+            Assert.Contains(vm.KeyboardShortCutsPrivate, k => k.Description == VallaTix.Helpers.ResourceExtensions.GetLocalized("PlayPause") && k.ShortCut == "Ctrl + K");
+            Assert.Contains(vm.KeyboardShortCutsPrivate, k => k.CommandId == "My_Custom_Action" && k.ShortCut == "Shift + Alt + J");
+            Assert.Equal(builtInCount + 1, vm.KeyboardShortCutsPrivate.Count);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
     public async Task MissingFilesAreListedBySectionFilteredRestoredAndDeleted()
     {
         var back = TestDb.NewFile("settings-missing", "back.mp4");

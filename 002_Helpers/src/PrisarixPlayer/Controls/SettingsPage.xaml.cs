@@ -526,7 +526,9 @@ namespace VallaTix.Views
             var shortcutsGrid = new Grid();
             shortcutsGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             shortcutsGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-            var intro = NewCard(ShortcutsIntroTitle, ShortcutsIntroDescription, ShortcutsCountLabel);
+            var addShortcut = new Button { Content = "KeyShortCutCreate_Add".GetLocalized("Add shortcut") };
+            addShortcut.Click += async (s, e) => { await CreateKeyboardShortCut(null); ViewModel.FillShortCuts(); };
+            var intro = NewCard(ShortcutsIntroTitle, ShortcutsIntroDescription, ShortcutsCountLabel, addShortcut);
             Grid.SetRow(intro, 0);
             Grid.SetRow(MyShortCutGridView, 1);
             shortcutsGrid.Children.Add(intro);

@@ -792,7 +792,7 @@ if (cancelled || ct.IsCancellationRequested)
         return $"{appName} - {version.Major}.{version.Minor}.{version.Build}";
     }
 
-    private void FillShortCuts()
+    internal void FillShortCuts()
     {
         ShortcutLoading = true;
 
@@ -1004,6 +1004,7 @@ if (cancelled || ct.IsCancellationRequested)
             Context = ctxImage,
             Kind = Controls.PackIconMaterialDesignKind.ColorLens
         });
+        AddStoredShortCuts();
 
         ShortcutLoading = false;
     }
