@@ -12,8 +12,15 @@ public class StartupTests
         Assert.True(SingleInstance.TryAcquirePrimary());
         Assert.False(SingleInstance.TryAcquirePrimary());
 
-        var received = new TaskCompletionSource<string>();
-        SingleInstance.StartServer(payload => received.TrySetResult(payload));
+        var received = System.Threading.Channels.Channel.CreateUnbounded<string>();
+        SingleInstance.StartServer(payload => received.Writer.TryWrite(payload));
+        // The server is listening once a hand-off from here gets through (on a cold start it may take a while).
+        for (int attempt = 0; attempt < 15 && !received.Reader.TryPeek(out _); attempt++)
+        {
+            SingleInstance.SendToPrimary("ready");
+            try { await received.Reader.WaitToReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(1)); }
+            catch (TimeoutException) { }
+        }
 
         // A second launch of the program with a file: its Main finds this process primary and hands the file over.
         var second = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet")
@@ -22,7 +29,10 @@ public class StartupTests
             Environment = { ["XDG_DATA_HOME"] = Environment.GetEnvironmentVariable("XDG_DATA_HOME") },
         })!;
 
-        Assert.Equal("/media/clip.mp4", await received.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+        string payload;
+        do payload = await received.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(30));
+        while (payload == "ready");
+        Assert.Equal("/media/clip.mp4", payload);
         Assert.True(second.WaitForExit(30_000));
         Assert.Equal(0, second.ExitCode);
     }
