@@ -8,19 +8,22 @@ namespace PrisarixPlayer.Stubs;
 
 /// <summary>
 /// An HttpListener on 127.0.0.1 (a free port) that answers each path given to <see cref="Serve(string, string, byte[])"/>
-/// with that content type and body, and any other path with 404. Counts the requests per path.
+/// with that content type and body, any other path from the answer given to the constructor, else with 404.
+/// Counts the requests per path.
 /// </summary>
 public sealed class WebSiteStandIn : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly ConcurrentDictionary<string, (string Type, byte[] Body)> _pages = new();
     private readonly ConcurrentDictionary<string, int> _requests = new();
+    private readonly Func<string, (string Type, byte[] Body)?> _answer;
 
     /// <summary>"http://127.0.0.1:PORT/".</summary>
     public string BaseUrl { get; }
 
-    public WebSiteStandIn()
+    public WebSiteStandIn(Func<string, (string Type, byte[] Body)?> answer = null)
     {
+        _answer = answer;
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -55,7 +58,7 @@ public sealed class WebSiteStandIn : IDisposable
             var response = context.Response;
             try
             {
-                if (_pages.TryGetValue(path, out var page))
+                if ((_pages.TryGetValue(path, out var stored) ? stored : _answer?.Invoke(path)) is { } page)
                 {
                     response.ContentType = page.Type;
                     response.ContentLength64 = page.Body.Length;
