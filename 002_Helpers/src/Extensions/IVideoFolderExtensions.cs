@@ -192,7 +192,7 @@ namespace VallaTix.Extensions
             return bytes;
         }
 
-        private static async Task<InMemoryRandomAccessStream> ToStreamAsync(byte[] bytes)
+        internal static async Task<InMemoryRandomAccessStream> ToStreamAsync(byte[] bytes)
         {
             var stream = new InMemoryRandomAccessStream();
             using (var writer = new DataWriter(stream))

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Windows.Storage.Streams;
 
 namespace VallaTix.Helpers
 {
@@ -39,15 +38,7 @@ namespace VallaTix.Helpers
             {
                 try
                 {
-                    using var stream = new InMemoryRandomAccessStream();
-                    using (var writer = new DataWriter(stream))
-                    {
-                        writer.WriteBytes(bytes);
-                        await writer.StoreAsync();
-                        await writer.FlushAsync();
-                        writer.DetachStream();
-                    }
-                    stream.Seek(0);
+                    using var stream = await Extensions.IVideoFolderExtensions.ToStreamAsync(bytes);
 
                     var bitmap = new BitmapImage { DecodePixelWidth = DecodePixelWidth };
                     await bitmap.SetSourceAsync(stream);
