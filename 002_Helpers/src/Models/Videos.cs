@@ -118,8 +118,7 @@ public partial class Video : ObservableObject, IVideoFolder
     /// </summary>
     public async Task<StorageFile?> EnsureStorageFileAsync()
     {
-        // Off Windows there is no WinRT to ask (a failed activation leaves an object whose finalizer stops the process).
-        if (_storageFile == null && !string.IsNullOrEmpty(_path) && OperatingSystem.IsWindows())
+        if (_storageFile == null && !string.IsNullOrEmpty(_path))
         {
             try
             {
