@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
@@ -1077,14 +1076,6 @@ namespace VallaTix.ViewModels
             if (string.Equals(oldName, newName, StringComparison.Ordinal)) return true;
 
             await DbHelper.RenamePlaylistGroup(oldName, newName);
-            // The groups inside keep their place, under the new name.
-            using (var db = new DatabaseContext())
-            {
-                DbHelper.EnsurePlaylistGroupTables(db);
-                foreach (var child in await db.PlaylistGroupDatas.Where(g => g.ParentGroupName == oldName).ToListAsync())
-                    child.ParentGroupName = newName;
-                await db.SaveChangesAsync();
-            }
             await LoadPlaylists();
             return true;
         }
@@ -1105,27 +1096,7 @@ namespace VallaTix.ViewModels
         internal async Task DeleteGroupAsync(string name)
         {
             if (string.IsNullOrWhiteSpace(name)) return;
-            using (var db = new DatabaseContext())
-            {
-                DbHelper.EnsurePlaylistGroupTables(db);
-                var group = await db.PlaylistGroupDatas.FirstOrDefaultAsync(g => g.Name == name);
-                if (group == null) return;
-                var parent = string.IsNullOrWhiteSpace(group.ParentGroupName) ? null : group.ParentGroupName;
-
-                int next = Math.Max(
-                    await db.PlaylistGroupDatas.Where(g => g.ParentGroupName == parent && g.Name != name).Select(g => (int?)g.SortOrder).MaxAsync() ?? 0,
-                    await db.PlaylistDatas.Where(p => p.GroupName == parent).Select(p => (int?)p.SortOrder).MaxAsync() ?? 0) + 1;
-
-                var moves = new List<(int SortOrder, Action<int> Place)>();
-                foreach (var g in await db.PlaylistGroupDatas.Where(g => g.ParentGroupName == name).ToListAsync())
-                    moves.Add((g.SortOrder, order => { g.ParentGroupName = parent; g.SortOrder = order; }));
-                foreach (var p in await db.PlaylistDatas.Where(p => p.GroupName == name).ToListAsync())
-                    moves.Add((p.SortOrder, order => { p.GroupName = parent; p.SortOrder = order; }));
-                foreach (var move in moves.OrderBy(m => m.SortOrder))
-                    move.Place(next++);
-                db.PlaylistGroupDatas.Remove(group);
-                await db.SaveChangesAsync();
-            }
+            await DbHelper.DeletePlaylistGroup(name);
             await LoadPlaylists();
         }
 

@@ -170,6 +170,10 @@ namespace VallaTix.Database
                         playlist.GroupName = newName.Trim();
                     }
 
+                    // The groups inside keep their place, under the new name.
+                    foreach (var child in await MyDb.PlaylistGroupDatas.Where(g => g.ParentGroupName == oldName).ToListAsync())
+                        child.ParentGroupName = newName.Trim();
+
                     await MyDb.SaveChangesAsync();
                 }
             }
@@ -189,11 +193,18 @@ namespace VallaTix.Database
                 {
                     MyDb.PlaylistGroupDatas.Remove(group);
 
-                    var playlists = await MyDb.PlaylistDatas.Where(p => p.GroupName == name).ToListAsync();
-                    foreach (var playlist in playlists)
-                    {
-                        playlist.GroupName = null;
-                    }
+                    // Its playlists and groups move, in their order, to the end of the group's parent.
+                    var parent = string.IsNullOrWhiteSpace(group.ParentGroupName) ? null : group.ParentGroupName;
+                    int next = Math.Max(
+                        await MyDb.PlaylistGroupDatas.Where(g => g.ParentGroupName == parent && g.Name != name).Select(g => (int?)g.SortOrder).MaxAsync() ?? 0,
+                        await MyDb.PlaylistDatas.Where(p => p.GroupName == parent).Select(p => (int?)p.SortOrder).MaxAsync() ?? 0) + 1;
+                    var moves = new List<(int SortOrder, Action<int> Place)>();
+                    foreach (var g in await MyDb.PlaylistGroupDatas.Where(g => g.ParentGroupName == name).ToListAsync())
+                        moves.Add((g.SortOrder, order => { g.ParentGroupName = parent; g.SortOrder = order; }));
+                    foreach (var playlist in await MyDb.PlaylistDatas.Where(p => p.GroupName == name).ToListAsync())
+                        moves.Add((playlist.SortOrder, order => { playlist.GroupName = parent; playlist.SortOrder = order; }));
+                    foreach (var move in moves.OrderBy(m => m.SortOrder))
+                        move.Place(next++);
 
                     await MyDb.SaveChangesAsync();
                 }
