@@ -43,4 +43,18 @@ public class ProgramTests
 
         Assert.Contains("PreloadVlc complete", StartupLog());
     }
+
+    [Fact]
+    public void StartUpLetsLibVlcSharpsVideoViewLoadOnTheSharpDxFilesBesideTheProgram()
+    {
+        // The program's module initializer set the handler; the test runner answers assembly requests of its own
+        // first, so the program's handler is asked directly.
+        var resolving = (Delegate)typeof(System.Runtime.Loader.AssemblyLoadContext)
+            .GetField("_resolving", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(System.Runtime.Loader.AssemblyLoadContext.Default)!;
+        var fromMain = resolving.GetInvocationList().First(h => h.Method.DeclaringType!.DeclaringType == typeof(Program));
+        var dxgi = (Assembly)fromMain.DynamicInvoke(System.Runtime.Loader.AssemblyLoadContext.Default,
+            new AssemblyName("SharpDX.DXGI, Version=4.2.0.0, Culture=neutral, PublicKeyToken=b4dcf0f35e5521f1"))!;
+        Assert.Equal(new Version(4, 0, 1, 0), dxgi.GetName().Version);
+        Assert.NotEmpty(Type.GetType("LibVLCSharp.Platforms.Windows.VideoView, LibVLCSharp", throwOnError: true)!.GetMethods());
+    }
 }

@@ -20,6 +20,8 @@ using Windows.Storage;
 
 namespace VallaTix.DataTemplates
 {
+    // Reached only from code (Frame.Navigate, XamlReader templates): the attribute gives it XAML type info.
+    [Microsoft.UI.Xaml.Data.Bindable]
     public sealed partial class PlaylistTemplate : UserControl
     {
         public static readonly DependencyProperty MyVideoProperty =

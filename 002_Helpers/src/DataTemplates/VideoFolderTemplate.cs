@@ -23,6 +23,8 @@ namespace VallaTix.DataTemplates
     /// the sources, so it is built in code. Remove raises <see cref="LibraryFolderRemoved"/>; the page
     /// takes the folder out of the database.
     /// </summary>
+    // Reached only from code (Frame.Navigate, XamlReader templates): the attribute gives it XAML type info.
+    [Microsoft.UI.Xaml.Data.Bindable]
     public sealed partial class VideoFolderTemplate : UserControl
     {
         public static readonly DependencyProperty LibraryFoldersPrivateProperty =

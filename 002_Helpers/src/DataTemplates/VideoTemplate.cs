@@ -15,6 +15,8 @@ namespace VallaTix.DataTemplates
     /// The card the media grids and the Home rails show for one <see cref="Video"/>: thumbnail, title,
     /// duration and badges. Its XAML is not in the sources, so the card is built in code.
     /// </summary>
+    // Reached only from code (Frame.Navigate, XamlReader templates): the attribute gives it XAML type info.
+    [Microsoft.UI.Xaml.Data.Bindable]
     public sealed partial class VideoTemplate : UserControl
     {
         public static readonly DependencyProperty MyVideoProperty =

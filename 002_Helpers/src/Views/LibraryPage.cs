@@ -19,6 +19,8 @@ namespace VallaTix.Views;
 /// toggle and a type filter drive the view model; a click opens the item as a Home rail does.
 /// Built in code (no XAML).
 /// </summary>
+// Reached only from code (Frame.Navigate, XamlReader templates): the attribute gives it XAML type info.
+[Microsoft.UI.Xaml.Data.Bindable]
 public sealed partial class LibraryPage : Page
 {
     private const string ItemTemplateXaml =

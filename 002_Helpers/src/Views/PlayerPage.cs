@@ -28,6 +28,8 @@ namespace VallaTix.Views
     /// transport controls, the image viewer and the audio cover, and fills the shell's playlist
     /// panel from the playback list of <see cref="MediaHelper.MyMediaPlayer"/>.
     /// </summary>
+    // Reached only from code (Frame.Navigate, XamlReader templates): the attribute gives it XAML type info.
+    [Microsoft.UI.Xaml.Data.Bindable]
     public sealed partial class PlayerPage : Page
     {
         private const string PlaylistItemTemplateXaml =

@@ -21,6 +21,8 @@ namespace VallaTix.Views
     /// what the lost SettingsPage.xaml did with x:Bind (two-way for the settings, one-way for the states),
     /// and the bound content of the cards that the code builds empty (home rails, exclusions, VR scan progress).
     /// </summary>
+    // Reached only from code (Frame.Navigate, XamlReader templates): the attribute gives it XAML type info.
+    [Microsoft.UI.Xaml.Data.Bindable]
     public sealed partial class SettingsPage : Page, INotifyPropertyChanged
     {
         private readonly Dictionary<string, List<Action>> _viewModelBindings = new();

@@ -26,6 +26,8 @@ namespace VallaTix.Views;
 /// <c>ready</c>, <c>refresh</c>, <c>open</c> {id}, <c>contextMenu</c> {id, x, y} and
 /// <c>reorder</c> {ids}; the host sends <c>reload</c> and <c>scrollPage</c> {down}.
 /// </summary>
+// Reached only from code (Frame.Navigate, XamlReader templates): the attribute gives it XAML type info.
+[Microsoft.UI.Xaml.Data.Bindable]
 public sealed partial class TestGalleryPage : Page
 {
     private const string HomeGallery = "__prisarix_home__";

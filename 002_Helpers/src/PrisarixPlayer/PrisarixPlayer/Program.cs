@@ -79,6 +79,14 @@ public static class Program
         }
     }
 
+    // LibVLCSharp's VideoView asks for SharpDX 4.2: the 4.0.1 files beside the program serve it. Set as the
+    // program's module is loaded, before Main and before any XAML creates the view.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void ResolveSharpDx() =>
+        System.Runtime.Loader.AssemblyLoadContext.Default.Resolving += (context, name) =>
+            name.Name.StartsWith("SharpDX", StringComparison.Ordinal) && name.Version != null
+                ? context.LoadFromAssemblyName(new System.Reflection.AssemblyName(name.Name)) : null;
+
     /// <summary>
     /// Application entry point.
     /// </summary>

@@ -56,3 +56,44 @@ public class BoolToProBadgeBorderConverter : IValueConverter
     public object ConvertBack(object value, Type targetType, object parameter, string language)
         => throw new NotSupportedException();
 }
+
+// --- Visibility helpers used by the XAML views ---
+public class BoolToVisibilityConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, string language)
+        => value is bool b && b ? Visibility.Visible : Visibility.Collapsed;
+
+    public object ConvertBack(object value, Type targetType, object parameter, string language)
+        => value is Visibility v && v == Visibility.Visible;
+}
+
+// NavigationView.IsBackButtonVisible takes NavigationViewBackButtonVisible, not Visibility.
+public class BoolToBackVisibileConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, string language)
+        => value is bool b && b
+            ? Microsoft.UI.Xaml.Controls.NavigationViewBackButtonVisible.Visible
+            : Microsoft.UI.Xaml.Controls.NavigationViewBackButtonVisible.Collapsed;
+
+    public object ConvertBack(object value, Type targetType, object parameter, string language)
+        => throw new NotSupportedException();
+}
+
+// --- Shuffle priority badge: shown only for a weight above normal (1.0x), e.g. "1.5x" ---
+public class ShuffleWeightToVisibilityConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, string language)
+        => value is double w && w > 1.001 ? Visibility.Visible : Visibility.Collapsed;
+
+    public object ConvertBack(object value, Type targetType, object parameter, string language)
+        => throw new NotSupportedException();
+}
+
+public class ShuffleWeightToTextConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, string language)
+        => value is double w ? w.ToString("0.0#", System.Globalization.CultureInfo.InvariantCulture) + "x" : string.Empty;
+
+    public object ConvertBack(object value, Type targetType, object parameter, string language)
+        => throw new NotSupportedException();
+}
