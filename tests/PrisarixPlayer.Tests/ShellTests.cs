@@ -256,4 +256,37 @@ public class ShellTests
             DatabaseContext.DatabasePath = normalDb;
         }
     }
+
+    [Fact]
+    public async Task AfterAResetNoHandleStaysOnTheOldZoneAndANewZoneStartsEmpty()
+    {
+        var normalDb = DatabaseContext.DatabasePath;
+        var privateDb = Path.Combine(AppSettings.LocalDataFolder, "FVPDatabase5.private.db");
+        AppSettings.HistoryEnabled = true;
+        PrivacyManager.ResetPrivateZone();
+        try
+        {
+            Assert.True(await ShellViewModel.CreatePrivateZoneAsync("old"));
+            await DbHelper.AddPlaylist("Old list", "/old/clip.mp4");
+            await DbHelper.AddToPlaylist("Favorites", "/old/fav.mp4");
+            HistoryStore.Add("/old/seen.mp4");
+
+            // As Settings' "Reset private zone" does: leave private mode, then reset.
+            await PrivacyManager.ExitPrivateAsync();
+            PrivacyManager.ResetPrivateZone();
+            Assert.DoesNotContain(Directory.GetFileSystemEntries("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget),
+                target => target?.StartsWith(privateDb) == true);
+
+            Assert.True(await ShellViewModel.CreatePrivateZoneAsync("new"));
+            Assert.DoesNotContain("Old list", await DbHelper.GetPlaylists());
+            Assert.Empty(await DbHelper.GetVideosForPlaylist("Favorites"));
+            Assert.Empty(HistoryStore.GetPaths());
+        }
+        finally
+        {
+            if (PrivacyManager.IsPrivate) await PrivacyManager.ExitPrivateAsync();
+            PrivacyManager.ResetPrivateZone();
+            DatabaseContext.DatabasePath = normalDb;
+        }
+    }
 }

@@ -19,6 +19,9 @@ namespace VallaTix.Helpers
         private static List<string> _paths;
         private static bool _pathsPrivate;
 
+        // A mode switch or a private zone reset drops the cached list: the next read takes the file.
+        static HistoryStore() => PrivacyManager.ModeChanged += () => { lock (SyncRoot) _paths = null; };
+
         /// <summary>Raised after every change of the history.</summary>
         public static event Action Changed;
 

@@ -92,6 +92,8 @@ public static class PrivacyManager
         try
         {
             if (IsPrivate) ExitPrivateAsync().GetAwaiter().GetResult();
+            // Release the pooled connections: they keep the private database and its WAL/SHM open.
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             var privDb = Path.Combine(AppSettings.LocalDataFolder, "FVPDatabase5.private.db");
             TryDelete(privDb);
             TryDelete(privDb + "-wal");

@@ -57,7 +57,7 @@ public partial class App : Application
         StartupDiagnostics.Log("App constructor: InitializeComponent complete");
         UnhandledException += Current_UnhandledException;
         TrySetPrimaryLanguage();
-        var isPrivateDb = StartInPrivate && !string.IsNullOrEmpty(StartPrivatePassword);
+        var isPrivateDb = StartInPrivate && PrivacyManager.VerifyPassword(StartPrivatePassword);
         var dbFileName = isPrivateDb ? "FVPDatabase5.private.db" : "FVPDatabase5.db";
         DatabaseContext.DatabasePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
