@@ -373,6 +373,23 @@ public class LibraryJobsTests
     });
 
     [Fact]
+    public void TheSearchStaysAppliedWhenTheLibraryChanges() => OnOneThread(async () =>
+    {
+        var dir = await FillBrowseLibraryAsync("search-kept");
+        var vm = new LibraryViewModel();
+        try
+        {
+            vm.RefreshFromCache();
+            vm.ApplySearch("L");
+            Write(dir, "lambda.mp4");
+            await RescanAsync(new RootLibrary { Path = dir });
+            vm.RefreshFromCache();
+            Assert.Equal(new[] { "alpha", "delta", "lambda" }, Titles(vm.SourcePrivate).Order(StringComparer.Ordinal));
+        }
+        finally { vm.Dispose(); }
+    });
+
+    [Fact]
     public void TypeSortGroupsByKindAndFolderGroupingIsRememberedForTheScreen() => OnOneThread(async () =>
     {
         var dir = await FillBrowseLibraryAsync("groups");

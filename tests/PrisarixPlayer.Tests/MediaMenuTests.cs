@@ -45,6 +45,27 @@ public class MediaMenuTests
     }
 
     [Fact]
+    public async Task TheSelectionMenuOffersRemoveFromFavoritesOnlyWhenTheListHoldsEveryItem()
+    {
+        // Grid items come with IsFavorite unset; the selection menu reads the Favorites list.
+        var one = new Video("/menu/sel-one.mp4");
+        var two = new Video("/menu/sel-two.mp4");
+        await DbHelper.AddToPlaylist("Favorites", one.Path);
+        try
+        {
+            Assert.False(await MediaContextMenu.LoadFavoritesAsync(new[] { one, two }));
+            Assert.True(one.IsFavorite);
+            await DbHelper.AddToPlaylist("Favorites", two.Path);
+            Assert.True(await MediaContextMenu.LoadFavoritesAsync(new[] { new Video(one.Path), new Video(two.Path) }));
+        }
+        finally
+        {
+            await DbHelper.RemoveFromPlaylist("Favorites", one.Path);
+            await DbHelper.RemoveFromPlaylist("Favorites", two.Path);
+        }
+    }
+
+    [Fact]
     public async Task ARatingKeepsTheItemInOneStarListAndLeavesItsOtherLists()
     {
         var video = new Video("/menu/rated.mp4");

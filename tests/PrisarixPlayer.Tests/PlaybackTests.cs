@@ -223,6 +223,23 @@ public class PlaybackTests
     }
 
     [Fact]
+    public async Task AnItemOpenedFromTheLibraryPlaysAmongTheLibrarysLocalItems()
+    {
+        // What TrainView.OpenVideoAsync hands the player for a video clicked in the Library (its shown items).
+        var clip = new Video("/lib19/b.mp4");
+        var shown = new List<Video> { new("/lib19/a.wav"), clip, new("https://youtu.be/dQw4w9WgXcQ"), new("/lib19/c.jpg") };
+        var player = new MainMediaPlayer();
+        await player.SetNewSource(shown, clip);
+        await player.ApplyPendingVlcPlayback();
+        var list = player.CurrentPlaybackList;
+
+        Assert.Equal(new[] { "/lib19/a.wav", "/lib19/b.mp4", "/lib19/c.jpg" }, list.Items.Select(i => i.FilePath));
+        Assert.Same(clip, list.CurrentItem!.MyVideo);
+        await list.MoveNext(MediaPlaybackItemChangedReason.AppRequested, Scope.WholeList);
+        Assert.Equal("/lib19/c.jpg", list.CurrentItemPath);
+    }
+
+    [Fact]
     public async Task SeekPauseAndStopKeepThePosition()
     {
         var dir = TestMedia.NewFolder("seek");

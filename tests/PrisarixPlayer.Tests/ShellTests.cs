@@ -1,6 +1,7 @@
 using VallaTix.Database;
 using VallaTix.Helpers;
 using VallaTix.Models;
+using VallaTix.Services;
 using VallaTix.ViewModels;
 using VallaTix.Views;
 using Xunit;
@@ -43,6 +44,48 @@ public class ShellTests
         Assert.Equal(PlaylistViewModel.RatedTitle, ShellViewModel.NormalizeParameter(typeof(TestGalleryPage), "rated"));
         Assert.Equal("★★", ShellViewModel.NormalizeParameter(typeof(TestGalleryPage), "★★"));
         Assert.Equal("Trips", ShellViewModel.NormalizeParameter(typeof(TestGalleryPage), "Trips"));
+    }
+
+    [Fact]
+    public async Task TheRatedGalleryShowsTheItemsOfTheStarLists()
+    {
+        await DbHelper.AddToPlaylist("★★", "/rated19/two.mp4");
+        await DbHelper.AddToPlaylist("★★★★★", "/rated19/five.mp4");
+        try
+        {
+            var rated = await TestGalleryPage.PlaylistPathsAsync(PlaylistViewModel.RatedTitle);
+            Assert.Contains("/rated19/two.mp4", rated);
+            Assert.Contains("/rated19/five.mp4", rated);
+            Assert.DoesNotContain("/rated19/five.mp4", await TestGalleryPage.PlaylistPathsAsync("★★"));
+        }
+        finally
+        {
+            await DbHelper.RemoveFromPlaylist("★★", "/rated19/two.mp4");
+            await DbHelper.RemoveFromPlaylist("★★★★★", "/rated19/five.mp4");
+        }
+    }
+
+    [Fact]
+    public async Task AGalleryOpensAudioAndWebItemsInTheMusicQueueAsTheLibraryDoes()
+    {
+        var dir = TestMedia.NewFolder("gallery19");
+        string web = "https://youtu.be/dQw4w9WgXcQ", song = TestMedia.Wav(dir, "song.wav");
+        var gallery = new List<string> { web, Path.Combine(dir, "clip.mp4"), song, "/gallery19/photo.jpg" };
+        var music = MusicPlayerService.Current;
+        music.ClearQueue();
+        try
+        {
+            // The queue is the gallery's audio and web items from the clicked one on.
+            await TestGalleryPage.OpenAsync(song, gallery, "Trips");
+            Assert.Equal(new[] { song }, music.Queue.Select(v => v.Path));
+            music.ClearQueue();
+            await TestGalleryPage.OpenAsync(web, gallery, "Trips");
+            Assert.Equal(new[] { web, song }, music.Queue.Select(v => v.Path));
+        }
+        finally
+        {
+            music.ClearQueue();
+        }
     }
 
     [Fact]

@@ -522,8 +522,14 @@ namespace VallaTix.Controls
             var nav = ShellPage.Current?.ViewModel?.NavigationView;
             if (nav == null) return;
             var item = FindPaneItem(nav.MenuItems) ?? FindPaneItem(nav.FooterMenuItems);
-            if (item != null)
-                nav.SelectedItem = item;
+            if (item == null) return;
+            // Setting SelectedItem raises no ItemInvoked: open the item's page as invoking it does
+            // (the shell then selects the item for the page shown).
+            var (pageType, parameter) = item.Tag as string == Constants.PlaylistTag
+                ? (typeof(TestGalleryPage), item.DataContext)
+                : ViewModels.ShellViewModel.NavigationTarget(item.Name);
+            if (pageType != null)
+                NavigationService.Navigate(pageType, parameter);
         }
 
         /// <summary>The rail's item in the navigation pane: by x:Name for a fixed rail, by playlist name otherwise.</summary>
@@ -554,7 +560,8 @@ namespace VallaTix.Controls
 
         /// <summary>
         /// Opens a clicked item (a Video or its card): audio and web items play as a queue of the
-        /// list's audio and web items on the music page, an image opens in the viewer, a video plays.
+        /// list's audio and web items on the music page; an image or a video opens in the player page,
+        /// whose playlist is the list's local items.
         /// </summary>
         internal static async Task OpenVideoAsync(object? parameter, Func<IEnumerable<Video>> listVideos, string listLabel)
         {
@@ -573,21 +580,13 @@ namespace VallaTix.Controls
                     return;
                 }
 
-                if (video.IsImage)
-                {
-                    if (NavigationService.Frame?.Content is not PlayerPage)
-                        NavigationService.Navigate(typeof(PlayerPage), null, new SuppressNavigationTransitionInfo());
-                    if (NavigationService.Frame?.Content is PlayerPage viewer)
-                        viewer.PrepareForNewMediaByPath(video.Path);
-                    return;
-                }
-
+                // Videos and images play in the player page with the list's local items around them.
                 var file = await video.EnsureStorageFileAsync();
                 if (file == null) return;
-                await MediaHelper.MyMediaPlayer.SetNewSource(file);
+                await MediaHelper.MyMediaPlayer.SetNewSource(listVideos(), video);
                 if (NavigationService.Frame?.Content is not PlayerPage)
                     NavigationService.Navigate(typeof(PlayerPage), null, new SuppressNavigationTransitionInfo());
-                await MediaResources.WaitUntilReadyAsync();
+                if (!video.IsImage) await MediaResources.WaitUntilReadyAsync();
                 await MediaHelper.MyMediaPlayer.ApplyPendingVlcPlayback();
             }
             catch (Exception ex)

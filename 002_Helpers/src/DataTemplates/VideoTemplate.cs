@@ -5,6 +5,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using VallaTix.Helpers;
 using VallaTix.Models;
+using VallaTix.Services;
 using System;
 using System.ComponentModel;
 using System.Threading;
@@ -325,7 +326,11 @@ namespace VallaTix.DataTemplates
             var position = e.GetPosition(this);
             try
             {
-                var menu = await MediaContextMenu.BuildVideoMenuAsync(video, false, false, MenuPlaylist);
+                // A selected card among other selected ones opens the selection's menu, as the folder grid does.
+                var selected = LibraryCache.Current.Videos.Where(v => v.IsSelected).ToList();
+                var menu = !IgnoreCheckView && video.IsSelected && selected.Count > 1
+                    ? await MediaContextMenu.BuildBatchMenuAsync(selected, MenuPlaylist, XamlRoot)
+                    : await MediaContextMenu.BuildVideoMenuAsync(video, false, false, MenuPlaylist);
                 menu?.ShowAt(this, position);
             }
             catch { }

@@ -247,6 +247,18 @@ namespace VallaTix.Helpers
         }
 
         /// <summary>
+        /// Prepares the local items of <paramref name="videos"/> (the list an item was opened from: the
+        /// Library, a Home rail, a gallery) as the playlist, <paramref name="current"/> the current one;
+        /// <see cref="ApplyPendingVlcPlayback"/> then puts them in and plays it.
+        /// </summary>
+        public async Task SetNewSource(IEnumerable<Video> videos, Video current)
+        {
+            ExternalFolderWatcher.Stop();
+            var items = videos.Where(v => !v.IsWebItem).Select(v => new FluentPlaybackItem(v)).ToList();
+            await CurrentPlaybackList.PrepareItems(items, items.FindIndex(i => ReferenceEquals(i.MyVideo, current)));
+        }
+
+        /// <summary>
         /// Adds the other media of <paramref name="file"/>'s folder (sorted by name, excluded
         /// paths and hidden files left out) around the playing item, so next and previous walk the
         /// folder, and watches the folder for changes. Runs off the UI thread; does nothing when

@@ -1156,6 +1156,17 @@ namespace VallaTix.Helpers
             }
         }
 
+        /// <summary>
+        /// Sets each item's IsFavorite from the lists, as <see cref="ToggleFavoriteAsync"/> reads them (grid items
+        /// do not load it); true when every item is a favourite.
+        /// </summary>
+        internal static async Task<bool> LoadFavoritesAsync(IList<Video> selected)
+        {
+            foreach (var v in selected)
+                v.IsFavorite = (await DbHelper.GetPlaylistsForVideo(v.Path)).Any(PlaylistDefaults.IsFavorites);
+            return selected.All(v => v.IsFavorite);
+        }
+
         /// <summary>Builds a single menu flyout with actions targeting multiple selected items.</summary>
         public static async Task<MenuFlyout> BuildBatchMenuAsync(IList<Video> selected, string currentPlaylist = null, XamlRoot xamlRoot = null)
         {
@@ -1187,7 +1198,7 @@ namespace VallaTix.Helpers
             menu.Items.Add(new MenuFlyoutSeparator());
 
             // 2. Favorites Toggle
-            bool allFavs = selected.All(v => v.IsFavorite);
+            bool allFavs = await LoadFavoritesAsync(selected);
             string favKey = allFavs ? "RemoveFromFavorites" : "AddToFavorites";
             string favText = favKey.GetLocalized();
             var favItem = new MenuFlyoutItem

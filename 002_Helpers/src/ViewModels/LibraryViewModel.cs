@@ -312,7 +312,9 @@ namespace VallaTix.ViewModels
             {
                 _syncedPaths.Add(v.Path);
             }
-            var filtered = _allVideos.Where(MatchesFilter).ToList();
+            // The search stays applied, as ReorderFlat applies it.
+            var filtered = _allVideos.Where(v => (string.IsNullOrEmpty(_currentSearch)
+                || v.Title?.Contains(_currentSearch, StringComparison.OrdinalIgnoreCase) == true) && MatchesFilter(v)).ToList();
 
             if (IsGrouped)
             {

@@ -13,7 +13,6 @@ using VallaTix.Database;
 using VallaTix.Helpers;
 using VallaTix.Services;
 using VallaTix.ViewModels;
-using Windows.Storage;
 
 namespace VallaTix.Views;
 
@@ -44,6 +43,7 @@ public sealed partial class TestGalleryPage : Page
     private bool _isPlaylist;
     private int _loadVersion;
     private List<string> _paths;  // the gallery's items as handed to the server; null = none yet
+    private string _title;        // the gallery's title as handed to the server
 
     /// <summary>The page while it is shown, else null.</summary>
     public static WeakReference<TestGalleryPage> CurrentPageReference { get; private set; }
@@ -207,7 +207,7 @@ public sealed partial class TestGalleryPage : Page
                     title = "Shell_Library.Content".GetLocalized("Library");
                     break;
                 default:
-                    paths = await DbHelper.GetVideosForPlaylist(name);
+                    paths = await PlaylistPathsAsync(name);
                     playlist = await DbHelper.GetPlaylistData(name);
                     tracking = await DbHelper.GetTrackingPlaylistAsync(name);
                     if (tracking != null) paths = (await TrackingFolderHelper.ScanAsync(tracking.SourcePath)).paths; // a tracking list shows its folder's media
@@ -236,6 +236,7 @@ public sealed partial class TestGalleryPage : Page
             var server = MediaGalleryServer.Instance;
             server.SetGalleryKind(kind);
             server.SetGalleryTitle(title);
+            _title = title;
             server.SetHomeRails(rails);
             server.SetGalleryCanReorder(_isPlaylist);
             server.SetGalleryHasCustomOrder(orderIndex.Count > 0);
@@ -252,6 +253,12 @@ public sealed partial class TestGalleryPage : Page
             StartupDiagnostics.Log("TestGalleryPage: loading gallery " + name + " failed", ex);
         }
     }
+
+    /// <summary>A playlist gallery's items; the Rated item (no single star) shows the star lists, newest first.</summary>
+    internal static Task<List<string>> PlaylistPathsAsync(string name) =>
+        PlaylistViewModel.IsRated(name) && PlaylistDefaults.StarRatingOf(name) == 0
+            ? DbHelper.GetVideosForPlaylistsNewestFirst(PlaylistDefaults.StarNames)
+            : DbHelper.GetVideosForPlaylist(name);
 
     private static string RailTitle(string key, string kind) => kind switch
     {
@@ -339,7 +346,7 @@ public sealed partial class TestGalleryPage : Page
                     _ = ReloadCurrentGalleryDataPublicAsync();
                     break;
                 case "open":
-                    _ = OpenAsync(PathOf(json.Value<string>("id")));
+                    _ = OpenAsync(PathOf(json.Value<string>("id")), _paths, _title);
                     break;
                 case "contextMenu":
                     _ = ShowContextMenuAsync(PathOf(json.Value<string>("id")), json.Value<double?>("x") ?? 0, json.Value<double?>("y") ?? 0);
@@ -359,10 +366,13 @@ public sealed partial class TestGalleryPage : Page
         ? null
         : _paths?.FirstOrDefault(p => MediaGalleryServer.ComputeGalleryMediaId(p) == id);
 
-    /// <summary>Opens a local item in the player page (images in the web media viewer, which steps through the gallery's items).</summary>
-    private async Task OpenAsync(string path)
+    /// <summary>
+    /// Opens an item as the Library and Home do (<see cref="Controls.TrainView.OpenVideoAsync"/>, the gallery's items as
+    /// its list); images open in the web media viewer, which steps through the gallery's items.
+    /// </summary>
+    internal static async Task OpenAsync(string path, List<string> galleryPaths, string title)
     {
-        if (path == null || !File.Exists(path)) return;
+        if (path == null) return;
         try
         {
             if (FileHelper.IsImagePath(path))
@@ -372,10 +382,8 @@ public sealed partial class TestGalleryPage : Page
                 NavigationService.Navigate(typeof(WebMediaViewerPage), null, new SuppressNavigationTransitionInfo());
                 return;
             }
-            await MediaHelper.MyMediaPlayer.SetNewSource(await StorageFile.GetFileFromPathAsync(path));
-            NavigationService.Navigate(typeof(PlayerPage), null, new SuppressNavigationTransitionInfo());
-            await MediaResources.WaitUntilReadyAsync();
-            await MediaHelper.MyMediaPlayer.ApplyPendingVlcPlayback();
+            var videos = galleryPaths.Select(p => LibraryCache.Current.GetVideoByPath(p) ?? new Models.Video(p)).ToList();
+            await Controls.TrainView.OpenVideoAsync(videos.Find(v => string.Equals(v.Path, path, StringComparison.OrdinalIgnoreCase)), () => videos, title);
         }
         catch (Exception ex)
         {
