@@ -82,6 +82,32 @@ public class MusicTests
     }
 
     [Fact]
+    public async Task APlaylistPlayedInMusicGoesOnFromItsFirstTrackAfterItsLast()
+    {
+        var list = "Loop " + Guid.NewGuid().ToString("N")[..6];
+        foreach (var track in Tracks(TestMedia.NewFolder("loop"), "a.wav", "b.wav"))
+            await DbHelper.AddToPlaylist(list, track.Path!);
+        var player = Player();
+        var ends = TestMedia.Count(h => player._player.EndReached += h);
+        try
+        {
+            // Repeat is off: the queue that "Play" on a list makes loops by itself.
+            await new MusicViewModel().PlayPlaylist(list);
+            Assert.Equal(2, player.Queue.Count);
+            player.NextTrack();
+            await ends.Next();
+            player.OnTrackEnded();
+            Assert.Equal(0, player.CurrentIndex);
+            Assert.Equal(player.Queue[0].Path, Playing(player));
+            Assert.True(player.IsPlaying);
+        }
+        finally
+        {
+            player.ClearQueue();
+        }
+    }
+
+    [Fact]
     public async Task PlayPauseSeekAndNextPreviousWrapAroundTheQueue()
     {
         var dir = TestMedia.NewFolder("transport");

@@ -383,4 +383,12 @@ public sealed class VrServerTests : IDisposable
         Assert.Equal(StereoModes.TwoD, await DbHelper.GetMediaStereoModeAsync(tiny));
         Assert.Equal(StereoModes.TwoD, await StereoDetectionHelper.DetectStereoModeAsync(Path.Combine(TestDb.Folder, "vr-detect", "gone_sbs.mp4")));
     }
+
+    [Fact]
+    public async Task AStereoModeHeaderTagSayingTopBottomIsTopBottom()
+    {
+        var tagged = Media("vr-header", "header.mp4", text: "ftypisom....{\"stereo_mode\":\"top_bottom\"}" + new string('.', 64));
+        Assert.Equal(StereoModes.TbOu, await StereoDetectionHelper.DetectStereoModeAsync(tagged));
+        Assert.Equal(StereoModes.TbOu, await DbHelper.GetMediaStereoModeAsync(tagged));
+    }
 }

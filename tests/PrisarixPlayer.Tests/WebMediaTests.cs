@@ -2,6 +2,7 @@ using System.Text.Json;
 using PrisarixPlayer.Stubs;
 using VallaTix.Database;
 using VallaTix.Helpers;
+using VallaTix.Models;
 using VallaTix.Services;
 using Xunit;
 
@@ -75,13 +76,30 @@ public sealed class WebMediaTests : IDisposable
     [Fact]
     public void WebUrlInAList_BecomesAQueueEntryTheMusicPlayerTakes()
     {
-        // MusicViewModel.PlayPlaylist builds the queue so; the player's hand-off to its WebPlaybackSession
-        // (LoadWebTrack) needs the WinUI dispatcher.
+        // MusicViewModel.PlayPlaylist builds the queue so.
         var queue = MusicQueueLauncher.BuildFromPaths(new[] { "https://youtu.be/dQw4w9WgXcQ", "/nowhere/notes.txt", "" });
         var track = Assert.Single(queue);
         Assert.True(MusicPlayerService.IsQueueable(track));
         Assert.True(track.IsVideo);
         Assert.Equal("YouTube", track.SourceBadgeText);
+    }
+
+    [Fact]
+    public void AWebTrackReachesItsPlaybackSessionInCanonicalForm()
+    {
+        // A queue taken without playing hands its web track to the session, which loads it on Play; the host page
+        // (web_item_host.html) knows only the canonical forms.
+        var player = MusicPlayerService.Current;
+        player.ClearQueue();
+        try
+        {
+            player.PlayQueue(new[] { new Video("https://www.youtube.com/shorts/dQw4w9WgXcQ") }, autoPlay: false);
+            Assert.Equal("https://www.youtube.com/watch?v=dQw4w9WgXcQ", player._webSession.LastRequestedUrl);
+        }
+        finally
+        {
+            player.ClearQueue();
+        }
     }
 
     [Theory]

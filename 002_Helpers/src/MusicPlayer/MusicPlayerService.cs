@@ -37,11 +37,12 @@ namespace VallaTix.Services
         private double _volume = 100;
         private bool _isMuted;
         private bool _isMiniPlayerDismissed = false;
-        private WebPlaybackSession _webSession;
+        internal WebPlaybackSession _webSession;
         private bool _currentTrackIsWeb;
         private TimeSpan _position = TimeSpan.Zero;
         private TimeSpan _duration = TimeSpan.Zero;
         private int _currentIndex = -1;
+        private bool _loopQueue;
         private readonly List<int> _shuffleHistory = new List<int>();
 
         public ObservableCollection<Video> Queue { get; } = new ObservableCollection<Video>();
@@ -371,12 +372,13 @@ namespace VallaTix.Services
                    && FileHelper.HasAudioTrack(item.Path);
         }
 
-        public void PlayQueue(IEnumerable<Video> items, int startIndex = 0, bool autoPlay = true)
+        public void PlayQueue(IEnumerable<Video> items, int startIndex = 0, bool autoPlay = true, bool loop = false)
         {
             if (items == null) return;
             var list = items.Where(IsQueueable).ToList();
             if (list.Count == 0) return;
             _isMiniPlayerDismissed = false;
+            _loopQueue = loop;
 
             Queue.Clear();
             foreach (var i in list)
@@ -822,6 +824,7 @@ namespace VallaTix.Services
         {
             Stop();
             _currentTrackIsWeb = false;
+            _loopQueue = false;
             Queue.Clear();
             CurrentTrack = null;
             CurrentIndex = -1;
@@ -883,7 +886,7 @@ namespace VallaTix.Services
                 if (CurrentTrack != null)
                     LoadTrack(CurrentTrack, autoPlay: true);
             }
-            else if (RepeatMode == RepeatMode.None && !ShuffleEnabled && CurrentIndex >= Queue.Count - 1)
+            else if (RepeatMode == RepeatMode.None && !ShuffleEnabled && !_loopQueue && CurrentIndex >= Queue.Count - 1)
             {
                 Stop();
             }

@@ -307,7 +307,7 @@ namespace VallaTix.ViewModels
                     }
 
                     var queue = MusicQueueLauncher.BuildFromPaths(finalPaths);
-                    Player.PlayQueue(queue, 0);
+                    Player.PlayQueue(queue, 0, loop: true);
                 }
             }
             catch (Exception) { }
@@ -372,7 +372,7 @@ namespace VallaTix.ViewModels
 
                     if (filtered.Count > 0)
                     {
-                        Player.PlayQueue(filtered, startIndex: 0);
+                        Player.PlayQueue(filtered, startIndex: 0, loop: true);
                     }
                 }
             }

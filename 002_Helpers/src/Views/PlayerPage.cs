@@ -44,7 +44,7 @@ namespace VallaTix.Views
 
         /// <summary>
         /// Set by the app for each file opened from outside: true when that file started the app,
-        /// so the external-open layout setting decides whether the playlist panel shows.
+        /// so the external-open layout setting decides the playlist panel and the shell's pane.
         /// </summary>
         public static bool ExternalLaunchMode { get; set; }
 
@@ -508,13 +508,20 @@ namespace VallaTix.Views
                 : Visibility.Collapsed;
         }
 
-        /// <summary>On the file that started the app, the external-open layout decides the playlist panel (once).</summary>
+        /// <summary>On the file that started the app, the external-open layout decides the playlist panel and the shell's pane (once).</summary>
         private void ApplyExternalLayout()
         {
             if (!ExternalLaunchMode || _externalLayoutApplied) return;
             _externalLayoutApplied = true;
-            _playlistPanelVisible = AppSettings.ExternalOpenLayout == ExternalOpenLayout.ListVisible;
+            var layout = AppSettings.ExternalOpenLayout;
+            _playlistPanelVisible = layout == ExternalOpenLayout.ListVisible;
             UpdatePlaylistPanel();
+
+            // Side menu open: the pane opens; Compact and Full: it closes and stays so until the user opens it.
+            var pane = ShellPage.Current?.ViewModel.NavigationView;
+            if (pane == null || layout == ExternalOpenLayout.ListVisible) return;
+            ShellViewModel.KeepPaneFolded = layout != ExternalOpenLayout.SideMenuOpen;
+            pane.IsPaneOpen = !ShellViewModel.KeepPaneFolded;
         }
 
         private async void PlaylistList_ItemClick(object sender, ItemClickEventArgs e)

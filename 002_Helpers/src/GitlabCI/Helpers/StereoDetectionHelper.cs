@@ -143,18 +143,19 @@ public static class StereoDetectionHelper
     {
         if (string.IsNullOrEmpty(text)) return null;
 
+        // The top-bottom words first: a generic tag (stereo_mode, stereoscopic) may hold them.
+        if (text.Contains("\"top-bottom\"") || text.Contains("\"over-under\"") || text.Contains("top_bottom")
+            || text.Contains("over_under") || text.Contains("\"tb_ou\"") || text.Contains("half-ou"))
+        {
+            return "TB_OU";
+        }
+
         if (text.Contains("\"sbs\"") || text.Contains("_sbs") || text.Contains("-sbs") || text.Contains(".sbs")
             || text.Contains("stereoscopic") || text.Contains("side-by-side") || text.Contains("side_by_side")
             || text.Contains("stereo_mode") || text.Contains("half-sbs") || text.Contains("\"sbs_lr\"")
             || text.Contains("stereoimage"))
         {
             return "SBS_LR";
-        }
-
-        if (text.Contains("\"top-bottom\"") || text.Contains("\"over-under\"") || text.Contains("top_bottom")
-            || text.Contains("over_under") || text.Contains("\"tb_ou\"") || text.Contains("half-ou"))
-        {
-            return "TB_OU";
         }
 
         return null;

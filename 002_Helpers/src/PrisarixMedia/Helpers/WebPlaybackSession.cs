@@ -278,6 +278,8 @@ internal sealed class WebPlaybackSession
     /// </summary>
     public async Task LoadTrackAsync(string canonicalUrl)
     {
+        // The host page knows only the canonical forms (not youtu.be, /shorts/ or localised Spotify links).
+        canonicalUrl = WebMediaResolver.Canonicalize(canonicalUrl);
         // Only web player items need Spotify auth; the shared browser must be signed in
         // before loading.
         if (WebMediaResolver.GetSourceBadgeText(canonicalUrl) == "Spotify")
@@ -492,7 +494,7 @@ internal sealed class WebPlaybackSession
             // nothing loaded yet
         }
         _loadedUrl = null; // the upcoming load goes THROUGH the engine — not a "reload"
-        LastRequestedUrl = canonicalUrl;
+        LastRequestedUrl = WebMediaResolver.Canonicalize(canonicalUrl);
         _isPlaying = false;
         _positionMs = 0;
         _lengthMs = 0;
