@@ -182,6 +182,24 @@ public class LibraryJobsTests
     }
 
     [Fact]
+    public async Task AFileGoneFromDiskAtTheRescanIsLoggedAsMissingWithTheListsItWasIn()
+    {
+        var dir = NewDir("vanished");
+        var gone = Write(dir, "gone.mp4");
+        var kept = Write(dir, "kept.mp4");
+        await RescanAsync(new RootLibrary { Path = dir });
+        await DbHelper.AddToPlaylist("Favorites", gone);
+        await DbHelper.AddPlaylist("Vanished trip", gone);
+
+        File.Delete(gone);
+        await RescanAsync(new RootLibrary { Path = dir });
+
+        var entry = (await DbHelper.GetMissingMediaLogsAsync("Library")).Single(l => l.Path == gone);
+        Assert.Equal(new[] { "Library", "Favorites", "Vanished trip" }, DbHelper.GetMissingSections(entry));
+        Assert.DoesNotContain(await DbHelper.GetMissingMediaLogsAsync(), l => l.Path == kept);
+    }
+
+    [Fact]
     public async Task RemovingAFileOrAFolderDropsJustThoseItemsFromTheCache()
     {
         // Windows paths, as the program receives them there.

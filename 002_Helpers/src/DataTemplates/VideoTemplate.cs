@@ -29,9 +29,9 @@ namespace VallaTix.DataTemplates
         private static int _rebindTotal;
         private static int _rebindMisses;
 
-        private static readonly SolidColorBrush CardBackground =
+        internal static readonly SolidColorBrush CardBackground =
             new(Windows.UI.Color.FromArgb(0x33, 0x20, 0x29, 0x45));
-        private static readonly SolidColorBrush BadgeBackground =
+        internal static readonly SolidColorBrush BadgeBackground =
             new(Windows.UI.Color.FromArgb(0xCC, 0x0E, 0x14, 0x24));
         private static readonly SolidColorBrush FavoriteBrush =
             new(Windows.UI.Color.FromArgb(0xFF, 0xFF, 0x2D, 0x88));

@@ -474,6 +474,8 @@ namespace VallaTix.Helpers
             var newList = NewItem("NewList", "\uE710");
             newList.Click += async (s, e) =>
             {
+                // Close the external folder dialog first so this new dialog can be shown.
+                ExternalFolderGridDialog.Current?.Hide();
                 var tb = new TextBox { Header = "NewList".GetLocalized() };
                 var dlg = new ContentDialog
                 {
@@ -814,6 +816,8 @@ namespace VallaTix.Helpers
                         paths = new List<string> { video.Path };
                         initialIndex = 0;
                     }
+                    // Close the external folder dialog first so the VR dialog can be shown.
+                    ExternalFolderGridDialog.Current?.Hide();
                     await VrConnectDialog.ShowAsync(
                         WindowHelper.MainWindow?.Content?.XamlRoot,
                         paths,
@@ -920,6 +924,7 @@ namespace VallaTix.Helpers
                         };
                         viewGroupInVr.Click += async (s, e) =>
                         {
+                            ExternalFolderGridDialog.Current?.Hide();
                             await VrConnectDialog.ShowAsync(xamlRoot, groupMedia, 0, false);
                         };
                         menu.Items.Add(viewGroupInVr);
@@ -1136,6 +1141,8 @@ namespace VallaTix.Helpers
         /// </summary>
         private static async Task PromptAssignCoverArtAsync(Video video)
         {
+            // Close the external folder dialog first so the crop dialog can be shown.
+            ExternalFolderGridDialog.Current?.Hide();
             try
             {
                 var picker = new FileOpenPicker { FileTypeFilter = { ".jpg", ".jpeg", ".png", ".webp" } };

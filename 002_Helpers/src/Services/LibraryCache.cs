@@ -420,6 +420,11 @@ public class LibraryCache
             toAdd = addedSnapshot;
         }
 
+        // Files gone from disk go to the missing-files log ("Library"), with the playlists they were in.
+        var vanished = removed.Select(v => v.Path!).Where(p => !File.Exists(p)).ToList();
+        if (vanished.Count > 0)
+            await DbHelper.RecordMissingMediaAsync("Library", vanished, pathExtraSections: await LibraryFolderHelper.ResolveMissingCategoriesAsync(vanished));
+
         if (removed.Count == 0 && toAdd.Count == 0) return;
 
         // Build the new videos up-front, sorted by path before they are

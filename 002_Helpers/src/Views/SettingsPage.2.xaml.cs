@@ -246,7 +246,7 @@ namespace VallaTix.Views
             bool updated = await DbHelper.UpdateMediaFolderPathAsync(id, path, picked);
             if (!updated)
             {
-                await RestoreMissingSectionAsync("MissingMedia");
+                await RefreshMissingWebAsync();
                 return;
             }
 

@@ -377,6 +377,7 @@ namespace VallaTix.Views
 
         private void BindShortcuts()
         {
+            MyShortCutGridView.MyItemTemplate = (DataTemplate)XamlReader.Load(KeyboardShortCutItemTemplateXaml);
             OnViewModel(nameof(SettingsViewModel.ShortcutLoading), () => MyShortCutGridView.IsLoading = ViewModel.ShortcutLoading);
             OnViewModel(nameof(SettingsViewModel.KeyboardShortCuts), () => MyShortCutGridView.MyItemsSource = ViewModel.KeyboardShortCuts);
             OnViewModel(nameof(SettingsViewModel.KeyboardShortCutsTitle), () => MyShortCutGridView.MyTitle = ViewModel.KeyboardShortCutsTitle);

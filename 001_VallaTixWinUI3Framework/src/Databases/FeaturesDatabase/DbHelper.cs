@@ -68,20 +68,20 @@ public static partial class DbHelper
         }
     }
 
-    // Para cada path, lista las playlists indicadas en que ya existe. Soporta un mismo path en varias playlists.
+    // Para cada path, lista las playlists indicadas (todas si playlists es null) en que ya existe. Soporta un mismo path en varias playlists.
     public static async Task<List<(string Path, string Playlist, int Id)>> GetPlaylistAssignmentsForPathsAsync(IEnumerable<string> playlists, IEnumerable<string> paths)
     {
-        if (playlists is null || !playlists.Any() || paths is null || !paths.Any())
+        if ((playlists is not null && !playlists.Any()) || paths is null || !paths.Any())
             return new List<(string Path, string Playlist, int Id)>();
 
         try
         {
             using var db = new DatabaseContext();
-            var playlistSet = new HashSet<string>(playlists, StringComparer.OrdinalIgnoreCase);
+            var playlistSet = playlists is null ? null : new HashSet<string>(playlists, StringComparer.OrdinalIgnoreCase);
             var pathSet = new HashSet<string>(paths, StringComparer.OrdinalIgnoreCase);
 
             var results = await db.PlaylistFileDatas
-                .Where(p => playlistSet.Contains(p.Playlist))
+                .Where(p => playlistSet == null || playlistSet.Contains(p.Playlist))
                 .ToListAsync();
 
             return results.Where(r => pathSet.Contains(r.Path))

@@ -50,6 +50,12 @@ namespace VallaTix.Views
             "<templates:VideoFolderTemplate />" +
             "</DataTemplate>";
 
+        private const string KeyboardShortCutItemTemplateXaml =
+            "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" " +
+            "xmlns:templates=\"using:VallaTix.DataTemplates\">" +
+            "<templates:KeyboardShortCutTemplate MyShortCut=\"{Binding}\" />" +
+            "</DataTemplate>";
+
         // Page frame
         private Pivot SettingsPivot;
         private Border SettingsToast;
@@ -462,6 +468,8 @@ namespace VallaTix.Views
             ExclusionsGrid = new Grid { ColumnSpacing = 12 };
             ExclusionsGrid.ColumnDefinitions.Add(ExclusionCol0);
             ExclusionsGrid.ColumnDefinitions.Add(ExclusionCol1);
+            ExclusionsGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            ExclusionsGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(0, GridUnitType.Star) });
             Grid.SetColumn(ExcludedFoldersCard, 0);
             Grid.SetColumn(ExcludedFilesCard, 1);
             ExclusionsGrid.Children.Add(ExcludedFoldersCard);

@@ -626,7 +626,13 @@ if (cancelled || ct.IsCancellationRequested)
         {
             _librarySubscriptionWired = true;
             LibraryCache.Current.VideosChanged += OnLibraryChangedRefreshFolders;
+            // The cached page keeps this view model: leaving it (Dispose) removed these, the constructor added them once.
+            LicenseService.LicenseStateChanged -= OnLicenseStateChanged;
+            LicenseService.LicenseStateChanged += OnLicenseStateChanged;
+            PrivacyManager.ModeChanged -= OnPrivacyModeChanged;
+            PrivacyManager.ModeChanged += OnPrivacyModeChanged;
         }
+        OnLicenseStateChanged(null, EventArgs.Empty);
     }
 
     private bool _librarySubscriptionWired;

@@ -177,6 +177,7 @@ namespace VallaTix.Views
                     foreach (var fi in MissingFilesSectionsFlyout.Items.OfType<RadioMenuFlyoutItem>())
                         fi.IsChecked = string.Equals(fi.Text, sectionValue, StringComparison.OrdinalIgnoreCase);
                     SendMissingFilterToWeb(sectionValue);
+                    _ = UpdateMissingSummaryFromWebAsync(); // the rows a "fix:<id>" is looked up in: this section's
                 };
                 MissingFilesSectionsFlyout.Items.Add(item);
             }
@@ -209,6 +210,7 @@ namespace VallaTix.Views
             bool wide = e.NewSize.Width >= 920;
             ExclusionCol0.Width = new GridLength(1, GridUnitType.Star);
             ExclusionCol1.Width = new GridLength(wide ? 1 : 0, GridUnitType.Star);
+            ExclusionsGrid.RowDefinitions[1].Height = new GridLength(wide ? 0 : 1, GridUnitType.Star);
             Grid.SetColumn(ExcludedFoldersCard, 0);
             Grid.SetRow(ExcludedFoldersCard, 0);
             if (wide)
