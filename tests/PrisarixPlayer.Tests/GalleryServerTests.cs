@@ -282,11 +282,14 @@ public sealed class GalleryServerTests : IDisposable
         Assert.Contains("/gallery-gone/lost-in-browser.mp4", Dom("/missing.html"));
     }
 
-    private string Dom(string page)
+    private string Dom(string page) => Browse(Url(page));
+
+    /// <summary>The DOM of <paramref name="url"/> once headless chromium has run its scripts (also the VR page's test).</summary>
+    internal static string Browse(string url)
     {
         var profile = Directory.CreateTempSubdirectory("prisarix-chromium-").FullName;
         var start = new ProcessStartInfo("chromium",
-            $"--headless --no-sandbox --disable-gpu --user-data-dir={profile} --virtual-time-budget=2000 --dump-dom {Url(page)}")
+            $"--headless --no-sandbox --disable-gpu --user-data-dir={profile} --virtual-time-budget=2000 --dump-dom {url}")
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,

@@ -118,6 +118,18 @@ public sealed class VrServerTests : IDisposable
         }
     }
 
+    /// <summary>The headset app in Debian's headless chromium: it lists the items, and without a headset Enter VR stays hidden.</summary>
+    [Fact]
+    public void TheHeadsetAppListsTheItemsInAHeadlessBrowser()
+    {
+        var url = StartServer(new[] { Media("vr-browser", "trip_sbs.mp4"), Media("vr-browser", "photo.jpg") });
+
+        var dom = GalleryServerTests.Browse(url + "/");
+        Assert.Contains(">[3D] trip_sbs.mp4</div>", dom);
+        Assert.Contains(">photo.jpg</div>", dom);
+        Assert.Contains("id=\"vrButton\" style=\"display:none\"", dom);
+    }
+
     [Fact]
     public async Task MediaListPagesAndGivesEachItemItsTypeStereoModeAndLinks()
     {
