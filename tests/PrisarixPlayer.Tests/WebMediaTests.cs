@@ -10,8 +10,8 @@ namespace PrisarixPlayer.Tests;
 /// <summary>
 /// Web media: URL rules, resolution against a web site's stand-in on 127.0.0.1 (the providers' oEmbed endpoints are
 /// fixed addresses, so pages on 127.0.0.1 are read as any other web page), the web-media cache in the temp data
-/// folder, web URLs in lists and the music queue, and Spotify sign-out. Playing in WebView2 and the sign-in dialog
-/// need the WinUI runtime.
+/// folder, web URLs in lists and the music queue, the Spotify sign-in gate and sign-out. Playing in WebView2 and the
+/// sign-in dialog need the WinUI runtime.
 /// </summary>
 public sealed class WebMediaTests : IDisposable
 {
@@ -192,6 +192,27 @@ public sealed class WebMediaTests : IDisposable
         Assert.Equal("3:35", WebMediaCache.FormatDuration(saved.DurationSec));
         Assert.Equal("1:02:05", WebMediaCache.FormatDuration(3725));
         Assert.Null(WebMediaCache.FormatDuration(0));
+    }
+
+    [Fact]
+    public void SignInGate_AnswersForTheMusicPlayersWebTrack()
+    {
+        // The music player holds a Spotify track (prepared: loading it needs WebView2), the user is signed out.
+        var player = MusicPlayerService.Current;
+        player.ClearQueue();
+        var track = Assert.Single(MusicQueueLauncher.BuildFromPaths(new[] { "https://open.spotify.com/track/4uLU6hMCjMI75M1A2tKUQC" }));
+        player.Queue.Add(track);
+        player.PlayIndex(0, autoPlay: false);
+        AppSettings.Values.SaveString("SpotifySignedIn", "0");
+
+        // MusicPage's gate shows; the URL that Settings' sign-in reloads is this track.
+        Assert.True(WebPlaybackEngine.NeedsSignIn);
+        Assert.Equal(track.Path, WebPlaybackEngine.CurrentUrl);
+        Assert.False(WebPlaybackEngine.HasActiveTrack);
+
+        player.ClearQueue();
+        Assert.False(WebPlaybackEngine.NeedsSignIn);
+        Assert.Null(WebPlaybackEngine.CurrentUrl);
     }
 
     [Fact]

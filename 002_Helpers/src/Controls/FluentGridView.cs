@@ -3,12 +3,10 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Data;
-using Microsoft.UI.Xaml.Input;
 using VallaTix.Helpers;
 using System;
 using System.Linq;
 using System.Windows.Input;
-using Windows.System;
 
 namespace VallaTix.Controls
 {
@@ -49,7 +47,6 @@ namespace VallaTix.Controls
 
         private ContentPresenter HeaderIconPresenter;
         private TextBlock TitleText;
-        private TextBox TitleEditBox;
         private TextBlock CountText;
         private ContentPresenter CustomHeaderPresenter;
         private ContentPresenter ViewControlsPresenter;
@@ -92,15 +89,6 @@ namespace VallaTix.Controls
 
         /// <summary>Raised when the user picks another sort order.</summary>
         public event EventHandler<SortChangedEventArgs>? SortChanged;
-
-        /// <summary>Raised when the layout switches between grid and list (true: list).</summary>
-        public event EventHandler<bool>? ViewToggled;
-
-        /// <summary>Raised with the new title when the user edits an editable title.</summary>
-        public event EventHandler<string>? TitleEdited;
-
-        /// <summary>Raised when the user restores the default view (grid, default order).</summary>
-        public event EventHandler? ViewRestored;
 
         public bool IsLoading { get => (bool)GetValue(IsLoadingProperty); set => SetValue(IsLoadingProperty, value); }
         public bool ShowThumbnailSizeControl { get => (bool)GetValue(ShowThumbnailSizeControlProperty); set => SetValue(ShowThumbnailSizeControlProperty, value); }
@@ -154,9 +142,6 @@ namespace VallaTix.Controls
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            TitleEditBox = new TextBox { MinWidth = 200, VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
-            TitleEditBox.KeyDown += TitleEditBox_KeyDown;
-            TitleEditBox.LostFocus += (s, e) => CommitTitle();
             CountText = new TextBlock { Opacity = 0.6, VerticalAlignment = VerticalAlignment.Center };
             CustomHeaderPresenter = new ContentPresenter { VerticalAlignment = VerticalAlignment.Center };
             ViewControlsPresenter = new ContentPresenter { VerticalAlignment = VerticalAlignment.Center };
@@ -189,7 +174,7 @@ namespace VallaTix.Controls
             var header = new Grid { ColumnSpacing = 8, Padding = new Thickness(12, 8, 12, 8) };
             FrameworkElement[] parts =
             {
-                HeaderIconPresenter, TitleText, TitleEditBox, CountText, CustomHeaderPresenter, ViewControlsPresenter,
+                HeaderIconPresenter, TitleText, CountText, CustomHeaderPresenter, ViewControlsPresenter,
                 SortButton, ToggleViewButton, RestoreViewButton, ThumbnailSizeSlider, SearchBox
             };
             for (int i = 0; i < parts.Length; i++)
@@ -295,35 +280,6 @@ namespace VallaTix.Controls
         private void UpdateTitle()
         {
             TitleText.Text = MyTitle ?? string.Empty;
-            TitleEditBox.Text = MyTitle ?? string.Empty;
-            TitleText.Visibility = IsTitleEditable ? Visibility.Collapsed : Visibility.Visible;
-            TitleEditBox.Visibility = IsTitleEditable ? Visibility.Visible : Visibility.Collapsed;
-        }
-
-        private void TitleEditBox_KeyDown(object sender, KeyRoutedEventArgs e)
-        {
-            if (e.Key == VirtualKey.Enter)
-            {
-                e.Handled = true;
-                CommitTitle();
-            }
-            else if (e.Key == VirtualKey.Escape)
-            {
-                e.Handled = true;
-                TitleEditBox.Text = MyTitle ?? string.Empty;
-            }
-        }
-
-        private void CommitTitle()
-        {
-            var title = TitleEditBox.Text?.Trim();
-            if (string.IsNullOrEmpty(title) || title == MyTitle)
-            {
-                TitleEditBox.Text = MyTitle ?? string.Empty;
-                return;
-            }
-            MyTitle = title;
-            TitleEdited?.Invoke(this, title);
         }
 
         // ---------- Toolbar ----------
@@ -350,14 +306,12 @@ namespace VallaTix.Controls
             IsListView = listView;
             UpdateItemSize();
             UpdateToggleViewButton();
-            ViewToggled?.Invoke(this, listView);
         }
 
         private void RestoreView()
         {
             SetListView(false);
             SetSort(SortMode.Default, SortDirection.Ascending);
-            ViewRestored?.Invoke(this, EventArgs.Empty);
         }
 
         private static string SortModeLabel(SortMode mode) => mode switch

@@ -19,7 +19,7 @@ namespace VallaTix.Helpers
         private static readonly UIntPtr SubclassId = new(0x7A12);
 
         private static IntPtr _hwnd;
-        private static SubclassProc _subclassProc;
+        private static TrayIconService.SubclassProc _subclassProc;
 
         private enum MediaKey { PlayPause, Next, Previous, Stop }
 
@@ -31,7 +31,7 @@ namespace VallaTix.Helpers
             {
                 var hwnd = WindowNative.GetWindowHandle(WindowHelper.MainWindow);
                 _subclassProc = WindowProc;
-                if (hwnd == IntPtr.Zero || !SetWindowSubclass(hwnd, _subclassProc, SubclassId, UIntPtr.Zero)) return;
+                if (hwnd == IntPtr.Zero || !TrayIconService.SetWindowSubclass(hwnd, _subclassProc, SubclassId, UIntPtr.Zero)) return;
                 _hwnd = hwnd;
                 // A key another program holds already stays with that program.
                 foreach (var vk in Keys)
@@ -52,7 +52,7 @@ namespace VallaTix.Helpers
             {
                 foreach (var vk in Keys)
                     UnregisterHotKey(hwnd, vk);
-                RemoveWindowSubclass(hwnd, _subclassProc, SubclassId);
+                TrayIconService.RemoveWindowSubclass(hwnd, _subclassProc, SubclassId);
             }
             catch
             {
@@ -84,10 +84,8 @@ namespace VallaTix.Helpers
             catch
             {
             }
-            return DefSubclassProc(hWnd, msg, wParam, lParam);
+            return TrayIconService.DefSubclassProc(hWnd, msg, wParam, lParam);
         }
-
-        private delegate IntPtr SubclassProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam, UIntPtr id, UIntPtr refData);
 
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
@@ -96,16 +94,5 @@ namespace VallaTix.Helpers
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
         private static extern bool UnregisterHotKey(IntPtr hWnd, int id);
-
-        [DllImport("comctl32.dll")]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool SetWindowSubclass(IntPtr hWnd, SubclassProc proc, UIntPtr id, UIntPtr refData);
-
-        [DllImport("comctl32.dll")]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool RemoveWindowSubclass(IntPtr hWnd, SubclassProc proc, UIntPtr id);
-
-        [DllImport("comctl32.dll")]
-        private static extern IntPtr DefSubclassProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
     }
 }

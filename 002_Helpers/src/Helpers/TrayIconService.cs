@@ -137,7 +137,7 @@ namespace VallaTix.Helpers
                 AppendMenu(menu, MfSeparator, UIntPtr.Zero, null);
                 AppendMenu(menu, MfString, (UIntPtr)MenuExit, "TrayMenuExit".GetLocalized("Exit"));
                 // The menu only closes on a click elsewhere when its owner is the foreground window.
-                SetForegroundWindow(hWnd);
+                WindowHelper.SetForegroundWindow(hWnd);
                 command = TrackPopupMenuEx(menu, TpmRightButton | TpmReturnCmd | TpmNoNotify, x, y, hWnd, IntPtr.Zero);
                 PostMessage(hWnd, WmNull, IntPtr.Zero, IntPtr.Zero);
             }
@@ -180,7 +180,7 @@ namespace VallaTix.Helpers
             return _ownedIcon != IntPtr.Zero ? _ownedIcon : LoadIcon(IntPtr.Zero, (IntPtr)32512 /* IDI_APPLICATION */);
         }
 
-        private delegate IntPtr SubclassProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam, UIntPtr id, UIntPtr refData);
+        internal delegate IntPtr SubclassProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam, UIntPtr id, UIntPtr refData);
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct NotifyIconData
@@ -214,14 +214,14 @@ namespace VallaTix.Helpers
 
         [DllImport("comctl32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool SetWindowSubclass(IntPtr hWnd, SubclassProc proc, UIntPtr id, UIntPtr refData);
+        internal static extern bool SetWindowSubclass(IntPtr hWnd, SubclassProc proc, UIntPtr id, UIntPtr refData);
 
         [DllImport("comctl32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool RemoveWindowSubclass(IntPtr hWnd, SubclassProc proc, UIntPtr id);
+        internal static extern bool RemoveWindowSubclass(IntPtr hWnd, SubclassProc proc, UIntPtr id);
 
         [DllImport("comctl32.dll")]
-        private static extern IntPtr DefSubclassProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+        internal static extern IntPtr DefSubclassProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "RegisterWindowMessageW")]
         private static extern uint RegisterWindowMessage(string name);
@@ -253,9 +253,5 @@ namespace VallaTix.Helpers
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
         private static extern bool DestroyMenu(IntPtr menu);
-
-        [DllImport("user32.dll")]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool SetForegroundWindow(IntPtr hWnd);
     }
 }

@@ -540,6 +540,8 @@ namespace VallaTix.Services
 
         public bool CurrentTrackIsWeb => _currentTrackIsWeb;
 
+        internal WebPlaybackSession WebSession => _webSession;
+
         private void LoadWebTrack(Video track, bool autoPlay)
         {
             try
