@@ -94,7 +94,7 @@ public sealed class WebMediaTests : IDisposable
         try
         {
             player.PlayQueue(new[] { new Video("https://www.youtube.com/shorts/dQw4w9WgXcQ") }, autoPlay: false);
-            Assert.Equal("https://www.youtube.com/watch?v=dQw4w9WgXcQ", player._webSession.LastRequestedUrl);
+            Assert.Equal("https://www.youtube.com/watch?v=dQw4w9WgXcQ", player.WebSession.LastRequestedUrl);
         }
         finally
         {

@@ -10,6 +10,8 @@ namespace VallaTix.DataTemplates
     /// A tile of the Settings Shortcuts list for one <see cref="KeyboardShortCut"/>: its description, keys and
     /// context, in the colours of the media cards. Its XAML is not in the sources, so the tile is built in code.
     /// </summary>
+    // Reached only from code (Frame.Navigate, XamlReader templates): the attribute gives it XAML type info.
+    [Microsoft.UI.Xaml.Data.Bindable]
     public sealed partial class KeyboardShortCutTemplate : UserControl
     {
         public static readonly DependencyProperty MyShortCutProperty =

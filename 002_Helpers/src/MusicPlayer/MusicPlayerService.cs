@@ -37,7 +37,7 @@ namespace VallaTix.Services
         private double _volume = 100;
         private bool _isMuted;
         private bool _isMiniPlayerDismissed = false;
-        internal WebPlaybackSession _webSession;
+        private WebPlaybackSession _webSession;
         private bool _currentTrackIsWeb;
         private TimeSpan _position = TimeSpan.Zero;
         private TimeSpan _duration = TimeSpan.Zero;
