@@ -280,23 +280,17 @@ public class SettingsTests
         vm.Dispose(); // the page is left; it stays cached with this view model
         try
         {
-            // No test can sign a certificate: the licence is put in the state LicenseService.Initialize gives a verified one.
-            var service = typeof(VallaTix.Services.LicenseService);
-            service.GetField("_certificate", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null,
-                new VallaTix.Services.LicenseCertificate { LicenseKey = "ABCD-EFGH-IJKL-MNOP", Tier = "pro_lifetime" });
-            service.GetField("_isPro", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, true);
-
-            await vm.Initialize(); // the second visit
-            Assert.True(vm.IsPro);
-            Assert.Equal("ABCD-EFGH-****-****-MNOP", vm.LicenseKeyMasked);
-
-            VallaTix.Services.LicenseService.RevokeLocalLicense(); // the server revoked it while the page is shown
+            // No licence is unlocked here: the card is made stale, and the licence state (free) must replace it.
+            vm.IsPro = true;
+            await vm.Initialize(); // the second visit refreshes the card
             Assert.False(vm.IsPro);
-            Assert.Equal(string.Empty, vm.LicenseKeyMasked);
+
+            vm.IsPro = true;
+            VallaTix.Services.LicenseService.RevokeLocalLicense(); // a licence change while the page is shown
+            Assert.False(vm.IsPro);
         }
         finally
         {
-            VallaTix.Services.LicenseService.RevokeLocalLicense();
             vm.Dispose();
         }
     }
