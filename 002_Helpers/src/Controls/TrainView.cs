@@ -522,14 +522,10 @@ namespace VallaTix.Controls
             var nav = ShellPage.Current?.ViewModel?.NavigationView;
             if (nav == null) return;
             var item = FindPaneItem(nav.MenuItems) ?? FindPaneItem(nav.FooterMenuItems);
-            if (item == null) return;
             // Setting SelectedItem raises no ItemInvoked: open the item's page as invoking it does
             // (the shell then selects the item for the page shown).
-            var (pageType, parameter) = item.Tag as string == Constants.PlaylistTag
-                ? (typeof(TestGalleryPage), item.DataContext)
-                : ViewModels.ShellViewModel.NavigationTarget(item.Name);
-            if (pageType != null)
-                NavigationService.Navigate(pageType, parameter);
+            if (item != null)
+                ViewModels.ShellViewModel.OpenPaneItem(item);
         }
 
         /// <summary>The rail's item in the navigation pane: by x:Name for a fixed rail, by playlist name otherwise.</summary>

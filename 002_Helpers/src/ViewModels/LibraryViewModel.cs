@@ -37,6 +37,11 @@ namespace VallaTix.ViewModels
             _ => true,
         };
 
+        /// <summary>The type filter and the current search (on the title), as the flat list applies them.</summary>
+        private bool MatchesSearchAndFilter(Video video) =>
+            (string.IsNullOrEmpty(_currentSearch) || video.Title?.Contains(_currentSearch, StringComparison.OrdinalIgnoreCase) == true)
+            && MatchesFilter(video);
+
         public string Title => "Library".GetLocalized();
 
         private bool _subscribed;
@@ -171,9 +176,7 @@ namespace VallaTix.ViewModels
         /// </summary>
         private void ReorderFlat()
         {
-            var filtered = string.IsNullOrEmpty(_currentSearch)
-                ? _allVideos.Where(MatchesFilter)
-                : _allVideos.Where(v => v.Title?.Contains(_currentSearch, StringComparison.OrdinalIgnoreCase) == true && MatchesFilter(v));
+            var filtered = _allVideos.Where(MatchesSearchAndFilter);
 
             List<Video> ordered;
             if (_sortMode == SortMode.Added)
@@ -312,9 +315,7 @@ namespace VallaTix.ViewModels
             {
                 _syncedPaths.Add(v.Path);
             }
-            // The search stays applied, as ReorderFlat applies it.
-            var filtered = _allVideos.Where(v => (string.IsNullOrEmpty(_currentSearch)
-                || v.Title?.Contains(_currentSearch, StringComparison.OrdinalIgnoreCase) == true) && MatchesFilter(v)).ToList();
+            var filtered = _allVideos.Where(MatchesSearchAndFilter).ToList();
 
             if (IsGrouped)
             {

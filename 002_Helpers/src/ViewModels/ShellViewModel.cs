@@ -160,18 +160,24 @@ namespace VallaTix.ViewModels
                     return;
             }
 
+            OpenPaneItem(item, args.RecommendedNavigationTransitionInfo);
+        }
+
+        /// <summary>Opens the page of a pane item as invoking it does: a playlist's gallery, or a fixed item's page.</summary>
+        internal static void OpenPaneItem(NavigationViewItem item, Microsoft.UI.Xaml.Media.Animation.NavigationTransitionInfo transition = null)
+        {
             var tag = item.Tag as string;
             if (tag == GroupTag) return; // invoking a group only opens or closes it
             if (tag == Constants.PlaylistTag)
             {
                 if (item.DataContext is string playlist && !string.IsNullOrEmpty(playlist))
-                    NavigationService.Navigate(typeof(TestGalleryPage), playlist, args.RecommendedNavigationTransitionInfo);
+                    NavigationService.Navigate(typeof(TestGalleryPage), playlist, transition);
                 return;
             }
 
             var (pageType, parameter) = NavigationTarget(item.Name);
             if (pageType != null)
-                NavigationService.Navigate(pageType, parameter, args.RecommendedNavigationTransitionInfo);
+                NavigationService.Navigate(pageType, parameter, transition);
         }
 
         [RelayCommand]
