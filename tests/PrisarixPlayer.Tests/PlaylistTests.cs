@@ -63,6 +63,8 @@ public class PlaylistTests
         // A group cannot be moved into its own descendant.
         await DbHelper.ReorderUnifiedItem("GROUP", "Films", null, null, true, "Old");
         Assert.Null((await DbHelper.GetPlaylistGroup("Films")).ParentGroupName);
+        await DbHelper.SetPlaylistGroupParent("Films", "Old");
+        Assert.Null((await DbHelper.GetPlaylistGroup("Films")).ParentGroupName);
 
         await DbHelper.RenamePlaylistGroup("Films", "Movies");
         Assert.Equal("Movies", (await DbHelper.GetPlaylistData("P1")).GroupName);

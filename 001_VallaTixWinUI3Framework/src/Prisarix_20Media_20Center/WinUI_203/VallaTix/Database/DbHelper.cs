@@ -410,6 +410,8 @@ namespace VallaTix.Database
                 if (group == null) return;
                 if (string.Equals(groupName, parentGroupName, StringComparison.OrdinalIgnoreCase))
                     return;
+                if (!string.IsNullOrWhiteSpace(parentGroupName) && await IsGroupDescendantOf(MyDb, parentGroupName.Trim(), groupName))
+                    return;
                 group.ParentGroupName = string.IsNullOrWhiteSpace(parentGroupName) ? null : parentGroupName.Trim();
                 var maxOrder = await MyDb.PlaylistGroupDatas
                     .Where(g => g.ParentGroupName == group.ParentGroupName && g.Name != groupName)
