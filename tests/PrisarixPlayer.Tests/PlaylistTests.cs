@@ -66,6 +66,13 @@ public class PlaylistTests
         await DbHelper.SetPlaylistGroupParent("Films", "Old");
         Assert.Null((await DbHelper.GetPlaylistGroup("Films")).ParentGroupName);
 
+        // A subgroup moves up past its sibling, not past a group of another parent.
+        await DbHelper.CreatePlaylistGroup("Series");
+        await DbHelper.CreatePlaylistGroup("New", parentGroupName: "Films");
+        await DbHelper.MoveGroupOrder("New", moveUp: true);
+        var subgroups = (await DbHelper.GetPlaylistGroups()).Where(g => g.ParentGroupName == "Films").Select(g => g.Name);
+        Assert.Equal(new[] { "New", "Old" }, subgroups);
+
         await DbHelper.RenamePlaylistGroup("Films", "Movies");
         Assert.Equal("Movies", (await DbHelper.GetPlaylistData("P1")).GroupName);
         await DbHelper.DeletePlaylistGroup("Movies");

@@ -281,7 +281,15 @@ namespace VallaTix.Database
             using (var MyDb = new DatabaseContext())
             {
                 EnsurePlaylistGroupTables(MyDb);
-                var groups = await MyDb.PlaylistGroupDatas.OrderBy(g => g.SortOrder).ThenBy(g => g.Id).ToListAsync();
+                var current = await MyDb.PlaylistGroupDatas.FirstOrDefaultAsync(g => g.Name == groupName);
+                if (current == null)
+                    return;
+
+                var groups = await MyDb.PlaylistGroupDatas
+                    .Where(g => g.ParentGroupName == current.ParentGroupName)
+                    .OrderBy(g => g.SortOrder)
+                    .ThenBy(g => g.Id)
+                    .ToListAsync();
                 for (int i = 0; i < groups.Count; i++)
                 {
                     groups[i].SortOrder = i;
