@@ -75,7 +75,8 @@ namespace VallaTix.DataTemplates
             template.SubscribeToVideo(template.MyVideo.MyVideo);
 
             // Make sure the thumbnail gets loaded.
-            template.DispatcherQueue.TryEnqueue(() => template.MyVideo.MyVideo.EnsureThumbnailAsync());
+            var video = template.MyVideo.MyVideo;
+            template.DispatcherQueue.TryEnqueue(() => video.EnsureThumbnailAsync());
 
             // Load favorite status for PlaylistTemplate
             LoadFavoriteStateAsync(template.MyVideo.MyVideo);
@@ -133,8 +134,8 @@ namespace VallaTix.DataTemplates
             ViewModel.Initialize();
 
             // Request the thumbnail again when the row is (re)loaded.
-            if (MyVideo?.MyVideo != null)
-                DispatcherQueue.TryEnqueue(() => MyVideo.MyVideo.EnsureThumbnailAsync());
+            if (MyVideo?.MyVideo is { } video)
+                DispatcherQueue.TryEnqueue(() => video.EnsureThumbnailAsync());
 
             // Force binding evaluation in case the DataTemplate container was created
             // before this control's bindings were wired.
