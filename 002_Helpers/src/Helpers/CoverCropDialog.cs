@@ -37,6 +37,7 @@ namespace VallaTix.Helpers
             }
 
             _sourcePath = file.Path;
+            _zoom = 1;
 
             using (var stream = await file.OpenAsync(FileAccessMode.Read))
             {
