@@ -205,7 +205,7 @@ namespace VallaTix.Helpers
                     if (result != ContentDialogResult.Primary)
                         return false;
                 }
-                catch { }
+                catch { return false; }
             }
 
             try
@@ -1526,7 +1526,7 @@ namespace VallaTix.Helpers
                     }
                     catch
                     {
-                        confirmed = true;
+                        confirmed = false;
                     }
                 }
 
