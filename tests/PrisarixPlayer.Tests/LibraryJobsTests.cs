@@ -472,6 +472,17 @@ public class LibraryJobsTests
         Assert.Equal(3, VideoSortHelper.FindInsertIndex(shown, new Video("/s4/zed.mp4"), SortMode.Name, SortDirection.Ascending));
     }
 
+    [Fact]
+    public void AVideoAddedInsideTheLoadedPartOfAGroupIsLoadedOnceInItsPlace()
+    {
+        var group = new VideoGroup("/s4");
+        group.SetSource(Enumerable.Range(0, VideoGroup.InitialChunk + 2).Select(i => (IVideoFolder)new Video($"/s4/{i:D2}.mp4")).ToList());
+        group.AddVideo(new Video("/s4/00b.mp4"), () => 1);
+        group.EnsureAllLoaded();
+        Assert.Equal(group.EnumerateAll(), group.Videos);
+        Assert.Equal(VideoGroup.InitialChunk + 3, group.Videos.Distinct().Count());
+    }
+
     // ── Media details and thumbnails ──
 
     [Fact]

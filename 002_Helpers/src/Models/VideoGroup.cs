@@ -119,7 +119,11 @@ namespace VallaTix.Models
             _allVideos.Add(item);
             var insertIndex = findInsertIndexInVideos();
             if (insertIndex >= 0 && insertIndex <= Videos.Count)
+            {
+                _allVideos.RemoveAt(_allVideos.Count - 1);
+                _allVideos.Insert(insertIndex, item);
                 Videos.Insert(Math.Min(insertIndex, Videos.Count), item);
+            }
         }
     }
 }
