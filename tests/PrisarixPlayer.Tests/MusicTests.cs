@@ -152,6 +152,26 @@ public class MusicTests
     }
 
     [Fact]
+    public async Task MovingOnToATrackWhoseFileIsGoneStopsThePreviousOne()
+    {
+        var dir = TestMedia.NewFolder("gone");
+        var tracks = new[] { new Video(TestMedia.Wav(dir, "long.wav", 20000)) }.Concat(Tracks(dir, "gone.wav")).ToList();
+        var player = Player();
+        var playing = TestMedia.Count(h => player._player.Playing += h);
+        try
+        {
+            player.PlayQueue(tracks);
+            await playing.Next();
+            File.Delete(tracks[1].Path!);
+            player.NextTrack();
+            Assert.Same(tracks[1], player.CurrentTrack);
+            Assert.False(player.IsPlaying);
+            Assert.Null(Playing(player));
+        }
+        finally { player.ClearQueue(); }
+    }
+
+    [Fact]
     public void ShuffleNeverRepeatsTheCurrentTrackAndRepeatModesCycleForBothPlayers()
     {
         var tracks = Tracks(TestMedia.NewFolder("shuffle"), "1.wav", "2.wav", "3.wav", "4.wav");

@@ -510,7 +510,14 @@ namespace VallaTix.Services
                     return;
                 }
 
-                if (!File.Exists(track.Path)) return;
+                if (!File.Exists(track.Path))
+                {
+                    Stop();
+                    _currentTrackIsWeb = false;
+                    _player.Media = null;
+                    TrackChanged?.Invoke();
+                    return;
+                }
 
                 _webSession?.StopIfActive();
                 _currentTrackIsWeb = false;
