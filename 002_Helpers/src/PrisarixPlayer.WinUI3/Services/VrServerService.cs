@@ -185,7 +185,7 @@ namespace VallaTix.Services
                 _idleTimer = new System.Timers.Timer(60000);
                 _idleTimer.Elapsed += (s, e) =>
                 {
-                    if (IsRunning && _connectedClients <= 0)
+                    if (IsRunning)
                     {
                         var idleTime = DateTime.UtcNow - _lastActivityUtc;
                         if (idleTime.TotalMinutes > 20)
