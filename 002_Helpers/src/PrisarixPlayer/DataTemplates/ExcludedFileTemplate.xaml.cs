@@ -28,14 +28,14 @@ public sealed partial class ExcludedFileTemplate : UserControl
 
     static void OnMyVideoChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is not ExcludedFileTemplate template || template.MyVideo is null) return;
-        template.DispatcherQueue.TryEnqueue(() => template.MyVideo.EnsureThumbnailAsync());
+        if (d is not ExcludedFileTemplate template || template.MyVideo is not Video video) return;
+        template.DispatcherQueue.TryEnqueue(() => video.EnsureThumbnailAsync());
     }
 
     void UserControl_Loaded(object sender, RoutedEventArgs e)
     {
-        if (MyVideo is not null)
-            DispatcherQueue.TryEnqueue(() => MyVideo.EnsureThumbnailAsync());
+        if (MyVideo is Video video)
+            DispatcherQueue.TryEnqueue(() => video.EnsureThumbnailAsync());
     }
 
     void UnExcludeButton_Click(object sender, RoutedEventArgs e)
