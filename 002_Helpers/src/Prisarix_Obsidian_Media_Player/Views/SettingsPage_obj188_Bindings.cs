@@ -215,7 +215,7 @@ namespace VallaTix
                             Update_Title(obj.Title, phase);
                             Update_RemoveCommand(obj.RemoveCommand, phase);
                         }
-                        if ((phase & (NOT_PHASED | DATA_CHANGED)) != 0)
+                        if ((phase & (NOT_PHASED | DATA_CHANGED | (1 << 0))) != 0)
                         {
                             Update_IsCustom(obj.IsCustom, phase);
                             Update_IsOn(obj.IsOn, phase);
@@ -246,21 +246,21 @@ namespace VallaTix
                 }
                 private void Update_IsCustom(System.Boolean obj, int phase)
                 {
-                    if ((phase & (NOT_PHASED | DATA_CHANGED)) != 0)
+                    if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                     {
                         global::VallaTix.Views.SettingsPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_UIElement_Visibility(obj191, (global::Microsoft.UI.Xaml.Visibility) LookupConverter("BoolToVisibilityConverter").Convert(obj, typeof(global::Microsoft.UI.Xaml.Visibility), null, null));
                     }
                 }
                 private void Update_IsOn(System.Boolean obj, int phase)
                 {
-                    if ((phase & (NOT_PHASED | DATA_CHANGED)) != 0)
+                    if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                     {
                         global::VallaTix.Views.SettingsPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ToggleSwitch_IsOn(obj192, obj);
                     }
                 }
                 private void Update_IsEnabled(System.Boolean obj, int phase)
                 {
-                    if ((phase & (NOT_PHASED | DATA_CHANGED)) != 0)
+                    if ((phase & ((1 << 0) | NOT_PHASED | DATA_CHANGED)) != 0)
                     {
                         global::VallaTix.Views.SettingsPage.XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_Control_IsEnabled(obj192, obj);
                     }
