@@ -292,6 +292,7 @@ namespace VallaTix.Services
                         if (inPlayer != null)
                             playerPage.ViewModel.Source.Remove(inPlayer);
                         playerPage?.UpdatePlaylistIndex();
+                        OnFileCreatedOrChanged(sender, new FileSystemEventArgs(WatcherChangeTypes.Created, Path.GetDirectoryName(newPath), Path.GetFileName(newPath)));
                         return;
                     }
 
@@ -346,7 +347,7 @@ namespace VallaTix.Services
                 if (!File.Exists(filePath)) return false;
                 try
                 {
-                    using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                    using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                     if (fs.Length > 0) return true;
                 }
                 catch (IOException) { }
