@@ -218,7 +218,7 @@ public class LibraryCache
             try
             {
                 if (buildTask is not null)
-                    await buildTask;
+                    await Task.WhenAny(buildTask);
                 if (!IsLoaded)
                     await EnsureLoadedAsync();
 
@@ -489,6 +489,8 @@ public class LibraryCache
             try { diskCount = await CountVideosAsync(root, excludedDirs, excludedFiles); }
             catch { diskCount = -1; }
             root.FileCount = diskCount;
+            // An unreadable root keeps its previous index untouched.
+            if (diskCount < 0) continue;
 
             bool forced;
             lock (_sync) forced = _forcedRescanRoots.Remove(root.Path);
@@ -498,12 +500,15 @@ public class LibraryCache
 
             // Backstop: the database had items for this root but the live
             // cache is empty, so rebuild it.
-            bool librariesEmpty = root.PersistedItemCount > 0 && root.Videos.Count == 0;
+            int liveCount;
+            lock (_sync)
+                liveCount = _roots.FirstOrDefault(r => string.Equals(r.Path, root.Path, StringComparison.OrdinalIgnoreCase))?.Videos.Count ?? 0;
+            bool librariesEmpty = root.PersistedItemCount > 0 && liveCount == 0;
 
             var needsReindex =
                 (root.FileCount < 0 ||
                  (root.PersistedItemCount < 0
-                    ? root.Videos.Count == 0
+                    ? liveCount == 0
                     : root.FileCount != root.PersistedItemCount))
                 || librariesEmpty
                 || forced;
@@ -512,10 +517,10 @@ public class LibraryCache
             {
                 // Backfill: a root whose item count was never written gets the
                 // live count persisted so later sessions can use the count check.
-                if (root.PersistedItemCount < 0 && root.Videos.Count > 0)
+                if (root.PersistedItemCount < 0 && liveCount > 0)
                 {
-                    await DbHelper.UpdateLibraryFolderItemCount(root.Path, KindVideo, root.Videos.Count);
-                    root.PersistedItemCount = root.Videos.Count;
+                    await DbHelper.UpdateLibraryFolderItemCount(root.Path, KindVideo, liveCount);
+                    root.PersistedItemCount = liveCount;
                 }
                 continue;
             }
