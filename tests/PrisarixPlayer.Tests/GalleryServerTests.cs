@@ -106,6 +106,7 @@ public sealed class GalleryServerTests : IDisposable
         var page2 = await Json("/api/media?offset=1&limit=1");
         Assert.Equal(new[] { "clip_sbs.mp4" }, page2["items"].Select(i => (string)i["name"]));
         Assert.Equal(3, (int)page2["total"]);
+        Assert.Equal(new[] { "clip_sbs.mp4", "song.mp3" }, (await Json("/api/media?offset=1"))["items"].Select(i => (string)i["name"]));
 
         var strings = await Json("/api/strings");
         Assert.Equal("FullScreen".GetLocalized(), (string)strings["FullScreen"]);

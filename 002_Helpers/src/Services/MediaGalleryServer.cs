@@ -618,7 +618,7 @@ public sealed class MediaGalleryServer
                 paths = new List<string>(_mediaPaths);
             }
             
-            int end = Math.Min(paths.Count, offset + limit);
+            int end = (int)Math.Min(paths.Count, (long)offset + limit);
             for (int i = offset; i < end; i++)
             {
                 string rawPath = paths[i];
@@ -1369,7 +1369,6 @@ public sealed class MediaGalleryServer
             ["Content-Type"] = contentType,
             ["Accept-Ranges"] = "bytes",
             ["Content-Length"] = contentLength.ToString(),
-            ["Access-Control-Allow-Origin"] = "*",
             ["Cache-Control"] = disableCache ? "no-cache, no-store, must-revalidate" : "public, max-age=3600"
         };
         
@@ -1412,7 +1411,6 @@ public sealed class MediaGalleryServer
         {
             ["Content-Type"] = "application/json; charset=UTF-8",
             ["Content-Length"] = bytes.Length.ToString(),
-            ["Access-Control-Allow-Origin"] = "*",
             ["Cache-Control"] = "no-cache, no-store, must-revalidate",
             ["Pragma"] = "no-cache",
             ["Expires"] = "0"
@@ -1442,7 +1440,6 @@ public sealed class MediaGalleryServer
         {
             ["Content-Type"] = contentType,
             ["Content-Length"] = data.Length.ToString(),
-            ["Access-Control-Allow-Origin"] = "*",
             ["Cache-Control"] = "no-cache, no-store, must-revalidate",
             ["Pragma"] = "no-cache",
             ["Expires"] = "0"
