@@ -106,7 +106,7 @@ public static class NavigationService
             return result;
         }
 
-        if (Frame.Content?.GetType() != pageType || (parameter != null && !parameter.Equals(_lastParamUsed)))
+        if (forceNavigation || Frame.Content?.GetType() != pageType || !Equals(parameter, _lastParamUsed))
         {
             bool result = Frame.Navigate(pageType, parameter, infoOverride);
             if (result)
