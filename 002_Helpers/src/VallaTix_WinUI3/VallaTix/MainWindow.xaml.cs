@@ -347,9 +347,10 @@ namespace VallaTix
         {
             try
             {
-                // full screen and compact overlay sizes shouldn't overwrite the normal window size
+                // full screen, compact overlay and minimized sizes shouldn't overwrite the normal window size
                 var presenterKind = AppWindow.Presenter?.Kind;
-                if (presenterKind is AppWindowPresenterKind.FullScreen or AppWindowPresenterKind.CompactOverlay)
+                if (presenterKind is AppWindowPresenterKind.FullScreen or AppWindowPresenterKind.CompactOverlay ||
+                    AppWindow.Presenter is OverlappedPresenter { State: OverlappedPresenterState.Minimized })
                 {
                     StartupDiagnostics.Log($"WindowSave: skipped, presenter={presenterKind}");
                     return;
