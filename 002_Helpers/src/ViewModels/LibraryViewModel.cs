@@ -55,6 +55,7 @@ namespace VallaTix.ViewModels
             private set
             {
                 _sourcePrivate = value;
+                _parkedGroups = null;
                 _sourcePrivate.CollectionChanged += (s, e) => OnPropertyChanged(nameof(ShowNoItems));
                 OnPropertyChanged();
                 OnPropertyChanged(nameof(ShowNoItems));
