@@ -477,14 +477,14 @@ namespace VallaTix.Views
 
             BatchActionsButton.IsEnabled = selectedCount > 0;
 
-            var allSelected = totalCount > 0 && selectedCount == totalCount;
+            var allSelected = _filteredVideos.Count > 0 && _filteredVideos.All(v => v.IsSelected);
             SelectAllButtonText.Text = allSelected ? "DeselectAll".GetLocalized("Deselect all") : "SelectAll".GetLocalized("Select all");
         }
 
         private void SelectAllButton_Click(object sender, RoutedEventArgs e)
         {
-            var totalCount = _allVideos.Count;
-            var selectedCount = _allVideos.Count(v => v.IsSelected);
+            var totalCount = _filteredVideos.Count;
+            var selectedCount = _filteredVideos.Count(v => v.IsSelected);
             var checkAll = selectedCount < totalCount;
 
             foreach (var v in _filteredVideos)
@@ -511,6 +511,7 @@ namespace VallaTix.Views
         {
             _currentSearch = sender.Text?.Trim() ?? string.Empty;
             ApplyFilterAndSort();
+            UpdateSelectionSummary();
         }
 
         private void SortByNameAsc_Click(object sender, RoutedEventArgs e)
