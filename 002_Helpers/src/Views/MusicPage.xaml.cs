@@ -1153,7 +1153,8 @@ namespace VallaTix.Views
             bool ctrl = Microsoft.UI.Input.InputKeyboardSource
                 .GetKeyStateForCurrentThread(Windows.System.VirtualKey.Control)
                 .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
-            bool wheelNavigates = Helpers.AppSettings.InvertWheelActions ? !ctrl : ctrl;
+            bool wheelNavigates = (src != null && FindParent<ListViewBase>(src) != null)
+                || (Helpers.AppSettings.InvertWheelActions ? ctrl : !ctrl);
 
             var point = e.GetCurrentPoint(sender as UIElement);
             int delta = point.Properties.MouseWheelDelta;
