@@ -675,21 +675,21 @@ public sealed partial class ShellPage : Page
   private void WindowRoot_PreviewKeyDown(object sender, KeyRoutedEventArgs e)
   {
     if (DeviceHelper.GetDevice() != Enums.Device.Computer) return;
-    if (e.OriginalSource is TextBox) return;
+    if (e.OriginalSource is TextBox || e.OriginalSource is PasswordBox || e.OriginalSource is RichEditBox) return;
 
     var frameContent = shellFrame.Content;
     if (frameContent is PlayerPage or WebMediaViewerPage) return;
 
     if (e.Key == VirtualKey.PageUp)
     {
-      TryScrollWebPage(false);
+      if (!TryScrollWebPage(false)) ScrollCurrentPage(false);
       e.Handled = true;
       return;
     }
 
     if (e.Key == VirtualKey.PageDown)
     {
-      TryScrollWebPage(true);
+      if (!TryScrollWebPage(true)) ScrollCurrentPage(true);
       e.Handled = true;
       return;
     }
