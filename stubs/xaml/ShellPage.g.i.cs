@@ -1,4 +1,4 @@
-// Stand-in for the part that the WinUI XAML compiler generates from 002_Helpers/src/WinUI/Views/ShellPage.xaml (no XAML compiler runs on Linux; on Windows this folder is not compiled).
+// Stand-in for the part that the WinUI XAML compiler generates from 002_Helpers/src/Views/ShellPage.xaml (no XAML compiler runs on Linux; on Windows this folder is not compiled).
 namespace VallaTix.Views
 {
     public sealed partial class ShellPage
@@ -70,7 +70,7 @@ namespace VallaTix.Views
 
         public void InitializeComponent()
         {
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///002_Helpers/src/WinUI/Views/ShellPage.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
+            global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///002_Helpers/src/Views/ShellPage.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
             winUiNavigationView = FindName("winUiNavigationView") as global::Microsoft.UI.Xaml.Controls.NavigationView;
             logoOverlay = FindName("logoOverlay") as global::Microsoft.UI.Xaml.Controls.Image;
             NavHome = FindName("NavHome") as global::Microsoft.UI.Xaml.Controls.NavigationViewItem;

@@ -1,4 +1,4 @@
-// Stand-in for the part that the WinUI XAML compiler generates from 002_Helpers/src/_obj/PrisarixPlayer/net9.0-windows10.0.22621/Views/WebMediaViewerPage.xaml (no XAML compiler runs on Linux; on Windows this folder is not compiled).
+// Stand-in for the part that the WinUI XAML compiler generates from 002_Helpers/src/Views/WebMediaViewerPage.xaml (no XAML compiler runs on Linux; on Windows this folder is not compiled).
 namespace VallaTix.Views
 {
     public sealed partial class WebMediaViewerPage
@@ -7,7 +7,7 @@ namespace VallaTix.Views
 
         public void InitializeComponent()
         {
-            global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///002_Helpers/src/_obj/PrisarixPlayer/net9.0-windows10.0.22621/Views/WebMediaViewerPage.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
+            global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///002_Helpers/src/Views/WebMediaViewerPage.xaml"), global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Application);
             ViewerWeb = FindName("ViewerWeb") as global::Microsoft.UI.Xaml.Controls.WebView2;
         }
 

@@ -1,25 +1,101 @@
-using Microsoft.UI;
+using System;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 
-namespace VallaTix.Controls
-{
-    public enum PackIconMaterialDesignKind
-    {
-        None = 0,
+namespace VallaTix.Controls;
 
-        ArrowBack = 1, Settings = 2, Apps = 3, KeyboardArrowLeft = 4, KeyboardArrowRight = 5,
-        Folder = 6, Clear = 7, Menu = 8, OndemandVideo = 9, VolumeUp = 10, VolumeDown = 11,
-        VolumeMute = 12, Loop = 13, BorderBottom = 14, OpenInBrowser = 15, SpeakerGroup = 16,
-        PlaylistAdd = 17, Add = 18, PlayCircleFilled = 19, Close = 20, PlayArrow = 21,
-        Pause = 22, ClosedCaption = 23, Audiotrack = 24, Stop = 25, SkipPrevious = 26,
-        SkipNext = 27, FastRewind = 28, FastForward = 29, AvTimer = 30, Repeat = 31, RepeatOne = 32,
-        AspectRatio = 33, Cast = 34, PictureInPicture = 35, PictureInPictureAlt = 36,
-        Fullscreen = 37, History = 38, ClearAll = 39, VideoLibrary = 40, LibraryAdd = 41,
-        PlaylistPlay = 42, DeleteForever = 43, ColorLens = 44, Keyboard = 45, Home = 46,
-        SpaceBar = 47, Forward5 = 48, Replay5 = 49, Forward30 = 50, Replay30 = 51, RotateRight = 52,
-        RotateLeft = 53, ArrowUpward = 54, ArrowDownward = 55, ViewList = 56, ViewComfy = 57,
-        Edit = 58, Heart = 59, HeartFill = 60, FavoriteStarFill = 61, Image = 62, Shuffle = 63
+public class SortChangedEventArgs : EventArgs
+{
+    public Helpers.SortMode Mode { get; set; }
+    public Helpers.SortDirection Direction { get; set; }
+}
+
+public class PackIconMaterialDesign : FontIcon
+{
+    public static readonly DependencyProperty KindProperty = DependencyProperty.Register(nameof(Kind), typeof(PackIconMaterialDesignKind), typeof(PackIconMaterialDesign), new PropertyMetadata(PackIconMaterialDesignKind.None, OnKindChanged));
+
+    public PackIconMaterialDesignKind Kind
+    {
+        get => (PackIconMaterialDesignKind)GetValue(KindProperty);
+        set => SetValue(KindProperty, value);
     }
+
+    public PackIconMaterialDesign()
+    {
+        FontFamily = new FontFamily("Segoe MDL2 Assets");
+        Glyph = Map(Kind);
+    }
+
+    private static void OnKindChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    {
+        if (d is FontIcon icon) icon.Glyph = Map((PackIconMaterialDesignKind)e.NewValue);
+    }
+
+    public static string Map(PackIconMaterialDesignKind kind) => kind switch
+    {
+        PackIconMaterialDesignKind.ArrowBack => "\uE72B",
+        PackIconMaterialDesignKind.Settings => "\uE713",
+        PackIconMaterialDesignKind.Apps => "\uE71D",
+        PackIconMaterialDesignKind.KeyboardArrowLeft => "\uE76B",
+        PackIconMaterialDesignKind.KeyboardArrowRight => "\uE76C",
+        PackIconMaterialDesignKind.Folder => "\uE8B7",
+        PackIconMaterialDesignKind.Clear => "\uE894",
+        PackIconMaterialDesignKind.Menu => "\uE700",
+        PackIconMaterialDesignKind.VolumeUp => "\uE995",
+        PackIconMaterialDesignKind.VolumeDown => "\uE992",
+        PackIconMaterialDesignKind.VolumeMute => "\uE74F",
+        PackIconMaterialDesignKind.Loop => "\uE8ED",
+        PackIconMaterialDesignKind.BorderBottom => "\uE8D8",
+        PackIconMaterialDesignKind.OpenInBrowser => "\uE774",
+        PackIconMaterialDesignKind.SpeakerGroup => "\uE8D6",
+        PackIconMaterialDesignKind.PlaylistAdd => "\uE8FD",
+        PackIconMaterialDesignKind.Add => "\uE710",
+        PackIconMaterialDesignKind.PlayCircleFilled => "\uE768",
+        PackIconMaterialDesignKind.Close => "\uE711",
+        PackIconMaterialDesignKind.PlayArrow => "\uE768",
+        PackIconMaterialDesignKind.Pause => "\uE769",
+        PackIconMaterialDesignKind.ClosedCaption => "\uE8A7",
+        PackIconMaterialDesignKind.Audiotrack => "\uE8B6",
+        PackIconMaterialDesignKind.Stop => "\uE71A",
+        PackIconMaterialDesignKind.SkipPrevious => "\uE892",
+        PackIconMaterialDesignKind.SkipNext => "\uE893",
+        PackIconMaterialDesignKind.FastRewind => "\uE9A8",
+        PackIconMaterialDesignKind.FastForward => "\uE9A9",
+        PackIconMaterialDesignKind.AvTimer => "\uE823",
+        PackIconMaterialDesignKind.Repeat => "\uE8EE",
+        PackIconMaterialDesignKind.RepeatOne => "\uE8ED",
+        PackIconMaterialDesignKind.AspectRatio => "\uE799",
+        PackIconMaterialDesignKind.Cast => "\uE767",
+        PackIconMaterialDesignKind.PictureInPicture => "\uE8FD",
+        PackIconMaterialDesignKind.PictureInPictureAlt => "\uE8FD",
+        PackIconMaterialDesignKind.Fullscreen => "\uE740",
+        PackIconMaterialDesignKind.History => "\uE81C",
+        PackIconMaterialDesignKind.ClearAll => "\uE8C9",
+        PackIconMaterialDesignKind.VideoLibrary => "\uE8BB",
+        PackIconMaterialDesignKind.LibraryAdd => "\uE8F1",
+        PackIconMaterialDesignKind.PlaylistPlay => "\uE8FD",
+        PackIconMaterialDesignKind.DeleteForever => "\uE74D",
+        PackIconMaterialDesignKind.ColorLens => "\uE790",
+        PackIconMaterialDesignKind.Keyboard => "\uE765",
+        PackIconMaterialDesignKind.Home => "\uE80F",
+        PackIconMaterialDesignKind.SpaceBar => "\uE8C8",
+        PackIconMaterialDesignKind.Forward5 => "\uE9A9",
+        PackIconMaterialDesignKind.Replay5 => "\uE9A8",
+        PackIconMaterialDesignKind.Forward30 => "\uE9A9",
+        PackIconMaterialDesignKind.Replay30 => "\uE9A8",
+        PackIconMaterialDesignKind.RotateRight => "\uE7AD",
+        PackIconMaterialDesignKind.RotateLeft => "\uE7AE",
+        PackIconMaterialDesignKind.ArrowUpward => "\uE74A",
+        PackIconMaterialDesignKind.ArrowDownward => "\uE74B",
+        PackIconMaterialDesignKind.ViewList => "\uE8FD",
+        PackIconMaterialDesignKind.ViewComfy => "\uE8FC",
+        PackIconMaterialDesignKind.Edit => "\uE70F",
+        PackIconMaterialDesignKind.Heart => "\uEB51",
+        PackIconMaterialDesignKind.HeartFill => "\uEB52",
+        PackIconMaterialDesignKind.FavoriteStarFill => "\uE735",
+        PackIconMaterialDesignKind.Image => "\uEB9F",
+        PackIconMaterialDesignKind.Shuffle => "\uE8B1",
+        _ => "\uE8B6"
+    };
 }
