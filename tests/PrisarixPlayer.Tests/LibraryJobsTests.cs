@@ -8,7 +8,7 @@ using Xunit;
 namespace PrisarixPlayer.Tests;
 
 /// <summary>
-/// The media library (issue 4) on temp folders: library folders, scan and cache, exclusions, the followed
+/// The media library on temp folders: library folders, scan and cache, exclusions, the followed
 /// folder's watcher, sorting and search, thumbnail budget and caches. LibraryCache takes its roots from
 /// StorageFolder (WinRT, Windows only), so the tests hand it a root and run the per-root step of its rescan.
 /// </summary>

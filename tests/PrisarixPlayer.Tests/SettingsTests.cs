@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PrisarixPlayer.Tests;
 
-/// <summary>The settings page's logic (issue 9): SettingsViewModel and the helpers and stores it writes to.</summary>
+/// <summary>The settings page's logic: SettingsViewModel and the helpers and stores it writes to.</summary>
 public class SettingsTests
 {
     public SettingsTests() => TestDb.Ensure();

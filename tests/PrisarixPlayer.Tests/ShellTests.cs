@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PrisarixPlayer.Tests;
 
-/// <summary>The logic under the shell (issue 5): the pane's pages, its playlists and groups, Home's rails and the private zone.</summary>
+/// <summary>The logic under the shell: the pane's pages, its playlists and groups, Home's rails and the private zone.</summary>
 public class ShellTests
 {
     public ShellTests() => TestDb.Ensure();
