@@ -276,8 +276,8 @@ namespace VallaTix.Helpers
                 encoder.SetPixelData(
                     BitmapPixelFormat.Bgra8,
                     BitmapAlphaMode.Straight,
-                    (uint)OutputSize,
-                    (uint)OutputSize,
+                    OutputSize,
+                    OutputSize,
                     96, 96,
                     resized);
                 await encoder.FlushAsync();

@@ -133,9 +133,9 @@ namespace VallaTix.Helpers
             int command;
             try
             {
-                AppendMenu(menu, MfString, (UIntPtr)MenuOpen, "TrayMenuOpen".GetLocalized("Open"));
+                AppendMenu(menu, MfString, MenuOpen, "TrayMenuOpen".GetLocalized("Open"));
                 AppendMenu(menu, MfSeparator, UIntPtr.Zero, null);
-                AppendMenu(menu, MfString, (UIntPtr)MenuExit, "TrayMenuExit".GetLocalized("Exit"));
+                AppendMenu(menu, MfString, MenuExit, "TrayMenuExit".GetLocalized("Exit"));
                 // The menu only closes on a click elsewhere when its owner is the foreground window.
                 WindowHelper.SetForegroundWindow(hWnd);
                 command = TrackPopupMenuEx(menu, TpmRightButton | TpmReturnCmd | TpmNoNotify, x, y, hWnd, IntPtr.Zero);
@@ -163,9 +163,9 @@ namespace VallaTix.Helpers
         /// <summary>The window's own icon (set from Assets\Logo.ico), else the executable's.</summary>
         private static IntPtr GetIcon()
         {
-            var icon = SendMessage(_hwnd, WmGetIcon, (IntPtr)2 /* ICON_SMALL2 */, IntPtr.Zero);
+            var icon = SendMessage(_hwnd, WmGetIcon, 2 /* ICON_SMALL2 */, IntPtr.Zero);
             if (icon == IntPtr.Zero) icon = SendMessage(_hwnd, WmGetIcon, IntPtr.Zero /* ICON_SMALL */, IntPtr.Zero);
-            if (icon == IntPtr.Zero) icon = SendMessage(_hwnd, WmGetIcon, (IntPtr)1 /* ICON_BIG */, IntPtr.Zero);
+            if (icon == IntPtr.Zero) icon = SendMessage(_hwnd, WmGetIcon, 1 /* ICON_BIG */, IntPtr.Zero);
             if (icon != IntPtr.Zero) return icon;
 
             if (_ownedIcon == IntPtr.Zero)
@@ -177,7 +177,7 @@ namespace VallaTix.Helpers
                 if (_ownedIcon == IntPtr.Zero && !string.IsNullOrEmpty(exe))
                     ExtractIconEx(exe, 0, IntPtr.Zero, out _ownedIcon, 1);
             }
-            return _ownedIcon != IntPtr.Zero ? _ownedIcon : LoadIcon(IntPtr.Zero, (IntPtr)32512 /* IDI_APPLICATION */);
+            return _ownedIcon != IntPtr.Zero ? _ownedIcon : LoadIcon(IntPtr.Zero, 32512 /* IDI_APPLICATION */);
         }
 
         internal delegate IntPtr SubclassProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam, UIntPtr id, UIntPtr refData);

@@ -321,7 +321,7 @@ public sealed class MediaGalleryServer
 
     private int? GetCustomOrderIndexFor(string path)
     {
-        lock (_stateLock) { return _customOrderIndex.TryGetValue(path, out int v) ? v : (int?)null; }
+        lock (_stateLock) { return _customOrderIndex.TryGetValue(path, out int v) ? v : null; }
     }
 
     public void SetHomeRails(IReadOnlyList<HomeRail> rails)
