@@ -39,7 +39,7 @@ namespace VallaTix.Views
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                pathBox.Loaded += HexLimpiar;
+                pathBox.Loaded += SelectAllOnLoaded;
 
                 var browseButton = new Button
                 {
@@ -173,7 +173,7 @@ namespace VallaTix.Views
             }
         }
 
-        private void HexLimpiar(object sender, RoutedEventArgs e)
+        private void SelectAllOnLoaded(object sender, RoutedEventArgs e)
         {
             (sender as TextBox)?.SelectAll();
         }
