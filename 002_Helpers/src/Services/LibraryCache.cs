@@ -506,10 +506,9 @@ public class LibraryCache
             bool librariesEmpty = root.PersistedItemCount > 0 && liveCount == 0;
 
             var needsReindex =
-                (root.FileCount < 0 ||
-                 (root.PersistedItemCount < 0
+                (root.PersistedItemCount < 0
                     ? liveCount == 0
-                    : root.FileCount != root.PersistedItemCount))
+                    : root.FileCount != root.PersistedItemCount)
                 || librariesEmpty
                 || forced;
 
