@@ -93,32 +93,16 @@ public static class NavigationService
             }
         }
 
-        if (navigateToSamePage)
+        // Past the check above, the page or its parameter differs, or the navigation is forced.
+        bool result = Frame.Navigate(pageType, parameter, infoOverride);
+        if (result)
         {
-            bool result = Frame.Navigate(pageType, parameter, infoOverride);
-            if (result)
-            {
-                _lastParamUsed = parameter;
-                    while (Frame.BackStack.Count > 8)
-                        Frame.BackStack.RemoveAt(0);
-            }
-                PerfLog.Mark("Navigate: Frame.Navigate returned", frameNavigateSw.ElapsedMilliseconds);
-            return result;
+            _lastParamUsed = parameter;
+            while (Frame.BackStack.Count > 8)
+                Frame.BackStack.RemoveAt(0);
         }
-
-        if (forceNavigation || Frame.Content?.GetType() != pageType || !Equals(parameter, _lastParamUsed))
-        {
-            bool result = Frame.Navigate(pageType, parameter, infoOverride);
-            if (result)
-            {
-                _lastParamUsed = parameter;
-                    while (Frame.BackStack.Count > 8)
-                        Frame.BackStack.RemoveAt(0);
-            }
-                PerfLog.Mark("Navigate: Frame.Navigate returned", frameNavigateSw.ElapsedMilliseconds);
-            return result;
-        }
-        return false;
+        PerfLog.Mark("Navigate: Frame.Navigate returned", frameNavigateSw.ElapsedMilliseconds);
+        return result;
     }
 
     public static bool Navigate<T>(object? parameter = null,
