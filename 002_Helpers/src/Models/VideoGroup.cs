@@ -116,14 +116,14 @@ namespace VallaTix.Models
         // currently loaded chunk — into the visible ObservableCollection.
         public void AddVideo(IVideoFolder item, Func<int> findInsertIndexInVideos)
         {
-            _allVideos.Add(item);
             var insertIndex = findInsertIndexInVideos();
             if (insertIndex >= 0 && insertIndex <= Videos.Count)
             {
-                _allVideos.RemoveAt(_allVideos.Count - 1);
                 _allVideos.Insert(insertIndex, item);
                 Videos.Insert(Math.Min(insertIndex, Videos.Count), item);
             }
+            else
+                _allVideos.Add(item);
         }
     }
 }
