@@ -408,8 +408,7 @@ namespace VallaTix.Database
                 EnsurePlaylistGroupTables(MyDb);
                 var group = await MyDb.PlaylistGroupDatas.FirstOrDefaultAsync(g => g.Name == groupName);
                 if (group == null) return;
-                if (string.Equals(groupName, parentGroupName, StringComparison.OrdinalIgnoreCase))
-                    return;
+                // IsGroupDescendantOf also answers true for the group itself.
                 if (!string.IsNullOrWhiteSpace(parentGroupName) && await IsGroupDescendantOf(MyDb, parentGroupName.Trim(), groupName))
                     return;
                 group.ParentGroupName = string.IsNullOrWhiteSpace(parentGroupName) ? null : parentGroupName.Trim();
