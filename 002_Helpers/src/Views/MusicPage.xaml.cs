@@ -1141,7 +1141,8 @@ namespace VallaTix.Views
             // usual; Ctrl+wheel switches tracks. Over the player the wheel
             // switches tracks and Ctrl+wheel scrolls. Invert swaps the roles.
             var src = e.OriginalSource as DependencyObject;
-            if (src != null && FindParent<ListViewBase>(src) != null)
+            bool overList = src != null && FindParent<ListViewBase>(src) != null;
+            if (overList)
             {
                 bool deliberate = Microsoft.UI.Input.InputKeyboardSource
                     .GetKeyStateForCurrentThread(Windows.System.VirtualKey.Control)
@@ -1153,8 +1154,7 @@ namespace VallaTix.Views
             bool ctrl = Microsoft.UI.Input.InputKeyboardSource
                 .GetKeyStateForCurrentThread(Windows.System.VirtualKey.Control)
                 .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
-            bool wheelNavigates = (src != null && FindParent<ListViewBase>(src) != null)
-                || (Helpers.AppSettings.InvertWheelActions ? ctrl : !ctrl);
+            bool wheelNavigates = overList || (Helpers.AppSettings.InvertWheelActions ? ctrl : !ctrl);
 
             var point = e.GetCurrentPoint(sender as UIElement);
             int delta = point.Properties.MouseWheelDelta;
