@@ -80,7 +80,7 @@ public sealed class VrServerTests : IDisposable
 
             Assert.True(Server.IsRunning);
             Assert.Equal($"http://127.0.0.1:{Server.Port}", url);
-            Assert.Equal($"https://127.0.0.1:{Server.Port}", Server.PrimaryUrl);
+            Assert.Matches($"^https://127\\.0\\.0\\.1:{Server.Port}/\\?key=[0-9a-f]{{16}}$", Server.PrimaryUrl);
             var status = await Json(url + "/api/status");
             Assert.Equal("ok", (string?)status["status"]);
             Assert.Equal(2, (int)status["count"]!);     // the text file and the missing file are left out
@@ -210,7 +210,7 @@ public sealed class VrServerTests : IDisposable
         };
         using var https = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(10) };
 
-        var request = new HttpRequestMessage(HttpMethod.Get, Server.PrimaryUrl + "/api/stream/0");
+        var request = new HttpRequestMessage(HttpMethod.Get, new Uri(new Uri(Server.PrimaryUrl), "/api/stream/0"));
         request.Headers.Range = new RangeHeaderValue(10, 19);
         var part = await https.SendAsync(request);
 
@@ -299,6 +299,10 @@ public sealed class VrServerTests : IDisposable
             Assert.Equal(HttpStatusCode.NotFound, (await Post(url + $"/api/media/ffffffffffff/{action}", "{}")).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await Post(url + $"/api/media/5/{action}", "{}")).StatusCode);
         }
+        // A delete needs the key of the address that the dialog shows: without it the file stays.
+        Assert.Equal(HttpStatusCode.NotFound, (await Post(url + "/api/media/0/delete?key=0", "")).StatusCode);
+        Assert.True(File.Exists(film));
+        Assert.Equal(HttpStatusCode.OK, (await Post(url + "/api/media/0/delete" + new Uri(Server.PrimaryUrl).Query, "")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Get(url + "/api/media/0/rate")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Get(url + "/api/thumb/9")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Get(url + "/missing.html")).StatusCode);

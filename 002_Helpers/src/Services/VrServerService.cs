@@ -99,7 +99,9 @@ namespace VallaTix.Services
         public int Port { get; private set; } = 8443;
         public string PrimaryIp { get; private set; } = "localhost";
         public string PrimaryHostname { get; private set; } = "localhost";
-        public string PrimaryUrl => $"https://{PrimaryHostname}:{Port}";
+        // The key that the dialog's address carries and the delete route asks for: others on the network don't have it.
+        private readonly string _accessKey = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8));
+        public string PrimaryUrl => $"https://{PrimaryHostname}:{Port}/?key={_accessKey}";
         public string FallbackHttpUrl => $"http://{PrimaryIp}:{Port}";
         public bool IsOfficialCertificate { get; private set; }
         public bool IsDemoMode { get; private set; }
@@ -719,7 +721,7 @@ namespace VallaTix.Services
                     filePath = _activeMediaPaths[idx];
                 }
 
-                if (!string.IsNullOrEmpty(filePath) && File.Exists(filePath))
+                if (!string.IsNullOrEmpty(filePath) && File.Exists(filePath) && req.QueryParams.TryGetValue("key", out var key) && key == _accessKey)
                 {
                     bool deleted = false;
                     try
