@@ -12,17 +12,25 @@ public class ProgramTests
 
     private static string StartupLog() => File.ReadAllText(Path.Combine(AppSettings.LocalDataFolder, "startup.log"));
 
+    private static void ParseArgs(params string[] args) =>
+        typeof(Program).GetMethod("ParseArgs", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { args });
+
     [Fact]
     public void CommandLineFlagsSetTheStartModesAndTheFirstFileIsOpened()
     {
-        typeof(Program).GetMethod("ParseArgs", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, new object[] { new[] { "--private", "--pw", "secret", "--tray", "--after-mode-switch", "\"/m/clip.mp4\"", "/m/second.mp4", "--pw" } });
+        ParseArgs("--private", "--pw", "secret", "--tray", "--after-mode-switch", "\"/m/clip.mp4\"", "/m/second.mp4", "--pw");
 
         Assert.True(App.StartInPrivate);
         Assert.Equal("secret", App.StartPrivatePassword);
         Assert.True(App.StartMinimizedToTray);
         Assert.True(App.AfterModeSwitch);
         Assert.Equal("/m/clip.mp4", App.PendingLaunchFile);
+
+        // A restart into private mode (PrivacyManager.RestartInMode) hands the password through the environment.
+        Environment.SetEnvironmentVariable(PrivacyManager.PasswordVariable, "restart");
+        ParseArgs("--private", "--after-mode-switch");
+        Assert.Equal("restart", App.StartPrivatePassword);
+        Assert.Null(Environment.GetEnvironmentVariable(PrivacyManager.PasswordVariable));
         App.StartInPrivate = App.StartMinimizedToTray = App.AfterModeSwitch = false;
         App.StartPrivatePassword = App.PendingLaunchFile = null;
     }

@@ -17,6 +17,8 @@ public static class PrivacyManager
     const string SaltKey = "PrivatePasswordSalt";
     const string HashKey = "PrivatePasswordHash";
     const int Pbkdf2Iterations = 100_000;
+    /// <summary>Hands the password to the restarted process through its environment, which process lists and tools don't show, unlike its command line.</summary>
+    internal const string PasswordVariable = "PRISARIX_PRIVATE_PASSWORD";
 
     /// <summary>Incremented every time the mode is switched.</summary>
     public static int ModeEpoch { get; private set; }
@@ -124,15 +126,14 @@ public static class PrivacyManager
                 Services.StartupDiagnostics.Log("RestartInMode: no exe path available", null);
                 return false;
             }
-            var psi = new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true, WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal };
+            var psi = new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = false, WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal };
             psi.ArgumentList.Add("--after-mode-switch");
             if (privateMode)
             {
                 psi.ArgumentList.Add("--private");
                 if (!string.IsNullOrEmpty(password))
                 {
-                    psi.ArgumentList.Add("--pw");
-                    psi.ArgumentList.Add(password);
+                    psi.Environment[PasswordVariable] = password;
                 }
             }
             System.Diagnostics.Process.Start(psi);

@@ -171,6 +171,9 @@ public static class Program
     /// </summary>
     private static void ParseArgs(string[] pArgs)
     {
+        // A restart into private mode hands the password through the environment (PrivacyManager.RestartInMode).
+        App.StartPrivatePassword = Environment.GetEnvironmentVariable(PrivacyManager.PasswordVariable);
+        Environment.SetEnvironmentVariable(PrivacyManager.PasswordVariable, null);
         if (pArgs == null)
         {
             return;
