@@ -212,6 +212,14 @@ public class ShellTests
             rails = await home.GetRailsForWebAsync();
             Assert.DoesNotContain(rails, r => r.Kind is "favorites" or "history");
             Assert.Empty(home.HistorySourcePrivate);
+
+            // A database error leaves the favourite and rated rails as they were, with their loading flags down.
+            var database = DatabaseContext.DatabasePath;
+            DatabaseContext.DatabasePath = TestDb.Folder;   // a folder, which SQLite can't open
+            try { await home.GetRailsForWebAsync(); }
+            finally { DatabaseContext.DatabasePath = database; }
+            Assert.False(home.FavoritesLoading || home.RatedLoading);
+            Assert.Contains(home.RatedSource, v => v.Path == "/home/star.mp4");
         }
         finally
         {

@@ -333,7 +333,6 @@ namespace VallaTix.ViewModels
             // resume after a second Clear() and Add a rail that no fill would
             // ever re-create (its data load no longer awaited), leaving a
             // visible but permanently blank rail.
-            var existingMap = CustomRails.ToDictionary(r => r.PlaylistName, StringComparer.OrdinalIgnoreCase);
             foreach (var orphan in CustomRails.Where(r => !activePlaylists.Contains(r.PlaylistName, StringComparer.OrdinalIgnoreCase)).ToList())
             {
                 CustomRails.Remove(orphan);
@@ -341,7 +340,9 @@ namespace VallaTix.ViewModels
 
             foreach (var name in activePlaylists)
             {
-                if (!existingMap.TryGetValue(name, out var rail))
+                // Looked up after each await: another fill may have added this rail meanwhile.
+                var rail = CustomRails.FirstOrDefault(r => string.Equals(r.PlaylistName, name, StringComparison.OrdinalIgnoreCase));
+                if (rail == null)
                 {
                     rail = new HomeCustomRail { PlaylistName = name };
                     CustomRails.Add(rail);
@@ -432,7 +433,11 @@ namespace VallaTix.ViewModels
         private async Task FillFavoritesAsync()
         {
             FavoritesLoading = true;
-            await FillFromPlaylistAsync(FavoritesSource, "Favorites");
+            try
+            {
+                await FillFromPlaylistAsync(FavoritesSource, "Favorites");
+            }
+            catch { }
             FavoritesLoading = false;
         }
 
@@ -447,10 +452,19 @@ namespace VallaTix.ViewModels
         {
             RatedLoading = true;
 
-            var exclusions = await DbHelper.GetExcludedPaths();
-            var paths = (await DbHelper.GetVideosForPlaylistsNewestFirst(PlaylistDefaults.StarNames))
-                .Where(p => !ExclusionFilter.IsPathExcluded(p, exclusions))
-                .Take(Constants.TrainViewMaxItems).ToList();
+            List<string> paths;
+            try
+            {
+                var exclusions = await DbHelper.GetExcludedPaths();
+                paths = (await DbHelper.GetVideosForPlaylistsNewestFirst(PlaylistDefaults.StarNames))
+                    .Where(p => !ExclusionFilter.IsPathExcluded(p, exclusions))
+                    .Take(Constants.TrainViewMaxItems).ToList();
+            }
+            catch
+            {
+                RatedLoading = false;
+                return;
+            }
 
             if (SamePaths(RatedSource, paths))
             {
